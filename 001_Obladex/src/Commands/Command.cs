@@ -315,15 +315,6 @@ namespace Obladex.Pure
 		ContentDiffers
 	}
 
-	public enum SessionKind
-	{
-		None,
-		SinglePlayer,
-		Host,
-		Client,
-		DedicatedServer
-	}
-
 	internal enum SetEntryState
 	{
 		NotWanted,
@@ -331,29 +322,6 @@ namespace Obladex.Pure
 		Asking,
 		Waiting,
 		Skipped
-	}
-
-	/// <summary>
-	/// Requests and replies come in adjacent pairs: Subscribe 10 and SubscribeReply 11, Change 12
-	/// and ChangeReply 13, Resync 14 and ResyncReply 15. Snapshot and Delta are 1 and 2.
-	/// </summary>
-	internal enum StateMessageKind : byte
-	{
-		Snapshot = 1,
-		Delta,
-		Subscribe = 10,
-		SubscribeReply,
-		Change = 12,
-		ChangeReply,
-		Resync = 14,
-		ResyncReply = 15
-	}
-
-	internal enum StateRequestGate
-	{
-		Send,
-		NoServer,
-		Wait
 	}
 
 	public enum StateResult
@@ -370,7 +338,8 @@ namespace Obladex.Pure
 		NoServerState,
 		Failed,
 		ModuleOff,
-		Malformed
+		Malformed,
+		NotReady
 	}
 
 	internal enum StateSource

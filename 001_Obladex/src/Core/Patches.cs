@@ -12,8 +12,6 @@ using Obladex.Commands;
 
 namespace Obladex.Core;
 
-internal enum PatchKind { Prefix, Postfix }
-
 /// <summary>
 /// One Harmony patch: a static patch method in our own code applied to a
 /// target method.

@@ -69,13 +69,6 @@ namespace Obladex.Pure
         }
     }
 
-    // Who may run a command: every player, or only an admin.
-    public enum CommandAccess
-    {
-        Anyone,
-        Admin
-    }
-
     // An Anyone command runs for every player, an Admin command only for an admin.
     public static class CommandRules
     {

@@ -47,38 +47,6 @@ namespace Obladex.Pure
         ResyncReply = 8,
     }
 
-    // What a change or a resync came back with.
-    internal enum StateResult : int
-    {
-        /// <summary>
-        /// Sent as a 32-bit integer in ChangeReply and ResyncReply; ReadResult refuses any integer
-        /// not declared here, so both sides have to know a value before it can be sent.
-        /// </summary>
-        Applied   = 0,
-        /// <summary>
-        /// StateStoreCore.Check returns Unchanged when the new value equals the held one, and
-        /// Conflict when the expected value differs from the held one.
-        /// </summary>
-        Unchanged = 1,
-        Conflict  = 2,
-        Unknown   = 3,
-        BadKey    = 4,
-        /// <summary>
-        /// Check returns this for the entry limit, the store's byte limit or the shared budget.
-        /// </summary>
-        TooLarge  = 5,
-        Refused   = 6,
-    }
-
-    /// <summary>
-    /// Write and TryRead both switch on Kind, and Write casts the message to the class that belongs
-    /// to its kind, so each subclass overrides Kind with its own value.
-    /// </summary>
-    internal class StateMessage
-    {
-        public virtual StateMessageKind Kind => StateMessageKind.Snapshot;
-    }
-
     // The stores an app wants, and the newest codec version the app will talk.
     internal sealed class StateSubscribe : StateMessage
     {

@@ -4,13 +4,6 @@
  */
 namespace Obladex.Pure
 {
-    // Who may write to a store.
-    public enum StateWriteAccess
-    {
-        AdminOnly,
-        Anyone,
-    }
-
     public struct StateVerdict
     {
         public bool Accepted;

@@ -114,7 +114,7 @@ namespace Obladex.Pure
                 // A key or value that StateLimits rejects is listed in skipped instead of loaded.
                 // The list is sorted ordinally so its order is the same across runs.
                 if (StateLimits.KeyProblem(pair.Key) != null ||
-                    StateLimits.ValueCheck(pair.Value, out why) != DeltaFit.Fits)
+                    StateLimits.ValueCheck(pair.Value, out why) != StateResult.Applied)
                     skipped.Add(pair.Key);
                 else values[pair.Key] = pair.Value;
             }

@@ -253,7 +253,7 @@ namespace Obladex.Pure
                 return new StateChangeReply
                 {
                     Result = StateResult.NotAllowed,
-                    Reason = st.Access == StateWriteAccess.NoClient ? "only the server changes this store" : "admins only",
+                    Reason = st.Access == StateWriteAccess.None ? "only the server changes this store" : "admins only",
                 };
             string why;
             // A dry run of the core's rules, so the validator is asked only about changes that

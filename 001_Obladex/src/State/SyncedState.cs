@@ -572,7 +572,7 @@ namespace Obladex.State
             var problem = StateLimits.KeyProblem(key);
             if (problem != null) { once.Run(StateResult.BadKey, problem); return; }
             StateResult lengthResult = StateLimits.ValueCheck(value, out problem);
-            if (lengthResult != StateResult.Ok) { once.Run(lengthResult, problem); return; }
+            if (lengthResult != StateResult.Applied) { once.Run(lengthResult, problem); return; }
             if (_client != null)
             {
                 // The client decides from the subscription state. NoServer means the server lacks

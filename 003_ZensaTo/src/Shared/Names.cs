@@ -34,7 +34,6 @@ namespace ZensaTo.Shared
     /// </summary>
     internal enum LoaderOutcome { None, Failed, Duplicate, OtherProgram, WrongBepInEx }
 
-    internal enum CfgProblemKind { Unreadable, NotASetting, Duplicate, NoName }
 
     internal struct Attribution
     {
