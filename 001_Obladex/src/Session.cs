@@ -138,12 +138,12 @@ public static class Session
         try { dedicated = ZNet.IsOpenServer(); }
         catch (Exception) { /* not decidable yet; the host/single-player split stands in */ }
 
-        // A null __instance makes networkUp and isServer both false, whatever the other two facts
+        // A null __instance makes hasNetwork and isServer both false, whatever the other two facts
         // say.
         _kind = SessionRules.Decide(
-            networkUp:  __instance != null,
+            hasNetwork: __instance != null,
             isServer:   __instance != null && __instance.IsServer(),
-            dedicated:  dedicated,
+            openServer: dedicated,
             headless:   IsHeadless);
 
         // A new ZNet clears the spawn flag even if no OnDestroy reset it, so the next initial

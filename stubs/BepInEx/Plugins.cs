@@ -64,6 +64,7 @@ namespace BepInEx
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (metadata == null)
                 throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute");
+            BepInEx.Logging.Logger.Log(LogLevel.Info, "Loading [" + metadata.Name + " " + metadata.Version + "]");
             PluginInfo info;
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out info))
             {

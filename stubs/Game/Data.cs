@@ -159,6 +159,29 @@ public class StatusEffect : ScriptableObject
     public int NameHash() => name.GetStableHashCode();
 }
 
+/// <summary>A character's skills: the definitions it knows, by skill type.</summary>
+public class Skills : MonoBehaviour
+{
+    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, All = 999 }
+
+    [Serializable]
+    public class SkillDef
+    {
+        public SkillType m_skill = SkillType.Swords;
+        public Sprite m_icon;
+        public string m_description = "";
+        public float m_increseStep = 1f;
+    }
+
+    public List<SkillDef> m_skills = new List<SkillDef>();
+    private Player m_player;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { m_player = GetComponent<Player>(); }
+
+    public SkillDef GetSkillDef(SkillType type) => m_skills.Find(s => s != null && s.m_skill == type);
+}
+
 public class Fermenter : MonoBehaviour
 {
     [Serializable]
@@ -201,8 +224,15 @@ public class Container : MonoBehaviour
 {
     public bool m_checkGuardStone;
 
-    /// <summary>Whether the player may open it: only a private chest's creator may.</summary>
-    public bool CheckAccess(long playerID) => !m_private || m_creator == 0L || m_creator == playerID;
+    /// <summary>Whether the player may open it: only a private chest's creator may. Private, as in the game.</summary>
+    private bool CheckAccess(long playerID) => !m_private || m_creator == 0L || m_creator == playerID;
+
+    /// <summary>A player has it open.</summary>
+    public bool IsInUse() => m_inUse;
+
+    public bool m_inUse;
+    /// <summary>The wagon it sits on, if any.</summary>
+    public Vagon m_wagon;
 
     public bool m_private;
     public long m_creator;
@@ -307,6 +337,7 @@ public class Game : MonoBehaviour
         go.SetActive(false);
         go.AddComponent<ZNetView>();
         var player = go.AddComponent<Player>();
+        go.AddComponent<Skills>();
         go.transform.position = position;
         go.SetActive(true);
         player.SetPlayerID(m_playerProfile.GetPlayerID(), m_playerProfile.GetName());

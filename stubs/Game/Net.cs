@@ -118,6 +118,8 @@ public interface ISocket
     string GetHostName();
     int GetSendQueueSize();
     void Close();
+    /// <summary>Connection quality (0 to 1), ping in ms, and bytes per second each way.</summary>
+    void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec);
 }
 
 public sealed class ZSocket : ISocket
@@ -142,6 +144,19 @@ public sealed class ZSocket : ISocket
     public string GetHostName() => _hostName;
     public int GetSendQueueSize() => ZRpc.QueuedBytesFrom(Owner);
     public void Close() => _link.Connected = false;
+
+    private readonly float _opened = Time.realtimeSinceStartup;
+    internal long SentBytes, ReceivedBytes;
+
+    /// <summary>In-process, so no delay; the rates are the bytes moved since the socket opened.</summary>
+    public void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
+    {
+        localQuality = remoteQuality = IsConnected() ? 1f : 0f;
+        ping = 0;
+        float seconds = Math.Max(0.001f, Time.realtimeSinceStartup - _opened);
+        outByteSec = SentBytes / seconds;
+        inByteSec = ReceivedBytes / seconds;
+    }
 }
 
 public class ZRpc
@@ -180,7 +195,9 @@ public class ZRpc
     public void Invoke(string method, params object[] parameters)
     {
         if (!IsConnected() || Remote == null) return;
-        Pending.Enqueue(new Queued { From = this, To = Remote, Method = method.GetStableHashCode(), Data = ZPackage.Pack(parameters).GetArray() });
+        var queued = new Queued { From = this, To = Remote, Method = method.GetStableHashCode(), Data = ZPackage.Pack(parameters).GetArray() };
+        if (_socket is ZSocket z) z.SentBytes += queued.Data.Length;
+        Pending.Enqueue(queued);
     }
 
     internal static int QueuedBytesFrom(ZRpc rpc)
@@ -190,7 +207,10 @@ public class ZRpc
         return total;
     }
 
-    /// <summary>Hands every queued call to its receiver's handler; calls a handler makes wait for the next round.</summary>
+    /// <summary>
+    /// Hands every queued call to its receiver's handler; calls a handler makes wait for the next
+    /// round. Calls sent before a connection closed still arrive, as a socket flushes on close.
+    /// </summary>
     public static void Deliver()
     {
         int count = Pending.Count;
@@ -198,7 +218,8 @@ public class ZRpc
         {
             var q = Pending.Dequeue();
             Action<ZRpc, ZPackage> f;
-            if (!q.To.IsConnected() || !q.To._functions.TryGetValue(q.Method, out f)) continue;
+            if (!q.To._functions.TryGetValue(q.Method, out f)) continue;
+            if (q.To._socket is ZSocket z) z.ReceivedBytes += q.Data.Length;
             f(q.To, new ZPackage(q.Data));
         }
     }
@@ -643,4 +664,20 @@ public static class StringExtensionMethods
             return hash1 + (hash2 * 1566083941);
         }
     }
+}
+
+/// <summary>A ship: the players standing on board.</summary>
+public class Ship : MonoBehaviour
+{
+    public readonly List<Player> m_players = new List<Player>();
+
+    public bool HasPlayerOnboard() => m_players.Count > 0;
+}
+
+/// <summary>A wagon: in use while someone pulls it.</summary>
+public class Vagon : MonoBehaviour
+{
+    public Humanoid m_attachedTo;
+
+    public bool InUse() => m_attachedTo != null;
 }

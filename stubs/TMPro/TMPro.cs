@@ -50,6 +50,13 @@ namespace TMPro
         public int characterLimit { get; set; }
         public bool isFocused { get; private set; }
 
+        /// <summary>The size of the field's text: set on every text under the field.</summary>
+        public float pointSize
+        {
+            get { var t = GetComponentInChildren<TMP_Text>(true); return t != null ? t.fontSize : 0f; }
+            set { foreach (var t in GetComponentsInChildren<TMP_Text>(true)) t.fontSize = value; }
+        }
+
         public string text
         {
             get => _text;

@@ -74,8 +74,13 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => Registry.All<T>(false).ToArray();
 
+        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
+            => Registry.All<Object>(false).FindAll(type.IsInstanceOfType).ToArray();
+
         public static T FindObjectOfType<T>() where T : Object { var all = Registry.All<T>(false); return all.Count > 0 ? all[0] : null; }
     }
+
+    public enum FindObjectsSortMode { None, InstanceID }
 
     /// <summary>Every object the engine knows of: live game objects and their components, and loaded assets.</summary>
     internal static class Registry

@@ -15,7 +15,7 @@ using Obladex.Core;
 using Obladex.Net;
 using Obladex.Pure;
 using Obladex.Sync;
-using Session = Obladex.Core.Session;
+using Session = Obladex.Session;
 
 namespace Obladex.Admin
 {

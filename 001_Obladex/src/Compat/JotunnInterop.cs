@@ -261,7 +261,7 @@ internal static class JotunnInterop
         if (window != null) window.SetActive(true);
     }
 
-    private static SemVer FromVersion(Version v)
+    private static SemVer FromVersion(System.Version v)
     {
         return v == null ? new SemVer(0, 0, 0) : new SemVer(v.Major, Math.Max(0, v.Minor), Math.Max(0, v.Build));
     }

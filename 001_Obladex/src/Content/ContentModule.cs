@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using Obladex.Core;
+using Patches = Obladex.Core.Patches;
 using Obladex.Pure;
 using UnityEngine;
 

@@ -132,7 +132,7 @@ namespace Obladex.Core
                 Log.Error("Module " + module + " is OFF: applying its patches failed: " + e);
                 // Removes the patches already applied under this module's own ID. This undoes a
                 // partial run without touching other modules' patches.
-                state.Harmony.UnpatchSelf();
+                state.Harmony.UnpatchAll(state.Harmony.Id);
                 state.PatchCount = 0;
                 return false;
             }

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using HarmonyLib;
 using Obladex.Core;
+using Patches = Obladex.Core.Patches;
 
 namespace Obladex.Data;
 

@@ -12,6 +12,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Obladex.Core;
+using Patches = Obladex.Core.Patches;
 using UnityEngine;
 
 namespace Obladex.Input;

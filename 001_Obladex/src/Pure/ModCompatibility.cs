@@ -125,7 +125,7 @@ namespace Obladex.Pure
         {
           // A missing mod the client need not have gives no problem; a required one gives Install
           // with Needed set to the server's version.
-          if (s.Requirement == ModRequirement.Both || s.Requirement == ModRequirement.ClientMustHave)
+          if (s.Requirement == ModRequirement.EveryoneMustHave || s.Requirement == ModRequirement.ClientMustHave)
             // The server asks for this mod: installing it is the one-click fix.
             problems.Add(new CompatibilityProblem(s.Guid,
               s.Name + " " + s.Version + " is required by the server but is not installed. " +
@@ -140,7 +140,7 @@ namespace Obladex.Pure
       {
         // A client mod is reported only if the server lacks it and the mod needs the server side,
         // giving Remove with Installed set to the client's version.
-        if (!server.ContainsKey(c.Guid) && (c.Requirement == ModRequirement.Both || c.Requirement == ModRequirement.ServerMustHave))
+        if (!server.ContainsKey(c.Guid) && (c.Requirement == ModRequirement.EveryoneMustHave || c.Requirement == ModRequirement.ServerMustHave))
           // The server does not have this mod: disabling it is the one-click fix.
           problems.Add(new CompatibilityProblem(c.Guid,
             c.Name + " " + c.Version + " is installed but the server does not have it. " +

@@ -63,7 +63,7 @@ namespace Obladex.Pure
         }
 
         /// <summary>Cuts the text to at most <paramref name="maxBytes"/>, whole lines only.</summary>
-        public static string Cap(string text, int maxBytes)
+        public static string Cap(string text, int maxBytes = MaxBytes)
         {
             text = text ?? "";
             if (Encoding.UTF8.GetByteCount(text) <= maxBytes) return text;

@@ -236,7 +236,7 @@ namespace Obladex.State
             });
             RuneNet.PeerDisconnected += OnPeerDisconnected;
             ModCompat.ServerModsKnown += OnServerModsKnown;
-            ModCompat.AddCapability(new ModInfo(CapabilityGuid, "Obladex synced state", new SemVer(1, 0, 0), ModRequirement.NotChecked));
+            ModCompat.AddCapability(new ModInfo(CapabilityGuid, "Obladex synced state", new SemVer(1, 0, 0), ModRequirement.NotChecked, VersionMatch.Any));
             _active = true;
         }
 

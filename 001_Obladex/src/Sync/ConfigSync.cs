@@ -378,10 +378,10 @@ namespace Obladex.Sync
             // The channel's policy (AdminOnly and the message cap) was checked before this handler ran.
             string detail = "";
             ModConfig mc;
-            // An unknown id yields UnknownConfig and leaves detail empty.
+            // An unknown id yields UnknownMod and leaves detail empty.
             ConfigEditResult result = Mods.TryGetValue(configId, out mc)
                 ? mc.ApplyAdminEdit(from, value, out detail)
-                : ConfigEditResult.UnknownConfig;
+                : ConfigEditResult.UnknownMod;
 
             // Answer the sender, unless it is gone or would not understand the answer.
             if (_editResults != null && from.IsConnected && EditResultRules.ShouldSend(from.IsLocal, ModCompat.ClientObladexVersion(from)))

@@ -284,9 +284,9 @@ namespace Obladex.UI
 
         /// <summary>
         /// A centred panel under the mod's own canvas, created inactive, optionally with a title,
-        /// dragging and input blocking. It is hidden when the session ends.
+        /// dragging, input blocking and closing on Escape. It is hidden when the session ends.
         /// </summary>
-        public static RectTransform CreateWindow(string name, Vector2 size, string title = null, bool draggable = true, bool blockInput = true)
+        public static RectTransform CreateWindow(string name, Vector2 size, string title = null, bool draggable = true, bool blockInput = true, bool closable = false)
         {
             // CreatePanel and CreateText need no templates, so a window can be made before
             // TemplatesReady; its background then falls back to the plain colour, and its title to
@@ -320,6 +320,10 @@ namespace Obladex.UI
             if (blockInput)
             {
                 BlockInputWhileActive(window.gameObject);
+            }
+            if (closable)
+            {
+                CloseOnEscape(window.gameObject);
             }
             // Registering the window here makes the session-end handler hide it. Because it is
             // created inactive, a blocking window does not block input until the caller activates
@@ -399,7 +403,7 @@ namespace Obladex.UI
             // Text is localised only when it contains '$' and the game's localisation exists; null
             // becomes an empty string. For example, "Close" is kept verbatim, while "$menu_close"
             // goes through Localize.
-            label.text = text == null || text.IndexOf('$') < 0 || Localization.instance == null ? (text ?? "") : Localization.instance.Localize(text);
+            label.text = text == null || text.IndexOf('$') < 0 || global::Localization.instance == null ? (text ?? "") : global::Localization.instance.Localize(text);
             return label;
         }
 
@@ -454,7 +458,7 @@ namespace Obladex.UI
             var label = go.GetComponentInChildren<TMP_Text>(true);
             if (label != null)
             {
-                label.text = text == null || text.IndexOf('$') < 0 || Localization.instance == null ? (text ?? "") : Localization.instance.Localize(text);
+                label.text = text == null || text.IndexOf('$') < 0 || global::Localization.instance == null ? (text ?? "") : global::Localization.instance.Localize(text);
             }
 
             // Without a size, the clone keeps the craft button's size.

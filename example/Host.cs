@@ -1,0 +1,58 @@
+/*
+ * The example host's start: it does BepInEx's part (the BepInEx folder, the preloader patcher, the
+ * plug-ins created as the chainloader would) and the game's part (a world hosted as a server with a
+ * local player, and its console), no more. Tests start the program through it too.
+ */
+using System.IO;
+using BepInEx;
+using Obladex;
+using UnityEngine;
+using ZensaTo.Patcher;
+
+namespace ExampleHost
+{
+    public static class Host
+    {
+        /// <summary>Starts everything under the given working folder.</summary>
+        public static void Start(string folder)
+        {
+            // BepInEx's part: its folders, the preloader patcher, then the plug-ins.
+            Paths.SetRoot(folder);
+            foreach (var sub in new[] { "config", "plugins", "patchers" })
+                Directory.CreateDirectory(Path.Combine(Paths.BepInExRootPath, sub));
+            SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
+            Application.persistentDataPath = Path.Combine(Paths.GameRootPath, "saves");
+            PreloaderPatcher.Initialize();
+            // The chainloader keeps its plug-ins on one object: AddComponent runs Awake and lists
+            // each plug-in in Chainloader.PluginInfos; the frame loop calls Update.
+            var manager = new GameObject("BepInEx_Manager");
+            Object.DontDestroyOnLoad(manager);
+            manager.AddComponent<ObladexPlugin>();
+            BepInEx.Logging.Logger.CreateLogSource("BepInEx").LogInfo("Chainloader startup complete");
+
+            // The game's part: a world hosted as an open server, then the local player.
+            ZNet.SetServer(true, true, new World("Example", 1));
+            var main = new GameObject("_GameMain");
+            main.AddComponent<ZNet>();
+            main.AddComponent<ZNetScene>();
+            main.AddComponent<ObjectDB>();
+            main.AddComponent<Console>();
+            main.AddComponent<Chat>();
+            main.AddComponent<MessageHud>();
+            main.AddComponent<Hud>();
+            main.AddComponent<Minimap>();
+            main.AddComponent<Game>().SetProfile(new PlayerProfile("Player", 1));
+            Game.instance.SpawnPlayer(Vector3.zero);
+            Frame();
+        }
+
+        /// <summary>Hands one typed line to the game's console, then runs a frame.</summary>
+        public static void Line(string line)
+        {
+            Console.instance.TryRunCommand(line);
+            Frame();
+        }
+
+        public static void Frame() => PlayerLoop.Frame();
+    }
+}

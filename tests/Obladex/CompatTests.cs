@@ -1,0 +1,61 @@
+// Job 4: a joining player's mod list is checked by the host, which answers with its own and refuses a mismatch.
+using Obladex.Compat;
+using Obladex.Pure;
+using Xunit;
+
+namespace Tests
+{
+    public class CompatTests
+    {
+        private static byte[] HelloWith(SemVer obladex, params ModInfo[] mods)
+        {
+            var hello = new Hello { HandshakeProtocol = HelloCodec.CurrentProtocol, LibraryVersion = obladex };
+            hello.Mods.Add(new ModInfo("dalsalix.obladex", "Obladex", obladex, ModRequirement.VersionCheckOnly, VersionMatch.Major));
+            hello.Mods.AddRange(mods);
+            var package = new ZPackage();
+            package.Write(HelloCodec.Write(hello));
+            return package.GetArray();
+        }
+
+        private static Hello ReadHello(WireMessage message)
+        {
+            Hello hello;
+            string error;
+            Assert.True(HelloCodec.TryRead(new ZPackage(message.Payload).ReadByteArray(), out hello, out error), error);
+            return hello;
+        }
+
+        [Fact]
+        public void A_matching_player_is_answered_and_a_mismatched_one_refused()
+        {
+            World.Start();
+            var ok = new Remote(701);
+            try
+            {
+                ok.Send("obladex.hello", HelloWith(new SemVer(1, 9, 0)));
+                World.Frames(2);
+                Assert.Contains(ReadHello(Assert.Single(ok.Take("obladex.hello"))).Mods, m => m.Guid == "dalsalix.obladex");
+                Assert.Empty(ok.Take("obladex.reject"));
+                Assert.True(ModCompat.ClientHasObladex(ok.Peer));
+                Assert.Equal(new SemVer(1, 9, 0), ModCompat.ClientObladexVersion(ok.Peer));
+            }
+            finally { ok.Close(); }
+
+            var bad = new Remote(702);
+            try
+            {
+                bad.Send("obladex.hello", HelloWith(new SemVer(2, 0, 0),
+                    new ModInfo("test.both", "Both", new SemVer(1, 0, 0), ModRequirement.EveryoneMustHave, VersionMatch.Exact)));
+                World.Frames(2);
+                RejectBlock block;
+                string error;
+                Assert.True(RejectCodec.TryRead(new ZPackage(Assert.Single(bad.Take("obladex.reject")).Payload).ReadByteArray(), out block, out error), error);
+                Assert.Collection(block.Problems,
+                    p => Assert.Equal(ProblemAction.ChangeVersion, p.Action),
+                    p => Assert.Equal(ProblemAction.Remove, p.Action));
+                Assert.False(bad.ServerSide.m_socket.IsConnected());
+            }
+            finally { bad.Close(); }
+        }
+    }
+}
