@@ -6,6 +6,7 @@
 using System.IO;
 using BepInEx;
 using Obladex;
+using ZensaTo.Guard;
 using UnityEngine;
 using ZensaTo.Patcher;
 
@@ -28,6 +29,7 @@ namespace ExampleHost
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
             manager.AddComponent<ObladexPlugin>();
+            manager.AddComponent<GuardPlugin>();
             BepInEx.Logging.Logger.CreateLogSource("BepInEx").LogInfo("Chainloader startup complete");
 
             // The game's part: a world hosted as an open server, then the local player.

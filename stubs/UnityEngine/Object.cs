@@ -237,10 +237,25 @@ namespace UnityEngine
             Registry.Objects.Remove(this);
         }
 
-        /// <summary>A copy of this object and its children; each component is copied field by field.</summary>
+        /// <summary>A copy of this object and its children; each component is copied field by field, and
+        /// a field naming an object of the copied tree names its copy, as the engine's Instantiate does.</summary>
         internal GameObject CloneTree()
         {
+            var map = new Dictionary<Object, Object>();
+            var copy = CloneTree(map);
+            foreach (var c in map.Values)
+                if (c is Component && !(c is Transform))
+                    for (var type = c.GetType(); type != typeof(Component); type = type.BaseType)
+                        foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                            if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is Object o && map.TryGetValue(o, out var mapped))
+                                f.SetValue(c, mapped);
+            return copy;
+        }
+
+        private GameObject CloneTree(Dictionary<Object, Object> map)
+        {
             var copy = new GameObject(name + "(Clone)", new Type[0]);
+            map[this] = copy;
             copy.Components.Clear();
             copy._active = _active;
             copy.layer = layer;
@@ -248,10 +263,11 @@ namespace UnityEngine
             {
                 var cc = c.Copy();
                 cc.gameObject = copy;
+                map[c] = cc;
                 copy.Components.Add(cc);
             }
             copy.transform.ResetHierarchy();
-            foreach (var child in transform.Children) child.gameObject.CloneTree().transform.SetParent(copy.transform, false);
+            foreach (var child in transform.Children) child.gameObject.CloneTree(map).transform.SetParent(copy.transform, false);
             foreach (var c in copy.Components) if (c is MonoBehaviour mb) PlayerLoop.Add(mb);
             return copy;
         }
