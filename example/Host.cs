@@ -43,6 +43,7 @@ namespace ExampleHost
             main.AddComponent<MessageHud>();
             main.AddComponent<Hud>();
             main.AddComponent<Minimap>();
+            main.AddComponent<Menu>();
             // The world's screens sit on the game's canvas; the inventory screen is there once the world loads.
             var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas), typeof(UnityEngine.UI.CanvasScaler));
             new GameObject("Inventory_screen", typeof(RectTransform), typeof(InventoryGui)).transform.SetParent(gui.transform, false);

@@ -467,6 +467,9 @@ public class Menu : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
+    /// <summary>Escape opens the menu, as in the game.</summary>
+    private void Update() { if (ZInput.GetKeyDown(KeyCode.Escape, true)) Show(); }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show() => m_visible = true;
 
