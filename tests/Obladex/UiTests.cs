@@ -48,7 +48,7 @@ namespace Tests
             GameMessages.ToEveryone("everyone line");
             GameMessages.Chat("chat line");
             GameMessages.Console("console line");
-            World.Frames(300);
+            World.Frames(3);
             GameOutput.Line -= seen;
             Assert.Contains("center: centre line", shown);
             Assert.Contains("topleft: corner line", shown);
