@@ -37,8 +37,8 @@ namespace Tests
             Assert.True(ModServices.TryGet("tests.services/greeter", "1.0.0", out IGreeter found));
             Assert.Same(early, found);
             Assert.False(ModServices.TryGet("tests.services/greeter", "2.0.0", out found));
-            Assert.NotNull(ModServices.WhyMissing<IGreeter>("tests.services/greeter", "2.0.0"));
-            Assert.NotNull(ModServices.WhyMissing("tests.services/absent"));
+            Assert.Equal("'tests.services/greeter': version 1.2.0 is older than the 2.0.0 you need (update Services test (tests.services))", ModServices.WhyMissing<IGreeter>("tests.services/greeter", "2.0.0"));
+            Assert.Equal("'tests.services/absent': tests.services is installed but does not provide it (not yet, or not in this version)", ModServices.WhyMissing("tests.services/absent"));
             Assert.False(ModServices.Provide<IGreeter>("tests.services/greeter", new Greeter(), "1.3.0"));
         }
     }

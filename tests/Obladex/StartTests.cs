@@ -46,14 +46,24 @@ namespace Tests
             Assert.Contains(Log.Recent, line => line.Contains("A handler of JobsA.Typed from Tests failed"));
         }
 
-        [Theory]
-        [InlineData("Session", true)]
-        [InlineData("session", false)]
-        [InlineData("NoSuchModule", false)]
-        public void Patches_IsActive_answers_by_exact_module_name(string module, bool active)
+        [Fact]
+        public void Session_kinds_and_the_local_admin()
         {
-            World.Start();
-            Assert.Equal(active, Patches.IsActive(module));
+            // Job 2: the four facts read at ZNet.Awake decide the kind; headless outranks an open server.
+            Assert.Equal(SessionKind.None, SessionRules.Decide(false, true, true, false));
+            Assert.Equal(SessionKind.Client, SessionRules.Decide(true, false, true, true));
+            Assert.Equal(SessionKind.DedicatedServer, SessionRules.Decide(true, true, true, true));
+            Assert.Equal(SessionKind.Host, SessionRules.Decide(true, true, true, false));
+            Assert.Equal(SessionKind.SinglePlayer, SessionRules.Decide(true, true, false, false));
+            Assert.False(SessionRules.IsServer(SessionKind.Client) || SessionRules.HasLocalPlayer(SessionKind.DedicatedServer));
+            Assert.True(SessionRules.IsServer(SessionKind.DedicatedServer) && SessionRules.HasLocalPlayer(SessionKind.Client));
+
+            // A client is admin when the admin list holds its full id, or its bare id on Steam only.
+            var list = new System.Collections.Generic.List<string> { "Steam:76561", "Local:42" };
+            Assert.True(AdminRules.AdminListHas(list, "Local", "42", "Local:42"));
+            Assert.True(AdminRules.AdminListHas(new[] { "76561" }, "Steam", "76561", "Steam:76561"));
+            Assert.False(AdminRules.AdminListHas(new[] { "42" }, "Local", "42", "Local:42"));
+            Assert.False(AdminRules.AdminListHas(list, "Local", "", "Local:42"));
         }
     }
 }

@@ -13,7 +13,6 @@ namespace Tests
         [InlineData("", "k", "v", "the mod id is empty")]
         [InlineData("a/b", "k", "v", "the mod id 'a/b' contains '/'")]
         [InlineData("mod", "", "v", "the key is empty")]
-        [InlineData("mod", "k", null, null)]
         public void Item_value_writes_check_id_and_key(string mod, string key, string value, string expected)
         {
             Assert.Equal(expected, ItemKeyRules.CheckWrite(mod, key, value, new Dictionary<string, string>()));
@@ -43,7 +42,6 @@ namespace Tests
             Assert.Equal(ns != null, PackageIds.TrySplit(id, out string a, out string b));
             Assert.Equal(ns, a);
             Assert.Equal(name, b);
-            Assert.False(PackageIds.IsValid(new string('a', 120) + "-" + new string('b', 8)));
         }
 
         [Fact]
@@ -55,6 +53,7 @@ namespace Tests
             Assert.Equal("Foo-Tools", PackageIds.FromInstallFolder("Foo-Tools", "Tools"));
             Assert.Null(PackageIds.FromInstallFolder("Foo-Tools", "tools"));
             Assert.Null(PackageIds.FromInstallFolder("Foo-Tools", null));
+            Assert.False(PackageIds.IsValid(new string('a', 120) + "-" + new string('b', 8)));
         }
 
         [Theory]

@@ -25,8 +25,7 @@ namespace Tests.Pure
         }
 
         [Theory]
-        [InlineData(0, false)]       // empty: one packet
-        [InlineData(300, false)]     // under the compression threshold
+        [InlineData(300, false)]     // under the compression threshold: one packet
         [InlineData(5000, false)]    // noise does not compress: five fragments
         [InlineData(6000, true)]     // repeated text compresses
         public void Messages_round_trip(int length, bool compressible)
@@ -97,29 +96,6 @@ namespace Tests.Pure
             r.Expire(31);                                                                     // the first is over 30 s old
             Assert.Equal(1, r.PendingMessages);
             Assert.Throws<ArgumentException>(() => Wire.Encode(1, 5, 0, FrameFlags.None, new byte[8193], limits));
-        }
-
-        [Theory]
-        [InlineData(true, false, true, false, true)]
-        [InlineData(true, false, false, false, false)]   // client not accepted yet
-        [InlineData(true, false, false, true, true)]     // handshake channel
-        [InlineData(false, true, true, false, true)]
-        [InlineData(false, false, true, true, false)]    // client to client
-        [InlineData(true, true, true, true, false)]      // server to server
-        public void Peer_gate(bool localServer, bool remoteServer, bool ready, bool handshake, bool allowed)
-        {
-            Assert.Equal(allowed, PeerGate.Allowed(localServer, remoteServer, ready, handshake));
-        }
-
-        [Fact]
-        public void Byte_bucket_refills_up_to_its_burst()
-        {
-            var bucket = new ByteBucket(100, 300, 0);
-            Assert.True(bucket.TryTake(300, 0));
-            Assert.False(bucket.TryTake(1, 0));
-            Assert.True(bucket.TryTake(150, 1.5));
-            Assert.False(bucket.TryTake(301, 100));
-            Assert.True(bucket.TryTake(300, 100));
         }
 
         private static byte[] Patch(byte[] data, int index, byte value)

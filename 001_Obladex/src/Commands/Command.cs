@@ -324,13 +324,25 @@ namespace Obladex.Pure
 		Skipped
 	}
 
+	// What a change or a resync came back with.
 	public enum StateResult
 	{
+		/// <summary>
+		/// Sent as a 32-bit integer in ChangeReply and ResyncReply; ReadResult refuses any integer
+		/// not declared here, so both sides have to know a value before it can be sent.
+		/// </summary>
 		Applied,
+		/// <summary>
+		/// StateStoreCore.Check returns Unchanged when the new value equals the held one, and
+		/// Conflict when the expected value differs from the held one.
+		/// </summary>
 		Unchanged,
 		NotAllowed,
 		Refused,
 		Conflict,
+		/// <summary>
+		/// Check returns this for the entry limit, the store's byte limit or the shared budget.
+		/// </summary>
 		TooLarge,
 		BadKey,
 		NotServer,

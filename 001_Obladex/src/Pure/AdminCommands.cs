@@ -69,7 +69,7 @@ namespace Obladex.Pure
         }
     }
 
-    // An Anyone command runs for every player, an Admin command only for an admin.
+    // An Anyone command runs for every player, an AdminOnly command only for an admin.
     public static class CommandRules
     {
         public static bool Allowed(CommandAccess access, bool isAdmin)

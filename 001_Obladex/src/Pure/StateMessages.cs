@@ -419,7 +419,7 @@ namespace Obladex.Pure
         {
             int v = r.ReadInt32();
             // Enum.IsDefined on the raw integer rejects any value StateResult does not declare,
-            // such as 9.
+            // such as 99.
             if (!Enum.IsDefined(typeof(StateResult), v)) throw new InvalidDataException("unknown result " + v);
             return (StateResult)v;
         }

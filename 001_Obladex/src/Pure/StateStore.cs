@@ -163,6 +163,10 @@ namespace Obladex.Pure
     internal abstract class StateMessage
     {
         /// <summary>Which kind of message this is.</summary>
+        /// <remarks>
+        /// Write and TryRead both switch on Kind, and Write casts the message to the class that belongs
+        /// to its kind, so each subclass overrides Kind with its own value.
+        /// </remarks>
         public abstract StateMessageKind Kind { get; }
     }
 
