@@ -1,10 +1,13 @@
 /*
  * Stand-in for BepInEx's loader (a host program, not rebuilt): the log sources and listeners, with
  * only the members the project calls. Every event a source created by Logger.CreateLogSource logs
- * is handed to each listener in Logger.Listeners.
+ * is handed to each listener in Logger.Listeners. Unity's log reaches them under the source
+ * "Unity Log", and the first listener writes every event to LogOutput.log in the BepInEx folder.
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
 
 namespace BepInEx.Logging
 {
@@ -61,10 +64,18 @@ namespace BepInEx.Logging
 
     public static class Logger
     {
-        public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener>();
+        public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener> { new DiskLogListener() };
 
         // The loader's own source, for what BepInEx itself reports.
         private static readonly ManualLogSource Internal = CreateLogSource("BepInEx");
+
+        // What the game and the engine log through UnityEngine.Debug.
+        static Logger()
+        {
+            var unity = CreateLogSource("Unity Log");
+            Application.logMessageReceived += (text, stack, type) => unity.Log(type == LogType.Log ? LogLevel.Info
+                : type == LogType.Warning ? LogLevel.Warning : LogLevel.Error, text);
+        }
 
         public static ManualLogSource CreateLogSource(string sourceName)
         {
@@ -81,5 +92,26 @@ namespace BepInEx.Logging
             lock (Listeners) { listeners = new List<ILogListener>(Listeners).ToArray(); }
             foreach (var listener in listeners) listener.LogEvent(sender, eventArgs);
         }
+    }
+
+    /// <summary>BepInEx's log file: each event as a line of LogOutput.log in the BepInEx folder, started afresh by the first
+    /// event a run logs there.</summary>
+    internal sealed class DiskLogListener : ILogListener
+    {
+        private string _path;
+
+        public void LogEvent(object sender, LogEventArgs eventArgs)
+        {
+            if (!Directory.Exists(Paths.BepInExRootPath)) return;
+            string path = Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
+            lock (this)
+            {
+                if (path != _path) File.WriteAllText(path, "");
+                _path = path;
+                File.AppendAllText(path, eventArgs + Environment.NewLine);
+            }
+        }
+
+        public void Dispose() { }
     }
 }

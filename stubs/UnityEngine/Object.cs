@@ -3,7 +3,8 @@
  * behaviours, with only the members the project calls. AddComponent runs Awake (and OnEnable) as
  * the engine would, SetActive runs OnEnable/OnDisable, Destroy runs OnDestroy and makes the object
  * compare equal to null, and PlayerLoop.Frame advances Time, steps coroutines and calls Update on
- * every enabled behaviour whose game object is active.
+ * every enabled behaviour whose game object is active. An exception thrown from one of these is
+ * logged through Debug.LogException and the loop goes on with the next behaviour.
  */
 using System;
 using System.Collections;
@@ -401,7 +402,8 @@ namespace UnityEngine
             for (var type = mb.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
             {
                 var m = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m != null) { m.Invoke(mb, null); return; }
+                // As the engine does, an exception from a behaviour is logged and the caller goes on.
+                if (m != null) { try { m.Invoke(mb, null); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException); } return; }
             }
         }
     }
