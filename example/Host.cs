@@ -14,8 +14,8 @@ namespace ExampleHost
 {
     public static class Host
     {
-        /// <summary>Starts everything under the given working folder.</summary>
-        public static void Start(string folder)
+        /// <summary>Starts everything under the given working folder, with the caller's own mods loaded beside Obladex.</summary>
+        public static void Start(string folder, params System.Type[] mods)
         {
             // BepInEx's part: its folders, the preloader patcher, then the plug-ins.
             Paths.SetRoot(folder);
@@ -29,6 +29,7 @@ namespace ExampleHost
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
             manager.AddComponent<ObladexPlugin>();
+            foreach (var mod in mods) manager.AddComponent(mod);
             manager.AddComponent<GuardPlugin>();
             BepInEx.Logging.Logger.CreateLogSource("BepInEx").LogInfo("Chainloader startup complete");
 
