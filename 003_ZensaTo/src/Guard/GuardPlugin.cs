@@ -64,7 +64,7 @@ namespace ZensaTo.Guard
 
         void Update()
         {
-            Drain();
+            if (_patches != null) Drain();
             if (_patches == null)
             {
                 // The first frame comes after the chainloader has started every plug-in.
@@ -82,8 +82,9 @@ namespace ZensaTo.Guard
                     var mods = (_patches ?? new List<PatchRecord>()).Where(p => p.Target == target).Select(p => GuidOf(p)).Distinct().ToList();
                     return mods.Count == 1 ? mods[0] : null;
                 };
-                _patches = PatchOrder.Sort(PatchWalk.Read());
-                _patchKeys = new HashSet<string>(_patches.Select(p => p.TargetKey + "|" + p.MethodId));
+                _patches = PatchWalk.Read();
+                _patchKeys = new HashSet<string>(_patches.Select(p => p.Target + "|" + (ModOf(p) ?? p.Owner)));
+                Drain();
                 _log.Write(RsTags.Mods, Chainloader.PluginInfos.Count + " mods loaded, " + _patches.Count + " patches");
                 Write();
                 return;
@@ -109,7 +110,7 @@ namespace ZensaTo.Guard
                         break;
                     case "G":
                         GameLine g = AssetRules.ParseGameLine(e[2]);
-                        Finding f = g != null ? AssetRules.RemovedLine(g, _seen, false) : null;
+                        Finding f = g != null ? AssetRules.RemovedLine(g, _seen, ZNet.instance != null && ZNet.instance.IsServer()) : null;
                         if (f != null && _found.All(x => x.Key != f.Key)) _found.Add(f);
                         break;
                     case "L": _loadLines.Add(new KeyValuePair<long, string>(long.Parse(e[1]), e[2])); break;
@@ -133,7 +134,7 @@ namespace ZensaTo.Guard
             string original = FirewallRules.OriginalOf(message);
             var candidates = _patches.Where(p => p.TypeName != null).Select(p => new FirewallCandidate
             {
-                TypeFullName = p.TypeName, Method = p.MethodName.Substring(p.TypeName.Length + 1), OriginalName = p.Target, Mod = ModOf(p)
+                TypeFullName = p.TypeName, Method = p.MethodName.Substring(p.TypeName.Length + 1), OriginalName = p.Original, Mod = ModOf(p)
             }).ToList();
             var picked = FirewallRules.Pick(candidates, patch, original);
             List<string> mods = FirewallRules.ModsOf(picked);
@@ -159,10 +160,10 @@ namespace ZensaTo.Guard
         void Live()
         {
             var now = PatchWalk.Read();
-            var keys = new HashSet<string>(now.Select(p => p.TargetKey + "|" + p.MethodId));
+            var keys = new HashSet<string>(now.Select(p => p.Target + "|" + (ModOf(p) ?? p.Owner)));
             List<LiveEvent> changes = LiveRules.Cap(LiveRules.Patches(_patchKeys, keys));
             if (changes.Count == 0) return;
-            _patches = PatchOrder.Sort(now);
+            _patches = now;
             _patchKeys = keys;
             string path = Path.Combine(_here, LiveRules.File);
             if (File.Exists(path) && new FileInfo(path).Length > LiveRules.MaxFileBytes) File.Delete(path);

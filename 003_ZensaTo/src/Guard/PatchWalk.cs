@@ -41,13 +41,13 @@ namespace ZensaTo.Guard
                 // The key is the target's position in this snapshot, so the third target gets "2";
                 // it ties together the records of one target within the list this call returns.
                 string key = i.ToString();
-                string target = Describe(original);
+                string target = Describe(original), full = (original.DeclaringType != null ? original.DeclaringType.FullName + "::" : "") + original.Name;
                 // Records for one target come out grouped by kind in this order: prefixes,
                 // postfixes, transpilers, then finalizers.
-                Add(list, key, target, "prefix", info.Prefixes);
-                Add(list, key, target, "postfix", info.Postfixes);
-                Add(list, key, target, "transpiler", info.Transpilers);
-                Add(list, key, target, "finalizer", info.Finalizers);
+                Add(list, key, target, full, "prefix", info.Prefixes);
+                Add(list, key, target, full, "postfix", info.Postfixes);
+                Add(list, key, target, full, "transpiler", info.Transpilers);
+                Add(list, key, target, full, "finalizer", info.Finalizers);
             }
 
             return list;
@@ -75,7 +75,7 @@ namespace ZensaTo.Guard
             }
         }
 
-        private static void Add(List<PatchRecord> list, string key, string target, string kind, System.Collections.ObjectModel.ReadOnlyCollection<Patch> patches)
+        private static void Add(List<PatchRecord> list, string key, string target, string original, string kind, System.Collections.ObjectModel.ReadOnlyCollection<Patch> patches)
         {
             if (patches == null) return;
             foreach (var p in patches)
@@ -88,7 +88,7 @@ namespace ZensaTo.Guard
                 try { pm = p.PatchMethod; } catch (Exception) {}
 
                 var r = new PatchRecord();
-                r.TargetKey = key; r.Target = target; r.Kind = kind; r.Owner = p.owner; r.Priority = p.priority; r.Index = p.index;
+                r.TargetKey = key; r.Target = target; r.Original = original; r.Kind = kind; r.Owner = p.owner; r.Priority = p.priority; r.Index = p.index;
                 r.Before = p.before; r.After = p.after;
 
                 if (pm == null)

@@ -8,6 +8,8 @@ namespace ZensaTo.Shared
     {
         public string TargetKey;
         public string Target;
+        /// <summary>The original as Harmony's wrapper names it: "Namespace.Type::Method".</summary>
+        public string Original;
         public string Kind;
         public string MethodId;
         public string MethodName;
