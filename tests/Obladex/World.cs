@@ -13,13 +13,13 @@ namespace Tests
         private static readonly List<string> Shown = new List<string>();
         private static bool _started;
 
-        /// <summary>Starts the host once; what the game shows is kept as "kind: text" lines.</summary>
+        /// <summary>Starts the host once, with the tests' own mod; what the game shows is kept as "kind: text" lines.</summary>
         public static void Start()
         {
             if (_started) return;
             _started = true;
             GameOutput.Line += (kind, text) => Shown.Add(kind + ": " + text);
-            ExampleHost.Host.Start(Folder);
+            ExampleHost.Host.Start(Folder, typeof(GuardTestMod));
         }
 
         /// <summary>Runs a console line as the host does and returns what the game showed.</summary>
