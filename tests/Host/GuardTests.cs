@@ -48,6 +48,9 @@ namespace Tests
             harmony.Patch(inUse, prefix);
             harmony.Patch(name, prefix);
             World.Frames(300);
+            // The game's log of a failure inside a method that only the test mod patches.
+            Debug.LogError("NullReferenceException: Object reference not set to an instance of an object\n  at (wrapper dynamic-method) Container.DMD<Container::IsInUse>(Container)");
+            World.Frames(1);
 
             string here = Path.Combine(World.Folder, "BepInEx", "ZensaTo");
             string activity = File.ReadAllText(Path.Combine(here, "activity.txt")).Replace("\r", "");
@@ -62,6 +65,7 @@ namespace Tests
             errors = errors.Substring(0, errors.IndexOf("== Loader =="));
             Assert.Contains("Obladex: 'gtests_NoDrop' has no ItemDrop; not an item.", errors);
             Assert.Contains("Guard test: InvalidOperationException in Tests.GuardTestMod.Awake", errors);
+            Assert.Contains("Guard test: NullReferenceException in Container.IsInUse", errors);
             string live = File.ReadAllText(Path.Combine(here, "live.txt"));
             Assert.Contains("\tPATCH\tGuard test\tpatched PlayerProfile.GetName during play", live);
             Assert.DoesNotContain("Obladex", live);

@@ -79,7 +79,7 @@ namespace ZensaTo.Guard
                 }
                 _index.SolePatcherOf = target =>
                 {
-                    var mods = (_patches ?? new List<PatchRecord>()).Where(p => p.Target == target).Select(p => GuidOf(p)).Distinct().ToList();
+                    var mods = (_patches ?? new List<PatchRecord>()).Where(p => p.Original == target).Select(p => GuidOf(p)).Distinct().ToList();
                     return mods.Count == 1 ? mods[0] : null;
                 };
                 _patches = PatchWalk.Read();
