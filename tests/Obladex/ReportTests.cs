@@ -18,7 +18,7 @@ namespace Tests
             var remote = new Remote(523);
             try
             {
-                ObladexReport.AddSection("jobs-a", () => "saved " + Paths.GameRootPath + "/saves/x.db by Remote523 in Example");
+                ObladexReport.AddSection("jobs-a", () => "saved " + Paths.GameRootPath + "/saves/x.db by Remote523 in Example, mail sigrun@example.org");
                 string shown = World.Console("obladex report local");
                 var written = Regex.Match(shown, @"^console: Report written: (BepInEx/Obladex/reports/obladex-report-[\d-]+\.txt) \(\d+ KB\); copied to the clipboard\.$");
                 Assert.True(written.Success, shown);
@@ -26,7 +26,7 @@ namespace Tests
                 Assert.Equal(text, GUIUtility.systemCopyBuffer);
                 Assert.Contains("== Session ==\nKind: Host\nAdmin: yes", text);
                 Assert.Contains("Peers connected: 1", text);
-                Assert.Contains("== jobs-a ==\nsaved <game>/saves/x.db by <player> in <world>", text);
+                Assert.Contains("== jobs-a ==\nsaved <game>/saves/x.db by <player> in <world>, mail <email>", text);
                 Assert.DoesNotContain(Paths.GameRootPath, text);
             }
             finally

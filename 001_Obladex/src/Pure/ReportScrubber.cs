@@ -1,7 +1,7 @@
 /*
- * Masks sensitive text in two stages. The first stage replaces secrets registered one at a time
- * through Add, each with its own placeholder. The second runs fixed patterns for platform IDs,
- * e-mail addresses, file paths and IPv4 and IPv6 addresses. Add only compiles and stores patterns;
+ * Masks sensitive text in two stages, after e-mail addresses are masked whole. The first stage
+ * replaces secrets registered one at a time through Add, each with its own placeholder. The second
+ * runs fixed patterns for platform IDs, file paths and IPv4 and IPv6 addresses. Add only compiles and stores patterns;
  * nothing is replaced until Clean runs, and Clean uses every secret added before it. The secret
  * list is per instance, while the generic patterns are static and shared.
  */
@@ -108,7 +108,8 @@ namespace Obladex.Pure
         public int Count { get { return _secrets.Count; } }
 
         /// <summary>
-        /// Replaces every known secret, then runs the generic patterns.
+        /// Masks e-mail addresses, so a secret inside one cannot leave the rest showing, then
+        /// replaces every known secret, then runs the generic patterns.
         /// Longer secrets go first so one secret never cuts another in two.
         /// </summary>
         public string Clean(string text)
@@ -118,6 +119,7 @@ namespace Obladex.Pure
             // Sorting a copy keeps _secrets in insertion order. With "Smith" and "Joe Smith", the
             // longer goes first; otherwise "Smith" would be replaced alone, leaving "Joe
             // <placeholder>".
+            text = Email.Replace(text, "<email>");
             List<Secret> ordered = new List<Secret>(_secrets);
             ordered.Sort(delegate (Secret a, Secret b) { return b.Text.Length.CompareTo(a.Text.Length); });
 
@@ -132,7 +134,6 @@ namespace Obladex.Pure
             for (int i = 0; i < PlatformPatterns.Length; i++)
                 text = PlatformPatterns[i].Replace(text, PlatformPlaceholders[i]);
 
-            text = Email.Replace(text, "<email>");
             text = WindowsPath.Replace(text, "<path>");
             text = UncPath.Replace(text, "<path>");
             text = HomePath.Replace(text, "<path>");
