@@ -1,5 +1,6 @@
 // Job 4: a joining player's mod list is checked by the host, which answers with its own and refuses a mismatch.
 using Obladex.Compat;
+using Obladex.Core;
 using Obladex.Pure;
 using Xunit;
 
@@ -38,6 +39,10 @@ namespace Tests
                 Assert.Empty(ok.Take("obladex.reject"));
                 Assert.True(ModCompat.ClientHasObladex(ok.Peer));
                 Assert.Equal(new SemVer(1, 9, 0), ModCompat.ClientObladexVersion(ok.Peer));
+                // A damaged hello is warned about, not thrown.
+                ok.Send("obladex.hello", new byte[] { 1, 2 });
+                World.Frames(2);
+                Assert.Contains(Log.Recent, l => l.Contains("Unreadable mod list from"));
             }
             finally { ok.Close(); }
 

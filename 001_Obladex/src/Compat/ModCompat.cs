@@ -144,11 +144,18 @@ public static class ModCompat
         if (Session.IsClient && peer.IsServer) _hello.Send(peer, HelloPackage(), true);
     }
 
+    // A package too short to hold its length, or with a negative one, reads as no bytes: the codecs report it unreadable.
+    private static byte[] Bytes(ZPackage message)
+    {
+        try { return message.ReadByteArray(); }
+        catch (Exception e) when (e is System.IO.EndOfStreamException || e is ArgumentException) { return new byte[0]; }
+    }
+
     private static void OnHello(NetPeer from, ZPackage message)
     {
         Hello hello;
         string error;
-        if (!HelloCodec.TryRead(message.ReadByteArray(), out hello, out error))
+        if (!HelloCodec.TryRead(Bytes(message), out hello, out error))
         {
             Log.Warn("Unreadable mod list from " + from + ": " + error);
             return;
@@ -180,7 +187,7 @@ public static class ModCompat
     {
         RejectBlock block;
         string error;
-        if (!RejectCodec.TryRead(message.ReadByteArray(), out block, out error)) { Log.Warn("Unreadable refusal from the server: " + error); return; }
+        if (!RejectCodec.TryRead(Bytes(message), out block, out error)) { Log.Warn("Unreadable refusal from the server: " + error); return; }
         string text = JoinReport.ScreenText(block.Problems);
         Log.Error("The server refused the join:\n" + text);
         GameMessages.Center(text);
