@@ -44,9 +44,10 @@ namespace ExampleHost
             main.AddComponent<Hud>();
             main.AddComponent<Minimap>();
             main.AddComponent<Menu>();
-            // The world's screens sit on the game's canvas; the inventory screen is there once the world loads.
+            // The world's screens sit on the game's canvas; the inventory screen and the text input dialog are there once the world loads.
             var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas), typeof(UnityEngine.UI.CanvasScaler));
             new GameObject("Inventory_screen", typeof(RectTransform), typeof(InventoryGui)).transform.SetParent(gui.transform, false);
+            new GameObject("TextInput", typeof(RectTransform), typeof(TextInput)).transform.SetParent(gui.transform, false);
             main.AddComponent<Game>().SetProfile(new PlayerProfile("Player", 1));
             Game.instance.SpawnPlayer(Vector3.zero);
             Frame();

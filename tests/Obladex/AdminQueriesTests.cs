@@ -19,7 +19,8 @@ namespace Tests
         {
             World.Start();
             var file = new ConfigFile(Path.Combine(World.Folder, "admin.view.cfg"), true);
-            ConfigSync.For("admin.view", file).Add(file.Bind("General", "Size", 3));
+            var size = file.Bind("General", "Size", 3);
+            ConfigSync.For("admin.view", file).Add(size);
             ServerOverview overview = null;
             ConfigView view = null;
             string report = null, failed = null;
@@ -39,6 +40,14 @@ namespace Tests
             World.Frames(3);
             var window = GameUI.Canvas.Cast<Transform>().First(t => t.gameObject.name == "Obladex.AdminPanel");
             Assert.Contains(window.GetComponentsInChildren<TMP_Text>(), t => t.text.StartsWith("#0 Player (this game, the server)"));
+            // The configs tab edits a number through its field and Set.
+            AdminPanel.ShowTab("obladex.config");
+            World.Frames(3);
+            var field = window.GetComponentsInChildren<TMP_InputField>().First(f => f.text == "3");
+            field.text = "5";
+            field.transform.parent.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.GetComponentInChildren<TMP_Text>().text == "Set").Press();
+            World.Frames(3);
+            Assert.Equal(5, size.Value);
             AdminPanel.Close();
             Assert.False(AdminPanel.IsOpen);
         }

@@ -23,6 +23,7 @@ namespace Tests
             item.m_shared.m_maxStackSize = 50;
             GameUI.SetSlot(slot, item);
             Assert.Equal("7/50", slot.GetComponent<InventoryElement>().m_amount.text);
+            Assert.Equal("Name", GameUI.CreateInputField(window, "Name", null).text);
 
             window.gameObject.SetActive(true);
             Assert.True(GameUI.IsBlockingInput);
