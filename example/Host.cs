@@ -44,6 +44,13 @@ namespace ExampleHost
             main.AddComponent<Hud>();
             main.AddComponent<Minimap>();
             main.AddComponent<Menu>();
+            // World generation: the zone system sets up its lists as the world loads, and a zone's
+            // root carries a spawn system with the game's own spawn list.
+            main.AddComponent<ZoneSystem>().SetupLocations();
+            var zone = new GameObject("_ZoneCtrl");
+            zone.SetActive(false);
+            zone.AddComponent<SpawnSystem>().m_spawnLists.Add(zone.AddComponent<SpawnSystemList>());
+            zone.SetActive(true);
             // The world's screens sit on the game's canvas; the inventory screen and the text input dialog are there once the world loads.
             var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas), typeof(UnityEngine.UI.CanvasScaler));
             new GameObject("Inventory_screen", typeof(RectTransform), typeof(InventoryGui)).transform.SetParent(gui.transform, false);

@@ -120,33 +120,36 @@ namespace Tests
         public void Added_spawns_and_vegetation_join_the_world_and_edits_reach_the_games_own()
         {
             World.Start();
+            // The host's world: its zone system and a zone's spawn system.
+            var zones = ZoneSystem.instance;
+            var spawner = System.Array.Find(UnityEngine.Object.FindObjectsOfType<SpawnSystem>(), s => s.name == "_ZoneCtrl");
             var wolf = new SpawnSystem.SpawnData { m_name = "jobsb_wolf", m_prefab = Prefab("jobsb_wolf"), m_maxSpawned = 2 };
             Assert.True(Spawns.Add(wolf));
             Spawns.Edit(s => { if (s.m_name.StartsWith("jobsb_")) s.m_maxSpawned += 10; });
             var bush = new ZoneSystem.ZoneVegetation { m_name = "jobsb_bush", m_prefab = Prefab("jobsb_bush"), m_max = 3f };
             Assert.True(Vegetation.Add(bush));
             Vegetation.Edit(v => { if (v.m_name.StartsWith("jobsb_")) v.m_max = 1f; });
+            Assert.Contains(spawner.m_spawnLists, l => l.m_spawners.Contains(wolf));
+            Assert.Contains(bush, zones.m_vegetation);
 
-            // The world wakes with the game's own lists.
+            // A zone that wakes later with the game's own list, and the game's own vegetation at the next setup.
             var deer = new SpawnSystem.SpawnData { m_name = "jobsb_deer", m_prefab = Prefab("jobsb_deer") };
             var list = Prefab("jobsb_spawnlist").AddComponent<SpawnSystemList>();
             list.m_spawners.Add(deer);
             var zone = Prefab("jobsb_zone");
-            var spawner = zone.AddComponent<SpawnSystem>();
-            spawner.m_spawnLists.Add(list);
-            var zones = zone.AddComponent<ZoneSystem>();
+            var later = zone.AddComponent<SpawnSystem>();
+            later.m_spawnLists.Add(list);
+            zone.SetActive(true);
             var birch = new ZoneSystem.ZoneVegetation { m_name = "jobsb_birch", m_prefab = Prefab("jobsb_birch") };
             zones.m_vegetation.Add(birch);
-            zone.SetActive(true);
             zones.SetupLocations();
             try
             {
-                Assert.Contains(spawner.m_spawnLists, l => l.m_spawners.Contains(wolf));
+                Assert.Contains(later.m_spawnLists, l => l.m_spawners.Contains(wolf));
                 Assert.Equal((11, 2), (deer.m_maxSpawned, wolf.m_maxSpawned));
-                Assert.Contains(bush, zones.m_vegetation);
                 Assert.Equal((1f, 3f), (birch.m_max, bush.m_max));
             }
-            finally { UnityEngine.Object.Destroy(zone); }
+            finally { UnityEngine.Object.Destroy(zone); zones.m_vegetation.Remove(birch); }
         }
 
         [Fact]
