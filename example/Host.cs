@@ -1,9 +1,11 @@
 /*
  * The example host's start: it does BepInEx's part (the BepInEx folder, the preloader patcher, the
- * plug-ins created as the chainloader would) and the game's part (a world hosted as a server with a
- * local player, and its console), no more. Tests start the program through it too.
+ * plug-ins created as the chainloader would, with those in the DLLs under BepInEx/plugins) and the
+ * game's part (a world hosted as a server with a local player, and its console), no more. Tests
+ * start the program through it too.
  */
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using Obladex;
 using ZensaTo.Guard;
@@ -29,6 +31,11 @@ namespace ExampleHost
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
             manager.AddComponent<ObladexPlugin>();
+            // The plug-ins found in the DLLs under BepInEx/plugins, where a user's mod goes.
+            foreach (var dll in Directory.GetFiles(Path.Combine(Paths.BepInExRootPath, "plugins"), "*.dll", SearchOption.AllDirectories))
+                foreach (var type in Assembly.LoadFrom(dll).GetTypes())
+                    if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && !type.IsAbstract && type.IsDefined(typeof(BepInPlugin), false))
+                        manager.AddComponent(type);
             manager.AddComponent<GuardPlugin>();
             BepInEx.Logging.Logger.CreateLogSource("BepInEx").LogInfo("Chainloader startup complete");
 
@@ -36,8 +43,10 @@ namespace ExampleHost
             ZNet.SetServer(true, true, new World("Example", 1));
             var main = new GameObject("_GameMain");
             main.AddComponent<ZNet>();
-            main.AddComponent<ZNetScene>();
-            main.AddComponent<ObjectDB>();
+            // The game's tables come filled from its scene, before their Awake runs.
+            main.SetActive(false);
+            GameTables(main.AddComponent<ZNetScene>(), main.AddComponent<ObjectDB>());
+            main.SetActive(true);
             main.AddComponent<Console>();
             main.AddComponent<Chat>();
             main.AddComponent<MessageHud>();
@@ -58,6 +67,30 @@ namespace ExampleHost
             main.AddComponent<Game>().SetProfile(new PlayerProfile("Player", 1));
             Game.instance.SpawnPlayer(Vector3.zero);
             Frame();
+        }
+
+        /// <summary>The game's own few items, one recipe and the smelter, as blank placeholders.</summary>
+        private static void GameTables(ZNetScene scene, ObjectDB db)
+        {
+            foreach (var name in new[] { "Wood", "Stone", "CopperOre", "Copper", "Hammer" })
+            {
+                var item = new GameObject(name);
+                item.SetActive(false);
+                item.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+                db.m_items.Add(item);
+                scene.m_prefabs.Add(item);
+            }
+            var hammer = db.m_items[4].GetComponent<ItemDrop>();
+            hammer.m_itemData.m_shared.m_buildPieces = hammer.gameObject.AddComponent<PieceTable>();
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = "Recipe_Hammer";
+            recipe.m_item = hammer;
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = db.m_items[0].GetComponent<ItemDrop>(), m_amount = 3 } };
+            db.m_recipes.Add(recipe);
+            var smelter = new GameObject("smelter");
+            smelter.SetActive(false);
+            smelter.AddComponent<Smelter>();
+            scene.m_prefabs.Add(smelter);
         }
 
         /// <summary>Hands one typed line to the game's console, then runs a frame.</summary>

@@ -37,6 +37,11 @@ namespace Tests
         public void Mod_content_lands_in_the_item_table_and_the_world_scene()
         {
             World.Start();
+            // The mod the host created from BepInEx/plugins: its bar is in the world's tables and made in the game's smelter.
+            var bar = ObjectDB.instance.GetItemPrefab("jobs_Bar");
+            Assert.Contains(ObjectDB.instance.m_recipes, r => r.name == "Recipe_jobs_Bar" && r.m_item.gameObject == bar);
+            var ore = ZNetScene.instance.GetPrefab("smelter").GetComponent<Smelter>().m_conversion.Find(c => c.m_to.gameObject == bar).m_from;
+            Assert.Equal("CopperOre", ore.name);
             var wood = Item("jobsb_Wood", "$item_jobsb_wood");
             var hammer = Item("jobsb_Hammer", "$item_jobsb_hammer");
             var menu = hammer.gameObject.AddComponent<PieceTable>();

@@ -19,6 +19,10 @@ namespace Tests
             if (_started) return;
             _started = true;
             GameOutput.Line += (kind, text) => Shown.Add(kind + ": " + text);
+            // A user's mod where the README says it goes.
+            string plugins = Path.Combine(Folder, "BepInEx", "plugins");
+            Directory.CreateDirectory(plugins);
+            File.Copy(Path.Combine(System.AppContext.BaseDirectory, "JobsMod.dll"), Path.Combine(plugins, "JobsMod.dll"));
             ExampleHost.Host.Start(Folder);
         }
 
