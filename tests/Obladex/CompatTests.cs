@@ -30,10 +30,14 @@ namespace Tests
         public void A_matching_player_is_answered_and_a_mismatched_one_refused()
         {
             World.Start();
+            // The host's mod from BepInEx/plugins is marked [ObladexMod]: it is announced with its rule.
+            Assert.Contains(ModCompat.LocalMods, m => m.Guid == "jobs.mod" && m.Name == "Jobs mod" && m.Version == new SemVer(1, 2, 0)
+                && m.Requirement == ModRequirement.EveryoneMustHave && m.Match == VersionMatch.Minor && m.MinimumOtherVersion == new SemVer(1, 1, 0) && m.PackageId == "Jobs-Mod");
+            var jobsMod = new ModInfo("jobs.mod", "Jobs mod", new SemVer(1, 2, 0), ModRequirement.EveryoneMustHave, VersionMatch.Minor);
             var ok = new Remote(701);
             try
             {
-                ok.Send("obladex.hello", HelloWith(new SemVer(1, 9, 0)));
+                ok.Send("obladex.hello", HelloWith(new SemVer(1, 9, 0), jobsMod));
                 World.Frames(2);
                 Assert.Contains(ReadHello(Assert.Single(ok.Take("obladex.hello"))).Mods, m => m.Guid == "dalsalix.obladex");
                 Assert.Empty(ok.Take("obladex.reject"));
@@ -57,6 +61,7 @@ namespace Tests
                 Assert.True(RejectCodec.TryRead(new ZPackage(Assert.Single(bad.Take("obladex.reject")).Payload).ReadByteArray(), out block, out error), error);
                 Assert.Collection(block.Problems,
                     p => Assert.Equal(ProblemAction.ChangeVersion, p.Action),
+                    p => Assert.Equal((ProblemAction.Install, "jobs.mod", "Jobs-Mod"), (p.Action, p.Guid, p.PackageId)),
                     p => Assert.Equal(ProblemAction.Remove, p.Action));
                 Assert.False(bad.ServerSide.m_socket.IsConnected());
             }

@@ -51,13 +51,23 @@ public static class ModCompat
         Capabilities.Add(capability);
     }
 
-    /// <summary>What this process announces: Obladex, the capabilities and the mods Jotunn manages.</summary>
+    /// <summary>What this process announces: Obladex, the capabilities, the plug-ins marked [ObladexMod] and the mods Jotunn manages.</summary>
     public static List<ModInfo> LocalMods
     {
         get
         {
             var list = new List<ModInfo> { new ModInfo(Compatibility.ObladexGuid, "Obladex", SemVer.Parse(ObladexPlugin.Version), ModRequirement.VersionCheckOnly, VersionMatch.Major) { PackageId = Compatibility.ObladexPackage } };
             list.AddRange(Capabilities);
+            foreach (PluginInfo info in Chainloader.PluginInfos.Values)
+            {
+                if (info == null || info.Metadata == null || info.Instance == null) continue;
+                var mark = (ObladexModAttribute)Attribute.GetCustomAttribute(info.Instance.GetType(), typeof(ObladexModAttribute));
+                if (mark == null) continue;
+                SemVer version, minimum;
+                SemVer.TryParse(info.Metadata.Version == null ? null : info.Metadata.Version.ToString(), out version);
+                list.Add(new ModInfo(info.Metadata.GUID, info.Metadata.Name, version, mark.Requirement, mark.VersionRule,
+                    SemVer.TryParse(mark.MinimumOtherVersion, out minimum) ? minimum : (SemVer?)null) { PackageId = mark.ThunderstorePackage });
+            }
             var listed = new List<string>();
             foreach (ModInfo m in list) listed.Add(m.Guid);
             list.AddRange(JotunnInterop.HelloEntries(listed));
