@@ -1,5 +1,6 @@
 // Job 4: a joining player's mod list is checked by the host, which answers with its own and refuses a mismatch.
 using Obladex.Compat;
+using Obladex.Content;
 using Obladex.Core;
 using Obladex.Pure;
 using Xunit;
@@ -8,13 +9,14 @@ namespace Tests
 {
     public class CompatTests
     {
-        private static byte[] HelloWith(SemVer obladex, params ModInfo[] mods)
+        private static byte[] HelloWith(SemVer obladex, ContentHashes content, params ModInfo[] mods)
         {
             var hello = new Hello { HandshakeProtocol = HelloCodec.CurrentProtocol, LibraryVersion = obladex };
             hello.Mods.Add(new ModInfo("dalsalix.obladex", "Obladex", obladex, ModRequirement.VersionCheckOnly, VersionMatch.Major));
             hello.Mods.AddRange(mods);
             var package = new ZPackage();
             package.Write(HelloCodec.Write(hello));
+            package.Write(HelloExtCodec.Write(new HelloExt { Content = content }));
             return package.GetArray();
         }
 
@@ -37,7 +39,7 @@ namespace Tests
             var ok = new Remote(701);
             try
             {
-                ok.Send("obladex.hello", HelloWith(new SemVer(1, 9, 0), jobsMod));
+                ok.Send("obladex.hello", HelloWith(new SemVer(1, 9, 0), ContentModule.Fingerprint, jobsMod));
                 World.Frames(2);
                 Assert.Contains(ReadHello(Assert.Single(ok.Take("obladex.hello"))).Mods, m => m.Guid == "dalsalix.obladex");
                 Assert.Empty(ok.Take("obladex.reject"));
@@ -53,7 +55,10 @@ namespace Tests
             var bad = new Remote(702);
             try
             {
-                bad.Send("obladex.hello", HelloWith(new SemVer(2, 0, 0),
+                // Its content for the mod differs from the host's.
+                var other = new ContentHashes();
+                other.Owners["jobs.mod"] = new OwnerHash { Count = 9, Hash = 1 };
+                bad.Send("obladex.hello", HelloWith(new SemVer(2, 0, 0), other,
                     new ModInfo("test.both", "Both", new SemVer(1, 0, 0), ModRequirement.EveryoneMustHave, VersionMatch.Exact)));
                 World.Frames(2);
                 RejectBlock block;
@@ -62,7 +67,9 @@ namespace Tests
                 Assert.Collection(block.Problems,
                     p => Assert.Equal(ProblemAction.ChangeVersion, p.Action),
                     p => Assert.Equal((ProblemAction.Install, "jobs.mod", "Jobs-Mod"), (p.Action, p.Guid, p.PackageId)),
-                    p => Assert.Equal(ProblemAction.Remove, p.Action));
+                    p => Assert.Equal(ProblemAction.Remove, p.Action),
+                    p => Assert.Equal((ProblemAction.ContentDiffers, "jobs.mod"), (p.Action, p.Guid)));
+                Assert.Equal(ContentModule.Fingerprint.Owners["jobs.mod"].Hash, block.Ext.Content.Owners["jobs.mod"].Hash);
                 Assert.False(bad.ServerSide.m_socket.IsConnected());
             }
             finally { bad.Close(); }

@@ -2,13 +2,15 @@
  * Mod compatibility at join: each side announces its mods in a Hello (Pure HelloCodec) on a
  * handshake channel. A client sends its Hello when it reaches the server; the server keeps the
  * client's list, answers with its own and, when Pure Compatibility finds problems, sends the
- * reject block (RejectCodec) and ends the connection. The client keeps the server's list
+ * reject block (RejectCodec) and ends the connection. A content report (HelloExtCodec) follows each
+ * Hello; the server adds ContentCheck's problems with the client's report to the refusal. The client keeps the server's list
  * (ServerHas, ServerVersion) and raises ServerModsKnown.
  */
 using System;
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Bootstrap;
+using Obladex.Content;
 using Obladex.Core;
 using Obladex.Net;
 using Obladex.Pure;
@@ -145,7 +147,16 @@ public static class ModCompat
         var hello = new Hello { HandshakeProtocol = HelloCodec.CurrentProtocol, LibraryVersion = SemVer.Parse(ObladexPlugin.Version), Mods = LocalMods };
         var package = new ZPackage();
         package.Write(HelloCodec.Write(hello));
+        package.Write(HelloExtCodec.Write(ContentReport()));
         return package;
+    }
+
+    // The content report after the hello: what the mods added, and from the server its join policy.
+    private static HelloExt ContentReport()
+    {
+        bool server = RuneNet.IsServer;
+        return new HelloExt { Kind = server ? HelloExtKind.Announce : HelloExtKind.Offer, Content = ContentModule.Fingerprint,
+            ContentNames = new List<ContentEntry>(ContentModule.Entries), Policy = server ? ContentMismatchPolicy.Refuse : (ContentMismatchPolicy?)null };
     }
 
     // A client announces itself as soon as it reaches the server.
@@ -184,10 +195,16 @@ public static class ModCompat
         List<CompatibilityProblem> problems = hello.HandshakeProtocol != HelloCodec.CurrentProtocol
             ? new List<CompatibilityProblem> { Compatibility.HandshakeMismatchProblem(SemVer.Parse(ObladexPlugin.Version), hello.LibraryVersion) }
             : Compatibility.Evaluate(LocalMods, hello.Mods);
+        // The client's content report, when it sent one, against the server's.
+        HelloExt ext = null;
+        ContentVerdict content = message.GetPos() < message.Size() && !HelloExtCodec.TryRead(Bytes(message), out ext, out error)
+            ? ContentCheck.Failed(error)
+            : ContentCheck.Decide(ContentModule.Fingerprint, ext == null ? null : ext.Content, true, hello.LibraryVersion, ContentMismatchPolicy.Refuse);
+        problems.AddRange(content.Problems);
         if (problems.Count == 0) return;
         Log.Warn("Refused " + from + ":\n" + JoinReport.RejectText(problems));
         var block = new ZPackage();
-        block.Write(RejectCodec.Write(new RejectBlock { Problems = problems }, RuneNet.Limits.MaxMessageBytes - 64));
+        block.Write(RejectCodec.Write(new RejectBlock { Problems = problems, Ext = content.Problems.Count > 0 ? ContentReport() : null }, RuneNet.Limits.MaxMessageBytes - 64));
         _reject.Send(from, block, true);
         if (from.Peer != null && ZNet.instance != null) ZNet.instance.Disconnect(from.Peer);
     }
