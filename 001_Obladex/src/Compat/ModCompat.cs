@@ -3,8 +3,9 @@
  * handshake channel. A client sends its Hello when it reaches the server; the server keeps the
  * client's list, answers with its own and, when Pure Compatibility finds problems, sends the
  * reject block (RejectCodec) and ends the connection. A content report (HelloExtCodec) follows each
- * Hello; the server adds ContentCheck's problems with the client's report to the refusal. The client keeps the server's list
- * (ServerHas, ServerVersion) and raises ServerModsKnown.
+ * Hello; the server adds ContentCheck's problems with the client's report to the refusal. The
+ * client keeps the server's list (ServerHas, ServerVersion) and raises ServerModsKnown, also when
+ * the server's PeerInfo comes with no list before it (the server has no Obladex).
  */
 using System;
 using System.Collections.Generic;
@@ -37,7 +38,7 @@ public static class ModCompat
 
     internal static void Init()
     {
-        if (!Patches.Apply("Compat", new List<PatchSpec>(), new List<MemberInfoCheck> { MemberInfoCheck.Module("Net") })) return;
+        if (!Patches.Apply("Compat", new List<PatchSpec> { PatchSpec.Of(typeof(ZNet), "RPC_PeerInfo", new[] { typeof(ZRpc), typeof(ZPackage) }, PatchKind.Postfix, typeof(ModCompat), nameof(PeerInfoPostfix)) }, new List<MemberInfoCheck> { MemberInfoCheck.Module("Net") })) return;
         var options = new ChannelOptions { Handshake = true };
         _hello = RuneNet.Register(HelloChannel, OnHello, options);
         _reject = RuneNet.Register(RejectChannel, OnReject, new ChannelOptions { Handshake = true, Direction = ChannelDirection.ServerToClient });
@@ -207,6 +208,15 @@ public static class ModCompat
         block.Write(RejectCodec.Write(new RejectBlock { Problems = problems, Ext = content.Problems.Count > 0 ? ContentReport() : null }, RuneNet.Limits.MaxMessageBytes - 64));
         _reject.Send(from, block, true);
         if (from.Peer != null && ZNet.instance != null) ZNet.instance.Disconnect(from.Peer);
+    }
+
+    // The server answers a hello before its PeerInfo: a client with no mod list by then knows the server has no Obladex.
+    private static void PeerInfoPostfix(ZNet __instance)
+    {
+        if (__instance.IsServer() || !Session.IsClient || _serverKnown) return;
+        _serverKnown = true;
+        Log.Info("The server sent no mod list before its PeerInfo: it has no Obladex.");
+        SafeEvents.Invoke(ServerModsKnown, "ModCompat.ServerModsKnown");
     }
 
     // The server refused this client: show why.
