@@ -15,6 +15,7 @@ public class JobsMod : BaseUnityPlugin
     {
         var bar = new GameObject("jobs_Bar");
         bar.SetActive(false);
+        bar.AddComponent<ZNetView>();
         bar.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_jobs_bar";
         Items.Add(bar, new RecipeDef());
         Conversions.AddSmelter("CopperOre", "jobs_Bar");
