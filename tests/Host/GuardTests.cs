@@ -54,7 +54,7 @@ namespace Tests
 
             string here = Path.Combine(World.Folder, "BepInEx", "ZensaTo");
             string activity = File.ReadAllText(Path.Combine(here, "activity.txt")).Replace("\r", "");
-            Assert.Contains("== Loaded mods ==\n  Obladex 1.2.3 [dalsalix.obladex]\n  Guard test 1.0.0 [tests.guard]\n  ZensaTo 1.6.0 [dalsalix.zensato]\n", activity);
+            Assert.Contains("== Loaded mods ==\n  Obladex 1.2.3 [dalsalix.obladex]\n  Guard test 1.0.0 [tests.guard]\n  Jobs mod 1.2.0 [jobs.mod]\n  ZensaTo 1.6.0 [dalsalix.zensato]\n", activity);
             Assert.Matches(@"Obladex: \d+ patches on \d+ game methods \(", activity);
             Assert.Contains("Guard test: 3 patches on 2 game methods (3 prefix)", activity);
             Assert.Contains("ZNet.Awake <- postfix Obladex.Session.ZNetAwakePostfix (Obladex)", activity);
@@ -81,7 +81,7 @@ namespace Tests
             Assert.Equal("Ann", name.Invoke(new PlayerProfile("Ann", 1), null));
 
             string report = File.ReadAllText(Directory.GetFiles(here, "report-*.txt").Single());
-            Assert.Matches(@"\[MODS +\] 3 mods loaded, \d+ patches", report);
+            Assert.Matches(@"\[MODS +\] 4 mods loaded, \d+ patches", report);
             Assert.Matches(@"\[ERROR +\] Obladex: 'gtests_NoDrop' has no ItemDrop", report);
             Assert.Contains("[BREAKER] Guard test: its patch on PlayerProfile::GetName failed 5 times (5 within 10 s) and is switched off", report);
             Assert.Contains(File.ReadAllText(Path.Combine(here, "activity.txt")), report);

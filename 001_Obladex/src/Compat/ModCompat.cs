@@ -2,13 +2,16 @@
  * Mod compatibility at join: each side announces its mods in a Hello (Pure HelloCodec) on a
  * handshake channel. A client sends its Hello when it reaches the server; the server keeps the
  * client's list, answers with its own and, when Pure Compatibility finds problems, sends the
- * reject block (RejectCodec) and ends the connection. The client keeps the server's list
- * (ServerHas, ServerVersion) and raises ServerModsKnown.
+ * reject block (RejectCodec) and ends the connection. A content report (HelloExtCodec) follows each
+ * Hello; the server adds ContentCheck's problems with the client's report to the refusal. The
+ * client keeps the server's list (ServerHas, ServerVersion) and raises ServerModsKnown, also when
+ * the server's PeerInfo comes with no list before it (the server has no Obladex).
  */
 using System;
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Bootstrap;
+using Obladex.Content;
 using Obladex.Core;
 using Obladex.Net;
 using Obladex.Pure;
@@ -35,7 +38,7 @@ public static class ModCompat
 
     internal static void Init()
     {
-        if (!Patches.Apply("Compat", new List<PatchSpec>(), new List<MemberInfoCheck> { MemberInfoCheck.Module("Net") })) return;
+        if (!Patches.Apply("Compat", new List<PatchSpec> { PatchSpec.Of(typeof(ZNet), "RPC_PeerInfo", new[] { typeof(ZRpc), typeof(ZPackage) }, PatchKind.Postfix, typeof(ModCompat), nameof(PeerInfoPostfix)) }, new List<MemberInfoCheck> { MemberInfoCheck.Module("Net") })) return;
         var options = new ChannelOptions { Handshake = true };
         _hello = RuneNet.Register(HelloChannel, OnHello, options);
         _reject = RuneNet.Register(RejectChannel, OnReject, new ChannelOptions { Handshake = true, Direction = ChannelDirection.ServerToClient });
@@ -51,13 +54,23 @@ public static class ModCompat
         Capabilities.Add(capability);
     }
 
-    /// <summary>What this process announces: Obladex, the capabilities and the mods Jotunn manages.</summary>
+    /// <summary>What this process announces: Obladex, the capabilities, the plug-ins marked [ObladexMod] and the mods Jotunn manages.</summary>
     public static List<ModInfo> LocalMods
     {
         get
         {
             var list = new List<ModInfo> { new ModInfo(Compatibility.ObladexGuid, "Obladex", SemVer.Parse(ObladexPlugin.Version), ModRequirement.VersionCheckOnly, VersionMatch.Major) { PackageId = Compatibility.ObladexPackage } };
             list.AddRange(Capabilities);
+            foreach (PluginInfo info in Chainloader.PluginInfos.Values)
+            {
+                if (info == null || info.Metadata == null || info.Instance == null) continue;
+                var mark = (ObladexModAttribute)Attribute.GetCustomAttribute(info.Instance.GetType(), typeof(ObladexModAttribute));
+                if (mark == null) continue;
+                SemVer version, minimum;
+                SemVer.TryParse(info.Metadata.Version == null ? null : info.Metadata.Version.ToString(), out version);
+                list.Add(new ModInfo(info.Metadata.GUID, info.Metadata.Name, version, mark.Requirement, mark.VersionRule,
+                    SemVer.TryParse(mark.MinimumOtherVersion, out minimum) ? minimum : (SemVer?)null) { PackageId = mark.ThunderstorePackage });
+            }
             var listed = new List<string>();
             foreach (ModInfo m in list) listed.Add(m.Guid);
             list.AddRange(JotunnInterop.HelloEntries(listed));
@@ -135,7 +148,16 @@ public static class ModCompat
         var hello = new Hello { HandshakeProtocol = HelloCodec.CurrentProtocol, LibraryVersion = SemVer.Parse(ObladexPlugin.Version), Mods = LocalMods };
         var package = new ZPackage();
         package.Write(HelloCodec.Write(hello));
+        package.Write(HelloExtCodec.Write(ContentReport()));
         return package;
+    }
+
+    // The content report after the hello: what the mods added, and from the server its join policy.
+    private static HelloExt ContentReport()
+    {
+        bool server = RuneNet.IsServer;
+        return new HelloExt { Kind = server ? HelloExtKind.Announce : HelloExtKind.Offer, Content = ContentModule.Fingerprint,
+            ContentNames = new List<ContentEntry>(ContentModule.Entries), Policy = server ? ContentMismatchPolicy.Refuse : (ContentMismatchPolicy?)null };
     }
 
     // A client announces itself as soon as it reaches the server.
@@ -144,11 +166,18 @@ public static class ModCompat
         if (Session.IsClient && peer.IsServer) _hello.Send(peer, HelloPackage(), true);
     }
 
+    // A package too short to hold its length, or with a negative one, reads as no bytes: the codecs report it unreadable.
+    private static byte[] Bytes(ZPackage message)
+    {
+        try { return message.ReadByteArray(); }
+        catch (Exception e) when (e is System.IO.EndOfStreamException || e is ArgumentException) { return new byte[0]; }
+    }
+
     private static void OnHello(NetPeer from, ZPackage message)
     {
         Hello hello;
         string error;
-        if (!HelloCodec.TryRead(message.ReadByteArray(), out hello, out error))
+        if (!HelloCodec.TryRead(Bytes(message), out hello, out error))
         {
             Log.Warn("Unreadable mod list from " + from + ": " + error);
             return;
@@ -167,12 +196,27 @@ public static class ModCompat
         List<CompatibilityProblem> problems = hello.HandshakeProtocol != HelloCodec.CurrentProtocol
             ? new List<CompatibilityProblem> { Compatibility.HandshakeMismatchProblem(SemVer.Parse(ObladexPlugin.Version), hello.LibraryVersion) }
             : Compatibility.Evaluate(LocalMods, hello.Mods);
+        // The client's content report, when it sent one, against the server's.
+        HelloExt ext = null;
+        ContentVerdict content = message.GetPos() < message.Size() && !HelloExtCodec.TryRead(Bytes(message), out ext, out error)
+            ? ContentCheck.Failed(error)
+            : ContentCheck.Decide(ContentModule.Fingerprint, ext == null ? null : ext.Content, true, hello.LibraryVersion, ContentMismatchPolicy.Refuse);
+        problems.AddRange(content.Problems);
         if (problems.Count == 0) return;
         Log.Warn("Refused " + from + ":\n" + JoinReport.RejectText(problems));
         var block = new ZPackage();
-        block.Write(RejectCodec.Write(new RejectBlock { Problems = problems }, RuneNet.Limits.MaxMessageBytes - 64));
+        block.Write(RejectCodec.Write(new RejectBlock { Problems = problems, Ext = content.Problems.Count > 0 ? ContentReport() : null }, RuneNet.Limits.MaxMessageBytes - 64));
         _reject.Send(from, block, true);
         if (from.Peer != null && ZNet.instance != null) ZNet.instance.Disconnect(from.Peer);
+    }
+
+    // The server answers a hello before its PeerInfo: a client with no mod list by then knows the server has no Obladex.
+    private static void PeerInfoPostfix(ZNet __instance)
+    {
+        if (__instance.IsServer() || !Session.IsClient || _serverKnown) return;
+        _serverKnown = true;
+        Log.Info("The server sent no mod list before its PeerInfo: it has no Obladex.");
+        SafeEvents.Invoke(ServerModsKnown, "ModCompat.ServerModsKnown");
     }
 
     // The server refused this client: show why.
@@ -180,7 +224,7 @@ public static class ModCompat
     {
         RejectBlock block;
         string error;
-        if (!RejectCodec.TryRead(message.ReadByteArray(), out block, out error)) { Log.Warn("Unreadable refusal from the server: " + error); return; }
+        if (!RejectCodec.TryRead(Bytes(message), out block, out error)) { Log.Warn("Unreadable refusal from the server: " + error); return; }
         string text = JoinReport.ScreenText(block.Problems);
         Log.Error("The server refused the join:\n" + text);
         GameMessages.Center(text);
