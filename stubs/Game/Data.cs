@@ -245,7 +245,20 @@ public class Character : MonoBehaviour
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 }
 
-public class Humanoid : Character { }
+public class Humanoid : Character
+{
+    protected Inventory m_inventory = new Inventory();
+
+    public Inventory GetInventory() => m_inventory;
+}
+
+/// <summary>A character's carried items.</summary>
+public class Inventory
+{
+    private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+}
 
 public class Player : Humanoid
 {

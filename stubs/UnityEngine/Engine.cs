@@ -100,6 +100,17 @@ namespace UnityEngine
         public static void AddAsset(Object asset) { if (!Registry.Assets.Contains(asset)) Registry.Assets.Add(asset); }
     }
 
+    /// <summary>A loaded asset bundle: its name and the paths of its assets. Nothing here loads one.</summary>
+    public class AssetBundle : Object
+    {
+        private static readonly List<AssetBundle> Loaded = new List<AssetBundle>();
+        private readonly List<string> _assetNames = new List<string>();
+
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Loaded.FindAll(b => b != null);
+
+        public string[] GetAllAssetNames() => _assetNames.ToArray();
+    }
+
     public class Texture : Object
     {
         public int width { get; protected set; }
