@@ -1,5 +1,4 @@
-// Job 24: the guard plug-in, started by the example host beside Obladex, writes the activity transcript and the report;
-// with a mod of the test's own, it names the mod's content, samples the player live, reads synced settings and shared handlers.
+// Job 24: the guard plug-in, started by the example host beside Obladex, writes the activity transcript and the report.
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -11,22 +10,40 @@ using Xunit;
 
 namespace Tests
 {
-    [BepInPlugin("tests.guard", "Guard test", "1.0.0")]
-    public class GuardTestPlugin : BaseUnityPlugin
-    {
-        public void OnChanged(object sender, SettingChangedEventArgs e) { }
-    }
-
     public class GuardTests
     {
-        // The guard samples every 300 frames.
-        private const int Tick = 300;
-        private static GuardTestPlugin _mod;
-
-        private static GuardTestPlugin Mod()
+        [Fact]
+        public void The_guard_writes_activity_and_report_and_attributes_a_mods_logged_error()
         {
             World.Start();
-            return _mod ?? (_mod = new GameObject("Tests.Guard").AddComponent<GuardTestPlugin>());
+            World.Frames(2);
+            // A mod's call that Obladex rejects and logs as an error through its BepInEx log source.
+            Assert.False(Items.Add(new GameObject("gtests_NoDrop")));
+            World.Frames(2);
+
+            string here = Path.Combine(World.Folder, "BepInEx", "ZensaTo");
+            string activity = File.ReadAllText(Path.Combine(here, "activity.txt"));
+            Assert.Contains("== Loaded mods ==\n  Obladex 1.2.3 [dalsalix.obladex]\n  ZensaTo 1.6.0 [dalsalix.zensato]\n", activity.Replace("\r", ""));
+            Assert.Matches(@"Obladex: \d+ patches on \d+ game methods \(", activity);
+            Assert.Contains("ZNet.Awake <- postfix Obladex.Session.ZNetAwakePostfix (Obladex)", activity);
+            string errors = activity.Substring(activity.IndexOf("== Errors =="));
+            Assert.Contains("Obladex: 'gtests_NoDrop' has no ItemDrop; not an item.", errors.Substring(0, errors.IndexOf("== Loader ==")));
+
+            string report = File.ReadAllText(Directory.GetFiles(here, "report-*.txt").Single());
+            Assert.Matches(@"\[MODS +\] 2 mods loaded, \d+ patches", report);
+            Assert.Matches(@"\[ERROR +\] Obladex: 'gtests_NoDrop' has no ItemDrop", report);
+            Assert.Contains(activity, report);
+        }
+
+        // With a mod of the test's own: its content, live samples, synced settings and shared handlers.
+        // The guard samples every 300 frames.
+        private const int Tick = 300;
+        private static ContentTestMod _mod;
+
+        private static ContentTestMod Mod()
+        {
+            World.Start();
+            return _mod ?? (_mod = new GameObject("Tests.Content").AddComponent<ContentTestMod>());
         }
 
         private static string Read(string file) => File.ReadAllText(Path.Combine(World.Folder, "BepInEx", "ZensaTo", file)).Replace("\r", "");
@@ -52,9 +69,9 @@ namespace Tests
             sword.AddComponent<ItemDrop>();
             Assert.True(Items.Add(sword));
             World.Frames(Tick);
-            Assert.Matches(@"\n  Guard test: \d+ items? without an icon: gtests_Sword", Read("activity.txt"));
-            Assert.Matches(@"\[ASSETS *\] Content added by mods: .*Guard test: \d+ item", Log());
-            Assert.Matches(@"\n-?\d+\tgtests_Sword\tGuard test\t1\.0\.0\t", Read("seen-content.txt"));
+            Assert.Matches(@"\n  Content test: \d+ items? without an icon: gtests_Sword", Read("activity.txt"));
+            Assert.Matches(@"\[ASSETS *\] Content added by mods: .*Content test: \d+ item", Log());
+            Assert.Matches(@"\n-?\d+\tgtests_Sword\tContent test\t1\.0\.0\t", Read("seen-content.txt"));
         }
 
         [Fact]
@@ -72,9 +89,9 @@ namespace Tests
         {
             ConfigSync.For(Mod());
             World.Frames(Tick);
-            Assert.Matches(@"\[SYNC *\] Synced settings: you host this world, so this PC's settings are used for .*Guard test", Log());
+            Assert.Matches(@"\[SYNC *\] Synced settings: you host this world, so this PC's settings are used for .*Content test", Log());
             Assert.Contains("== Synced settings ==\n  Synced settings: you host", Read("activity.txt"));
-            Assert.Contains("\n  Guard test: this PC's settings (host)\n", Read("activity.txt"));
+            Assert.Contains("\n  Content test: this PC's settings (host)\n", Read("activity.txt"));
         }
 
         [Fact]
@@ -84,31 +101,16 @@ namespace Tests
             mod.Config.SettingChanged += mod.OnChanged;
             mod.Config.SettingChanged += mod.OnChanged;
             World.Frames(Tick);
-            const string finding = "Duplicate registration: Guard test handles tests.guard.cfg SettingChanged twice (GuardTestPlugin.OnChanged) - it runs twice each time";
+            const string finding = "Duplicate registration: Content test handles tests.content.cfg SettingChanged twice (ContentTestMod.OnChanged) - it runs twice each time";
             Assert.Contains("[DOUBLE ] " + finding, Log());
             Assert.Contains("  " + finding + "\n", Read("activity.txt"));
         }
-        [Fact]
-        public void The_guard_writes_activity_and_report_and_attributes_a_mods_logged_error()
-        {
-            World.Start();
-            World.Frames(2);
-            // A mod's call that Obladex rejects and logs as an error through its BepInEx log source.
-            Assert.False(Items.Add(new GameObject("gtests_NoDrop")));
-            World.Frames(2);
+    }
 
-            string here = Path.Combine(World.Folder, "BepInEx", "ZensaTo");
-            string activity = File.ReadAllText(Path.Combine(here, "activity.txt"));
-            Assert.Contains("== Loaded mods ==\n  Obladex 1.2.3 [dalsalix.obladex]\n  ZensaTo 1.6.0 [dalsalix.zensato]\n", activity.Replace("\r", ""));
-            Assert.Matches(@"Obladex: \d+ patches on \d+ game methods \(", activity);
-            Assert.Contains("ZNet.Awake <- postfix Obladex.Session.ZNetAwakePostfix (Obladex)", activity);
-            string errors = activity.Substring(activity.IndexOf("== Errors =="));
-            Assert.Contains("Obladex: 'gtests_NoDrop' has no ItemDrop; not an item.", errors.Substring(0, errors.IndexOf("== Loader ==")));
-
-            string report = File.ReadAllText(Directory.GetFiles(here, "report-*.txt").Single());
-            Assert.Matches(@"\[MODS +\] 2 mods loaded, \d+ patches", report);
-            Assert.Matches(@"\[ERROR +\] Obladex: 'gtests_NoDrop' has no ItemDrop", report);
-            Assert.Contains(activity, report);
-        }
+    // Obladex takes the first plug-in by GUID as the maker of what the tests' assembly adds, so this GUID sorts first.
+    [BepInPlugin("tests.content", "Content test", "1.0.0")]
+    public class ContentTestMod : BaseUnityPlugin
+    {
+        public void OnChanged(object sender, SettingChangedEventArgs e) { }
     }
 }
