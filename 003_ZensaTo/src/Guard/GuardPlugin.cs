@@ -7,6 +7,9 @@
  * plug-in has loaded, walks configs, key bindings and Harmony's patches, runs the activity checks
  * and writes activity.txt and the report; later frames note patches that come and go in live.txt
  * and write both again when something new was found.
+ * The first Update and each live tick also read the content mods added to the world's tables, the
+ * synced settings and the handlers added twice to shared events; the tick samples the objects
+ * near the player, the inventory and the custom data keys into live.txt.
  */
 using System;
 using System.Collections.Concurrent;
