@@ -56,7 +56,6 @@ public class ObjectDB : MonoBehaviour
 
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash);
 
-    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.Find(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class ItemDrop : MonoBehaviour
@@ -222,7 +221,6 @@ public class CookingStation : MonoBehaviour
 
 public class Container : MonoBehaviour
 {
-    public bool m_checkGuardStone;
 
     /// <summary>Whether the player may open it: only a private chest's creator may. Private, as in the game.</summary>
     private bool CheckAccess(long playerID) => !m_private || m_creator == 0L || m_creator == playerID;
@@ -376,7 +374,6 @@ public class SpawnSystem : MonoBehaviour
         public string m_name = "";
         public bool m_enabled = true;
         public GameObject m_prefab;
-        public float m_spawnInterval = 4f;
         public float m_spawnChance = 100f;
         public int m_maxSpawned = 1;
 
@@ -401,8 +398,6 @@ public class ZoneSystem : MonoBehaviour
     {
         public string m_name = "veg";
         public GameObject m_prefab;
-        public bool m_enable = true;
-        public float m_min;
         public float m_max = 10f;
 
         public ZoneVegetation Clone() => (ZoneVegetation)MemberwiseClone();

@@ -49,7 +49,6 @@ public class ZPackage
     public int ReadInt() => _reader.ReadInt32();
     public uint ReadUInt() => _reader.ReadUInt32();
     public long ReadLong() => _reader.ReadInt64();
-    public ulong ReadULong() => _reader.ReadUInt64();
     public float ReadSingle() => _reader.ReadSingle();
     public double ReadDouble() => _reader.ReadDouble();
     public bool ReadBool() => _reader.ReadBoolean();
@@ -66,8 +65,6 @@ public class ZPackage
     public int Size() => (int)_stream.Length;
 
     public int GetPos() => (int)_stream.Position;
-
-    public void SetPos(int pos) => _stream.Position = pos;
 
     /// <summary>Packs call arguments the way the game's RPCs carry them.</summary>
     internal static ZPackage Pack(object[] parameters)
@@ -178,8 +175,6 @@ public class ZRpc
     /// <summary>Joins two in-process ends so that each one's Invoke reaches the other.</summary>
     public static void Connect(ZRpc a, ZRpc b) { a.Remote = b; b.Remote = a; }
 
-    public ISocket GetSocket() => _socket;
-
     public bool IsConnected() => _socket != null && _socket.IsConnected();
 
     public void Register(string name, Action<ZRpc> f) => _functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc);
@@ -188,8 +183,6 @@ public class ZRpc
 
     public void Register<T, U>(string name, Action<ZRpc, T, U> f)
         => _functions[name.GetStableHashCode()] = (rpc, pkg) => { var t = (T)pkg.Read(typeof(T)); f(rpc, t, (U)pkg.Read(typeof(U))); };
-
-    public void Unregister(string name) => _functions.Remove(name.GetStableHashCode());
 
     /// <summary>Queues the call for the other end; ZRpc.Deliver hands it over.</summary>
     public void Invoke(string method, params object[] parameters)
@@ -316,15 +309,7 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => m_isServer;
 
-    public bool IsDedicated() => m_isServer && Player.m_localPlayer == null && Application.isBatchMode;
-
     public long GetUID() => ZDOMan.GetSessionID();
-
-    public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
-
-    public List<ZNetPeer> GetConnectedPeers() => m_peers.FindAll(p => p.IsReady());
-
-    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
 
     public int GetNrOfPlayers() => GetPlayerList().Count;
 
@@ -523,7 +508,6 @@ public class ZDO
 
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
@@ -537,11 +521,9 @@ public class ZDO
 
     private T Get<T>(string name, T fallback) => m_values.TryGetValue(name.GetStableHashCode(), out var v) && v is T t ? t : fallback;
     public int GetInt(string name, int defaultValue = 0) => Get(name, defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => Get(name, defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => Get(name, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => Get(name, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name, defaultValue);
 }
 
 /// <summary>The world's object store. In-process every peer reads the one store.</summary>
@@ -604,7 +586,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (m_zdo != null && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 }
 
 /// <summary>The world scene: prefabs by name and the live object of each ZDO.</summary>

@@ -53,7 +53,6 @@ public class Terminal : MonoBehaviour
         public bool IsCheat;
         public bool OnlyAdmin;
         private readonly ConsoleEvent m_action;
-        private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
 
         /// <summary>Registers the command with every console under its name.</summary>
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false,
@@ -65,13 +64,10 @@ public class Terminal : MonoBehaviour
             IsCheat = isCheat;
             OnlyAdmin = onlyAdmin;
             m_action = action;
-            m_tabOptionsFetcher = optionsFetcher;
             commands[Command] = this;
         }
 
         public void RunAction(ConsoleEventArgs args) => m_action(args);
-
-        public List<string> GetTabOptions() => m_tabOptionsFetcher != null ? m_tabOptionsFetcher() : null;
 
         public bool IsValid(Terminal context) => !OnlyAdmin || (ZNet.instance != null && ZNet.instance.LocalPlayerIsAdminOrHost());
     }
@@ -114,8 +110,6 @@ public class Console : Terminal
 
     public static bool IsVisible() => m_instance != null && m_instance.m_visible;
 
-    public void SetVisible(bool visible) => m_visible = visible;
-
     public void Print(string text) => AddString(text);
 }
 
@@ -132,8 +126,6 @@ public class Chat : Terminal
     private void OnDestroy() { if (m_instance == this) m_instance = null; }
 
     public bool HasFocus() => m_focused;
-
-    public void SetFocus(bool focused) => m_focused = focused;
 }
 
 public class MessageHud : MonoBehaviour
@@ -262,12 +254,6 @@ public class Localization
     }
 
     public string GetSelectedLanguage() => m_language;
-
-    public void AddWord(string key, string text)
-    {
-        m_translations[key] = text;
-        m_cache.EvictAll();
-    }
 
     /// <summary>Replaces each $word with its translation; an unknown word shows as [word].</summary>
     public string Localize(string text)
@@ -540,8 +526,6 @@ public static class ZInput
     {
         { "Inventory", KeyCode.Tab }, { "Map", KeyCode.M }, { "Use", KeyCode.E }, { "Jump", KeyCode.Space }
     };
-
-    public static void Setbutton(string name, KeyCode key) => m_buttons[name] = key;
 
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);

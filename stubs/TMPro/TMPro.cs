@@ -70,9 +70,6 @@ namespace TMPro
             }
         }
 
-        /// <summary>The user clicks into the field.</summary>
-        public void ActivateInputField() { isFocused = true; onSelect.Invoke(_text); }
-
         /// <summary>The user types text and presses Enter: the edit ends and is submitted.</summary>
         public void Submit(string typed)
         {

@@ -38,7 +38,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime => time;
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime => deltaTime;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
 
@@ -56,12 +55,9 @@ namespace UnityEngine
     {
         public static bool isBatchMode { get; set; }
         public static string version { get; set; } = "1.0.0";
-        public static string productName { get; set; } = "Game";
-        public static string unityVersion => "2022.3.0f1";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         /// <summary>Where the game keeps its saves; the host may point it elsewhere.</summary>
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "game-data");
-        public static string dataPath { get; set; } = Path.Combine(Path.GetTempPath(), "game-data", "Data");
         public static event Action<string, string, LogType> logMessageReceived;
         internal static void Raise(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);
     }
@@ -96,8 +92,6 @@ namespace UnityEngine
         /// <summary>Loaded assets and live objects of the type, including inactive ones.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Registry.All<T>(true).ToArray();
 
-        /// <summary>Makes an asset known to the engine, as loading it from a bundle would.</summary>
-        public static void AddAsset(Object asset) { if (!Registry.Assets.Contains(asset)) Registry.Assets.Add(asset); }
     }
 
     /// <summary>A loaded asset bundle: its name and the paths of its assets. Nothing here loads one.</summary>
@@ -140,11 +134,6 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Null;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static int systemMemorySize => 0;
-        public static string processorType => "";
-        public static int processorCount => Environment.ProcessorCount;
-        public static string graphicsDeviceName => "";
     }
 }
 

@@ -47,8 +47,6 @@ namespace UnityEngine
             else obj.Destroyed = true;
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         /// <summary>Nothing unloads scenes here, so every object already survives.</summary>
         public static void DontDestroyOnLoad(Object target) { }
 
@@ -333,9 +331,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine) => PlayerLoop.Coroutines.Remove(routine);
-
-        public void StopAllCoroutines() => PlayerLoop.Coroutines.RemoveAll(c => c.Owner == this);
     }
 
     public class ScriptableObject : Object

@@ -14,12 +14,9 @@ namespace UnityEngine
         internal List<Transform> Children = new List<Transform>();
 
         public Vector3 position { get; set; }
-        public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-
-        public int childCount => Children.Count;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -29,8 +26,6 @@ namespace UnityEngine
             _parent = newParent;
             if (newParent != null) newParent.Children.Add(this);
         }
-
-        public Transform GetChild(int index) => Children[index];
 
         /// <summary>A direct child by name, or a path of names separated by '/'.</summary>
         public Transform Find(string n)
@@ -56,8 +51,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public bool IsChildOf(Transform other)
         {
@@ -117,17 +110,6 @@ namespace UnityEngine
                 var size = new Vector2(parentSize.x * (anchorMax.x - anchorMin.x) + sizeDelta.x, parentSize.y * (anchorMax.y - anchorMin.y) + sizeDelta.y);
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
-        }
-
-        public enum Axis { Horizontal, Vertical }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var parentSize = parent is RectTransform p ? p.rect.size : Vector2.zero;
-            var d = sizeDelta;
-            if (axis == Axis.Horizontal) d.x = size - parentSize.x * (anchorMax.x - anchorMin.x);
-            else d.y = size - parentSize.y * (anchorMax.y - anchorMin.y);
-            sizeDelta = d;
         }
     }
 

@@ -13,7 +13,6 @@ namespace UnityEngine
 
     public class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; } = 1f;
     }
 
     public class Canvas : Behaviour
@@ -67,7 +66,6 @@ namespace UnityEngine.EventSystems
     {
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
     }
 }
 
@@ -155,7 +153,6 @@ namespace UnityEngine.UI
         public float scrollSensitivity { get; set; } = 1f;
         public Scrollbar verticalScrollbar { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public float verticalNormalizedPosition { get; set; }
     }
 
     public abstract class LayoutGroup : UIBehaviour
@@ -190,7 +187,6 @@ namespace UnityEngine.UI
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 
