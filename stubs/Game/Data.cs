@@ -55,7 +55,6 @@ public class ObjectDB : MonoBehaviour
     }
 
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash);
-
 }
 
 public class ItemDrop : MonoBehaviour
@@ -221,7 +220,6 @@ public class CookingStation : MonoBehaviour
 
 public class Container : MonoBehaviour
 {
-
     /// <summary>Whether the player may open it: only a private chest's creator may. Private, as in the game.</summary>
     private bool CheckAccess(long playerID) => !m_private || m_creator == 0L || m_creator == playerID;
 

@@ -89,9 +89,8 @@ namespace UnityEngine
 
     public static class Resources
     {
-        /// <summary>Loaded assets and live objects of the type, including inactive ones.</summary>
+        /// <summary>Live objects of the type, including inactive ones.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Registry.All<T>(true).ToArray();
-
     }
 
     /// <summary>A loaded asset bundle: its name and the paths of its assets. Nothing here loads one.</summary>

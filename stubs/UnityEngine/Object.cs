@@ -81,16 +81,14 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode { None, InstanceID }
 
-    /// <summary>Every object the engine knows of: live game objects and their components, and loaded assets.</summary>
+    /// <summary>Every object the engine knows of: live game objects and their components.</summary>
     internal static class Registry
     {
         internal static readonly List<GameObject> Objects = new List<GameObject>();
-        internal static readonly List<Object> Assets = new List<Object>();
 
         internal static List<T> All<T>(bool includeInactive) where T : Object
         {
             var found = new List<T>();
-            foreach (var a in Assets) if (a is T t && a != null) found.Add(t);
             foreach (var go in Objects.ToArray())
             {
                 if (go == null || (!includeInactive && !go.activeInHierarchy)) continue;
@@ -330,7 +328,6 @@ namespace UnityEngine
             PlayerLoop.Step(co);
             return co;
         }
-
     }
 
     public class ScriptableObject : Object

@@ -99,7 +99,7 @@ namespace ZensaTo.Guard
                     return mods.Count == 1 ? mods[0] : null;
                 };
                 _patches = PatchWalk.Read();
-                _patchKeys = new HashSet<string>(_patches.Select(p => p.Target + "|" + (ModOf(p) ?? p.Owner)));
+                _patchKeys = PatchKeys(_patches);
                 Drain();
                 _log.Write(RsTags.Mods, Chainloader.PluginInfos.Count + " mods loaded, " + _patches.Count + " patches");
                 Joined();
@@ -177,15 +177,27 @@ namespace ZensaTo.Guard
         void Live()
         {
             var now = PatchWalk.Read();
-            var keys = new HashSet<string>(now.Select(p => p.Target + "|" + (ModOf(p) ?? p.Owner)));
+            var keys = PatchKeys(now);
             List<LiveEvent> changes = LiveRules.Cap(LiveRules.Patches(_patchKeys, keys));
             if (changes.Count == 0) return;
             _patches = now;
             _patchKeys = keys;
+            AppendLive(changes);
+            _changed = true;
+        }
+
+        // The "method|mod" pairs LiveRules.Patches compares, built the same way at start and on each tick.
+        HashSet<string> PatchKeys(List<PatchRecord> patches)
+        {
+            return new HashSet<string>(patches.Select(p => p.Target + "|" + (ModOf(p) ?? p.Owner)));
+        }
+
+        // Appends events to live.txt, starting it afresh once it has grown past its limit.
+        void AppendLive(IEnumerable<LiveEvent> events)
+        {
             string path = Path.Combine(_here, LiveRules.File);
             if (File.Exists(path) && new FileInfo(path).Length > LiveRules.MaxFileBytes) File.Delete(path);
-            File.AppendAllLines(path, changes.Select(c => LiveRules.Line(DateTime.Now, c)));
-            _changed = true;
+            File.AppendAllLines(path, events.Select(e => LiveRules.Line(DateTime.Now, e)));
         }
 
         // ------------------------------------------------------------- content, samples, synced settings, handlers
@@ -348,12 +360,7 @@ namespace ZensaTo.Guard
                 float moved = (float)Math.Sqrt((at.x - _at.x) * (at.x - _at.x) + (at.z - _at.z) * (at.z - _at.z));
                 Func<string, string> modOf = n => { string m; return _contentMods.TryGetValue(n, out m) ? m : null; };
                 var events = LiveRules.Objects(_objects, objects, at.x, at.z, moved, me).Concat(LiveRules.Items(_items, items, modOf)).Concat(LiveRules.Data(_data, data)).ToList();
-                if (events.Count > 0)
-                {
-                    string path = Path.Combine(_here, LiveRules.File);
-                    if (File.Exists(path) && new FileInfo(path).Length > LiveRules.MaxFileBytes) File.Delete(path);
-                    File.AppendAllLines(path, events.Select(e => LiveRules.Line(DateTime.Now, e)));
-                }
+                if (events.Count > 0) AppendLive(events);
             }
             _objects = objects;
             _items = items;
