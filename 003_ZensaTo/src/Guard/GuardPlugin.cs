@@ -63,6 +63,7 @@ namespace ZensaTo.Guard
         UnityEngine.Vector3 _at;
         string _tables;
         double _worldSince = -1;
+        List<KeyValuePair<string, FieldInfo>> _obladexEvents;
 
         void Awake()
         {
@@ -403,13 +404,15 @@ namespace ZensaTo.Guard
                 if (plugin != null && plugin.Config != null && changed != null)
                     AddHandlers(handlers, Path.GetFileName(plugin.Config.ConfigFilePath) + " SettingChanged", changed.GetValue(plugin.Config) as Delegate);
             }
-            Type any = ObladexType("Obladex.Session");
-            foreach (Type t in any != null ? any.Assembly.GetExportedTypes() : new Type[0])
-                foreach (EventInfo ev in t.GetEvents(BindingFlags.Public | BindingFlags.Static))
-                {
-                    FieldInfo field = t.GetField(ev.Name, BindingFlags.NonPublic | BindingFlags.Static);
-                    if (field != null) AddHandlers(handlers, t.Name + "." + ev.Name, field.GetValue(null) as Delegate);
-                }
+            if (_obladexEvents == null)
+            {
+                // Obladex's public static events and the fields behind them, found once.
+                Type any = ObladexType("Obladex.Session");
+                _obladexEvents = (any != null ? any.Assembly.GetExportedTypes() : new Type[0])
+                    .SelectMany(t => t.GetEvents(BindingFlags.Public | BindingFlags.Static).Select(ev => new KeyValuePair<string, FieldInfo>(t.Name + "." + ev.Name, t.GetField(ev.Name, BindingFlags.NonPublic | BindingFlags.Static))))
+                    .Where(e => e.Value != null).ToList();
+            }
+            foreach (var e in _obladexEvents) AddHandlers(handlers, e.Key, e.Value.GetValue(null) as Delegate);
             foreach (Finding f in ActivityRules.HandlerDoubles(handlers).Where(f => _found.All(x => x.Key != f.Key)))
             {
                 _found.Add(f);
