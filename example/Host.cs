@@ -54,12 +54,16 @@ namespace ExampleHost
             main.AddComponent<Hud>();
             main.AddComponent<Minimap>();
             main.AddComponent<Menu>();
-            // World generation: the zone system sets up its lists as the world loads, and a zone's
-            // root carries a spawn system with the game's own spawn list.
-            main.AddComponent<ZoneSystem>().SetupLocations();
+            // World generation: the zone system sets up its lists, with the game's own vegetation, as the
+            // world loads, and a zone's root carries a spawn system with the game's own spawn list.
+            var zones = main.AddComponent<ZoneSystem>();
+            zones.m_vegetation.Add(new ZoneSystem.ZoneVegetation { m_name = "Beech1", m_prefab = Placeholder("Beech1") });
+            zones.SetupLocations();
             var zone = new GameObject("_ZoneCtrl");
             zone.SetActive(false);
-            zone.AddComponent<SpawnSystem>().m_spawnLists.Add(zone.AddComponent<SpawnSystemList>());
+            var spawns = zone.AddComponent<SpawnSystemList>();
+            spawns.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Deer", m_prefab = Placeholder("Deer") });
+            zone.AddComponent<SpawnSystem>().m_spawnLists.Add(spawns);
             zone.SetActive(true);
             // The world's screens sit on the game's canvas; the inventory screen and the text input dialog are there once the world loads.
             var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas), typeof(UnityEngine.UI.CanvasScaler));
@@ -92,6 +96,14 @@ namespace ExampleHost
             smelter.SetActive(false);
             smelter.AddComponent<Smelter>();
             scene.m_prefabs.Add(smelter);
+        }
+
+        /// <summary>A blank placeholder for one of the game's prefabs: a named, inactive game object.</summary>
+        private static GameObject Placeholder(string name)
+        {
+            var prefab = new GameObject(name);
+            prefab.SetActive(false);
+            return prefab;
         }
 
         /// <summary>Hands one typed line to the game's console, then runs a frame.</summary>

@@ -131,6 +131,11 @@ namespace Tests
             Vegetation.Edit(v => { if (v.m_name.StartsWith("jobsb_")) v.m_max = 1f; });
             Assert.Contains(spawner.m_spawnLists, l => l.m_spawners.Contains(wolf));
             Assert.Contains(bush, zones.m_vegetation);
+            // The game's own entries in the host's world take an edit.
+            Spawns.Edit(s => { if (s.m_name == "Deer") s.m_spawnChance = 42f; });
+            Vegetation.Edit(v => { if (v.m_name == "Beech1") v.m_max = 7f; });
+            Assert.Contains(spawner.m_spawnLists, l => l.m_spawners.Exists(s => s.m_name == "Deer" && s.m_spawnChance == 42f));
+            Assert.Contains(zones.m_vegetation, v => v.m_name == "Beech1" && v.m_max == 7f);
 
             // A zone that wakes later with the game's own list, and the game's own vegetation at the next setup.
             var deer = new SpawnSystem.SpawnData { m_name = "jobsb_deer", m_prefab = Prefab("jobsb_deer") };
