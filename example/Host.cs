@@ -79,8 +79,7 @@ namespace ExampleHost
         {
             foreach (var name in new[] { "Wood", "Stone", "CopperOre", "Copper", "Hammer" })
             {
-                var item = new GameObject(name);
-                item.SetActive(false);
+                var item = Placeholder(name);
                 item.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
                 db.m_items.Add(item);
                 scene.m_prefabs.Add(item);
@@ -92,8 +91,7 @@ namespace ExampleHost
             recipe.m_item = hammer;
             recipe.m_resources = new[] { new Piece.Requirement { m_resItem = db.m_items[0].GetComponent<ItemDrop>(), m_amount = 3 } };
             db.m_recipes.Add(recipe);
-            var smelter = new GameObject("smelter");
-            smelter.SetActive(false);
+            var smelter = Placeholder("smelter");
             smelter.AddComponent<Smelter>();
             scene.m_prefabs.Add(smelter);
         }
