@@ -337,7 +337,7 @@ namespace ZensaTo.Guard
             {
                 ZDO zdo = view.GetZDO();
                 UnityEngine.Vector3 pos = view.transform.position;
-                if (zdo == null || view.gameObject == player.gameObject || Math.Sqrt((pos.x - at.x) * (pos.x - at.x) + (pos.z - at.z) * (pos.z - at.z)) > LiveRules.RemovedWithin) continue;
+                if (zdo == null || view.gameObject == player.gameObject || LiveRules.Distance(pos.x, pos.z, at.x, at.z) > LiveRules.RemovedWithin) continue;
                 UnityEngine.GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
                 string name = prefab != null ? prefab.name : view.gameObject.name, mod;
                 _contentMods.TryGetValue(name, out mod);
@@ -358,7 +358,7 @@ namespace ZensaTo.Guard
             var data = new Dictionary<string, string>(player.m_customData);
             if (_objects != null)
             {
-                float moved = (float)Math.Sqrt((at.x - _at.x) * (at.x - _at.x) + (at.z - _at.z) * (at.z - _at.z));
+                float moved = LiveRules.Distance(at.x, at.z, _at.x, _at.z);
                 Func<string, string> modOf = n => { string m; return _contentMods.TryGetValue(n, out m) ? m : null; };
                 var events = LiveRules.Objects(_objects, objects, at.x, at.z, moved, me).Concat(LiveRules.Items(_items, items, modOf)).Concat(LiveRules.Data(_data, data)).ToList();
                 if (events.Count > 0) AppendLive(events);

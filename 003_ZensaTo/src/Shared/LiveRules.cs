@@ -107,9 +107,13 @@ namespace ZensaTo.Shared {
         }
 
         private static float Distance(LiveObject o, float px, float pz) {
+            return Distance(o.X, o.Z, px, pz);
+        }
+
+        internal static float Distance(float x, float z, float px, float pz) {
             // Only X and Z count, so height is ignored: an object at X 3, Z 4 with the player at
             // 0, 0 is 5 away.
-            float dx = o.X - px, dz = o.Z - pz;
+            float dx = x - px, dz = z - pz;
             return (float)Math.Sqrt(dx * dx + dz * dz);
         }
 
