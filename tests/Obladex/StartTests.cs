@@ -24,6 +24,10 @@ namespace Tests
             Assert.True(Patches.IsActive("Session"));
             Assert.Equal(SessionKind.Host, Session.Kind);
             Assert.True(Session.IsServer && Session.HasLocalPlayer && Session.LocalIsAdmin && Session.LocalPlayerHasSpawned);
+
+            // A spec whose target type was not found turns its module off, listed with what is missing.
+            Assert.False(Patches.Apply("JobsOff", new[] { new PatchSpec { Method = "Gone" } }));
+            Assert.Matches(@"  JobsOff +OFF +0 patches  missing: method \(no type\)\.Gone", Patches.Report());
         }
 
         [Fact]

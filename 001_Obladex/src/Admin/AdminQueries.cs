@@ -230,7 +230,7 @@ namespace Obladex.Admin
             string error;
             if (!AdminCodec.TryReadRequest(request.GetArray(), out wire, out what, out error))
             {
-                Log.WarnOnce("adminreq:" + from.HostName, "Unreadable admin request from " + ((from == null) ? null : from.ToString()) + ": " + error);
+                Log.WarnOnce("adminreq:" + ((from == null) ? null : from.HostName), "Unreadable admin request from " + ((from == null) ? null : from.ToString()) + ": " + error);
                 return null;
             }
             // Only a wire value of 1 is accepted; any other value gets BadProtocol.

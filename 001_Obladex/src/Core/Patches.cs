@@ -47,7 +47,7 @@ internal sealed class PatchSpec
     public string Describe()
     {
         // Player, "Load", [ZPackage] gives "Player.Load(ZPackage)"; with Args null it gives
-        // "Player.Load".
-        return Target.Name + "." + Method + (Args == null ? "" : "(" + string.Join(",", Array.ConvertAll(Args, a => a.Name)) + ")");
+        // "Player.Load". A spec whose type was not found gives "(no type).Load".
+        return (Target == null ? "(no type)" : Target.Name) + "." + Method + (Args == null ? "" : "(" + string.Join(",", Array.ConvertAll(Args, a => a.Name)) + ")");
     }
 }

@@ -196,8 +196,11 @@ namespace Obladex.Pure
         public int TakeRequests(float now, List<ObjectKey> into)
         {
             int taken = 0;
-            // Asks already in progress count toward MaxPending.
-            int inFlight = Pending;
+            // Asks already in progress count toward MaxPending, except those for unclaimed parts.
+            int inFlight = 0;
+            foreach (Entry e in _order)
+                if (e.Asking && e.AskedOwner != 0)
+                    inFlight++;
             // Two passes: needed parts go first.
             for (int pass = 0; pass < 2; pass++)
             {

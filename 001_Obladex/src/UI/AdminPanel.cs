@@ -240,9 +240,9 @@ namespace Obladex.UI
             // select it again.
             Tabs.Remove(tab);
             bool wasCurrent = ReferenceEquals(tab, _current);
-            // The hidden-callback runs here only if the removed tab was the selected one; other
-            // tabs just lose their content.
-            if (wasCurrent) { _current = null; RunHidden(tab); }
+            // The hidden-callback runs here only if the removed tab was the selected one and the
+            // window is visible (hiding it already ran the callback); other tabs just lose their content.
+            if (wasCurrent) { _current = null; if (_visible) RunHidden(tab); }
             tab.DestroyContent();
 
             if (IsOpen)
