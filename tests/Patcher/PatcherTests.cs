@@ -3,6 +3,7 @@ extern alias Patcher;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -129,6 +130,22 @@ namespace Tests
         public void LogLine_FormatsTagAndFlattensText(string tag, string text, string expected)
         {
             Assert.Equal(expected, RsLine.Format(new DateTime(2024, 1, 1, 13, 5, 9), tag, text));
+        }
+
+        [Fact]
+        public void LogLine_KeepsItsColonsUnderACultureWithAnotherTimeSeparator()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture, dots = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            dots.DateTimeFormat.TimeSeparator = ".";
+            try
+            {
+                CultureInfo.CurrentCulture = dots;
+                var time = new DateTime(2024, 1, 1, 13, 5, 9);
+                RsLine parsed;
+                Assert.True(RsLine.TryParse(RsLine.Format(time, "cfg", "x"), out parsed));
+                Assert.Equal("13:05:09", parsed.Time);
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]

@@ -52,6 +52,8 @@ namespace ZensaTo.Shared
             // Maps each mod to the first record of every duplicated group it owns, so a mod gets a
             // single finding however many duplicates it has.
             var applied = new Dictionary<string, List<PatchRecord>>(StringComparer.Ordinal);
+            // How often the first named group's patch was registered.
+            var times = new Dictionary<string, int>(StringComparer.Ordinal);
             // Target, kind and patch method id together form the key. A group of two or more
             // therefore means one patch method on one target, with one kind, registered
             // repeatedly.
@@ -63,7 +65,7 @@ namespace ZensaTo.Shared
                 // The mod is taken from the group's first record only.
                 string mod = modOf(first) ?? first.Assembly;
                 List<PatchRecord> where;
-                if (!applied.TryGetValue(mod, out where)) applied[mod] = where = new List<PatchRecord>();
+                if (!applied.TryGetValue(mod, out where)) { applied[mod] = where = new List<PatchRecord>(); times[mod] = group.Count(); }
                 where.Add(first);
             }
             var findings = new List<Finding>();
@@ -75,11 +77,12 @@ namespace ZensaTo.Shared
                 // Only the first duplicated target is named; the rest become a count. For example,
                 // three duplicated targets end in "(prefix) and 2 more".
                 string more = mod.Value.Count > 1 ? " and " + (mod.Value.Count - 1) + " more" : "";
+                string count = times[mod.Key] == 2 ? "twice" : times[mod.Key] + " times";
                 findings.Add(new Finding
                 {
                     Key = "patch:" + mod.Key,
-                    Text = "Duplicate registration: " + mod.Key + " applied the same patch twice to " + many[0].Target
-                           + " (" + many[0].Kind + ")" + more + " - it runs twice there",
+                    Text = "Duplicate registration: " + mod.Key + " applied the same patch " + count + " to " + many[0].Target
+                           + " (" + many[0].Kind + ")" + more + " - it runs " + count + " there",
                 });
             }
             return findings;

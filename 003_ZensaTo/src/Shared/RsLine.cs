@@ -4,6 +4,7 @@
  * checks the fixed positions that layout produces and splits a line back into time, tag and text.
  */
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace ZensaTo.Shared {
@@ -19,7 +20,7 @@ namespace ZensaTo.Shared {
             // "information" is cut to "INFORMA".
             string shown = (tag ?? "INFO").ToUpperInvariant();
             if (shown.Length > 7) shown = shown.Substring(0, 7);
-            return time.ToString("HH:mm:ss") + " [" + shown.PadRight(7) + "] " + OneLine(text);
+            return time.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " [" + shown.PadRight(7) + "] " + OneLine(text);
         }
 
         /// <summary>
