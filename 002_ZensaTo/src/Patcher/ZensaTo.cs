@@ -187,11 +187,11 @@ namespace ZensaTo.Patcher
                     if ((level & LogLevel.Warning) == 0 || source != "BepInEx") return;
                 }
 
-                if (_queue.Count >= Names.EventQueueCap) { System.Threading.Interlocked.Increment(ref _dropped[0]); return; }
                 string message = eventArgs.Data != null ? eventArgs.Data.ToString() : string.Empty;
                 // Warnings: only the load decisions.
                 if (!isError && !message.StartsWith("Skipping [", StringComparison.Ordinal)
                     && !message.StartsWith("Plugin [", StringComparison.Ordinal)) return;
+                if (_queue.Count >= Names.EventQueueCap) { System.Threading.Interlocked.Increment(ref _dropped[0]); return; }
                 // The triple is kind (E or W), source name and message text.
                 _queue.Enqueue(new[] { isError ? "E" : "W", source ?? string.Empty, message });
             }

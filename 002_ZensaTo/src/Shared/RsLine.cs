@@ -4,6 +4,7 @@
  * OneLine. TryParse splits such a line back into its time, tag and text.
  */
 using System;
+using System.Globalization;
 using System.Text;
 
 // The format of the one shared log.
@@ -22,7 +23,7 @@ namespace ZensaTo.Shared
             // A null tag becomes INFO, and a longer tag is cut so the text column always starts at
             // the same place.
             if (t.Length > RsTags.Width) t = t.Substring(0, RsTags.Width);
-            return time.ToString("HH:mm:ss") + " [" + t.PadRight(RsTags.Width) + "] " + OneLine(text);
+            return time.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " [" + t.PadRight(RsTags.Width) + "] " + OneLine(text);
         }
 
         public static string OneLine(string text)
