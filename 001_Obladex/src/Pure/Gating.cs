@@ -4,7 +4,6 @@ using System.Collections.Generic;
 namespace Obladex.Pure
 {
     // Calls that need the mod's snapshot wait here until it has been applied (the join gate).
-    // @description { "kind": "type", "name": "ReadyGate", "path": "Pure", "language": "cs", "text": "Calls that need the mod's snapshot wait here until it has been applied (the join gate)." }
     public sealed class ReadyGate
     {
         private readonly List<Action> _pending = new List<Action>();
@@ -45,7 +44,6 @@ namespace Obladex.Pure
     }
 
     // When anything that reads the vanilla config objects is allowed to run.
-    // @description { "kind": "type", "name": "ConfigReadiness", "path": "Pure", "language": "cs", "text": "When anything that reads the vanilla config objects is allowed to run." }
     public static class ConfigReadiness
     {
         // A client is ready once its snapshot has been applied, or once this game already counts
@@ -59,7 +57,6 @@ namespace Obladex.Pure
     }
 
     // Local slash commands: what happens when a new name is exposed to chat.
-    // @description { "kind": "type", "name": "CommandAdmissionRules", "path": "Pure", "language": "cs", "text": "Local slash commands: what happens when a new name is exposed to chat." }
     public static class CommandAdmissionRules
     {
         public static CommandAdmission Admit(string name, bool takenByMod, bool gameTableReady, Func<string, bool> gameHas)
@@ -76,7 +73,7 @@ namespace Obladex.Pure
         }
     }
 
-    // @description { "kind": "type", "name": "KvStore", "path": "Pure", "language": "cs", "text": "One mod's in-memory copy of its world file." }
+    // One mod's in-memory copy of its world file.
     public sealed class KvStore
     {
         public readonly Dictionary<string, string> Data = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -85,7 +82,6 @@ namespace Obladex.Pure
     }
 
     // The dedicated server runs many worlds in one process; each world's mod data must be its own.
-    // @description { "kind": "type", "name": "WorldStores", "path": "Pure", "language": "cs", "text": "The dedicated server runs many worlds in one process; each world's mod data must be its own." }
     public sealed class WorldStores
     {
         public delegate KvLoadStatus Loader(string modId, out Dictionary<string, string> data);
@@ -93,14 +89,12 @@ namespace Obladex.Pure
         public long World { get { return _world; } }
 
         // Whether `worldUid` is not the one currently loaded (a different non-zero world).
-        // @description { "kind": "function", "name": "IsOtherWorld", "parent": "WorldStores", "path": "Pure", "language": "cs", "text": "Whether `worldUid` is not the one currently loaded (a different non-zero world)." }
         public bool IsOtherWorld(long worldUid)
         {
             return _world != 0 && worldUid != _world;
         }
 
         // The store for `modId` on `worldUid`, loaded through `load` once per loaded world.
-        // @description { "kind": "function", "name": "Open", "parent": "WorldStores", "path": "Pure", "language": "cs", "text": "The store for `modId` on `worldUid`, loaded through `load` once per loaded world." }
         public KvStore Open(long worldUid, string modId, Loader load)
         {
             if (worldUid == 0)
@@ -140,7 +134,6 @@ namespace Obladex.Pure
 
         // The stores whose changes are written now: every dirty store except one that was never
         // read (a read failure, so writing would destroy its file).
-        // @description { "kind": "function", "name": "ToSave", "parent": "WorldStores", "path": "Pure", "language": "cs", "text": "The stores whose changes are written now: every dirty store except one that was never read (a read failure, so writing would destroy its file)." }
         public List<KeyValuePair<string, KvStore>> ToSave()
         {
             List<KeyValuePair<string, KvStore>> list = new List<KeyValuePair<string, KvStore>>();
@@ -151,7 +144,6 @@ namespace Obladex.Pure
 
         // Forgets the loaded world without writing it; the caller writes ToSave() first when it
         // should be kept (the single-world game).
-        // @description { "kind": "function", "name": "Reset", "parent": "WorldStores", "path": "Pure", "language": "cs", "text": "Forgets the loaded world without writing it; the caller writes ToSave() first when it should be kept (the single-world game)." }
         public void Reset()
         {
             _open.Clear();
@@ -164,7 +156,6 @@ namespace Obladex.Pure
 
     // A name index built once on a miss: after a build, misses answer false until Invalidate, and
     // an entry that is no longer alive counts as missing.
-    // @description { "kind": "type", "name": "LookupIndex", "path": "Pure", "language": "cs", "text": "A name index built once on a miss: after a build, misses answer false until Invalidate, and an entry that is no longer alive counts as missing." }
     public sealed class LookupIndex<T> where T : class
     {
         private readonly Func<IEnumerable<KeyValuePair<string, T>>> _list;
@@ -181,10 +172,11 @@ namespace Obladex.Pure
             _alive = alive ?? delegate(T x) { return x != null; };
         }
 
-        // @description { "kind": "function", "name": "Invalidate", "parent": "LookupIndex", "path": "Pure", "language": "cs", "text": "Forgets every answer; the next lookup builds the dictionary again." }
+        // Forgets every answer; the next lookup builds the dictionary again.
         public void Invalidate() { _fresh = false; }
 
-        // @description { "kind": "function", "name": "TryGet", "parent": "LookupIndex", "path": "Pure", "language": "cs", "text": "First entry in `list` order whose key is `name`; a rebuild happens at most once per invalidation." }
+        // First entry in `list` order whose key is `name`; a rebuild happens at most once per
+        // invalidation.
         public bool TryGet(string name, out T value)
         {
             value = null;
@@ -220,12 +212,11 @@ namespace Obladex.Pure
     }
 
     // Resource names of translation files have the shape ...Translations.<language>.json.
-    // @description { "kind": "type", "name": "TranslationNames", "path": "Pure", "language": "cs", "text": "Resource names of translation files have the shape ...Translations.<language>.json." }
     public static class TranslationNames
     {
         private const string Marker = ".Translations.";
 
-        // @description { "kind": "function", "name": "LanguageFromResource", "parent": "TranslationNames", "path": "Pure", "language": "cs", "text": "The language part of a translation file's resource name, or null when the name is not one." }
+        // The language part of a translation file's resource name, or null when the name is not one.
         public static string LanguageFromResource(string resourceName)
         {
             if (string.IsNullOrEmpty(resourceName)) return null;

@@ -3,7 +3,9 @@ using System.Text;
 
 namespace Obladex.Pure
 {
-    // @description { "kind": "type", "name": "JoinReport", "path": "Pure", "language": "cs", "text": "Turns the server's list of problems into the two texts the join failure screen shows: a short list for the screen and a long list for the clipboard, delivered in the orders the mod agreed on." }
+    // Turns the server's list of problems into the two texts the join failure screen shows: a short
+    // list for the screen and a long list for the clipboard, delivered in the orders the mod agreed
+    // on.
     public static class JoinReport
     {
         public const int ScreenLines = 8;

@@ -4,7 +4,6 @@ namespace Obladex.Pure
 {
     // What Jotunn itself knows about one mod: the identity it was installed under, the attribute it
     // carries, and the plugin version it registers itself under.
-    // @description { "kind": "type", "name": "JotunnModFacts", "path": "Pure", "language": "cs", "text": "What Jotunn itself knows about one mod: the identity it was installed under, the attribute it carries, and the plugin version it registers itself under." }
     internal sealed class JotunnModFacts
     {
         public string Guid;
@@ -16,7 +15,6 @@ namespace Obladex.Pure
 
     // The part of Jotunn rule 2 this mod acts on: a local non-Jotunn mod whose NetworkCompatibility
     // attribute says it must exist, or must match, on the server.
-    // @description { "kind": "type", "name": "JotunnRules", "path": "Pure", "language": "cs", "text": "The part of Jotunn rule 2 this mod acts on: a local non-Jotunn mod whose NetworkCompatibility attribute says it must exist, or must match, on the server." }
     internal static class JotunnRules
     {
         internal const string JotunnGuid = "com.jotunn.jotunn";

@@ -3,19 +3,15 @@ using System;
 namespace Obladex.Pure
 {
     // What one model material means, from what Unity reports about it.
-    // @description { "kind": "type", "name": "ModelRules", "path": "Pure", "language": "cs", "text": "What one model material means, from what Unity reports about it." }
     internal static class ModelRules
     {
         // The placeholder shader a material gets when its shader fails to load.
-        // @description { "kind": "field", "name": "ErrorShader", "parent": "ModelRules", "path": "Pure", "language": "cs", "text": "The placeholder shader a material gets when its shader fails to load." }
         internal const string ErrorShader = "Hidden/InternalErrorShader";
 
         // A mock the framework substitutes at runtime; drawing with it directly is pink.
-        // @description { "kind": "field", "name": "MockPrefix", "parent": "ModelRules", "path": "Pure", "language": "cs", "text": "A mock the framework substitutes at runtime; drawing with it directly is pink." }
         internal const string MockPrefix = "JVLmock_";
 
         // The first reason a material draws wrong, or null when there is no reason to say.
-        // @description { "kind": "function", "name": "Material", "parent": "ModelRules", "path": "Pure", "language": "cs", "text": "The first reason a material draws wrong, or null when there is no reason to say." }
         internal static string Material(String where, String material, String shader, bool supported)
         {
             if (material == null) return null;
@@ -29,7 +25,6 @@ namespace Obladex.Pure
 
         // A build piece or item whose root prefab has no network view: it is never saved with the
         // world and never shown to other players. Null for anything else.
-        // @description { "kind": "function", "name": "Network", "parent": "ModelRules", "path": "Pure", "language": "cs", "text": "A build piece or item whose root prefab has no network view: it is never saved with the world and never shown to other players." }
         internal static String Network(String prefab, bool piece, bool item, bool zNetView)
         {
             if (!piece && !item) return null;

@@ -5,27 +5,24 @@ namespace Obladex.Pure
 {
     // When an object message may still be waiting, what to do when its object is here, and who to
     // hand a message to when its argument is stale.
-    // @description { "kind": "type", "name": "OwnerMessageRules", "path": "Pure", "language": "cs", "text": "When an object message may still be waiting, what to do when its object is here, and who to hand a message to when its argument is stale." }
     internal static class OwnerMessageRules
     {
         // How many times a message may be relayed.
-        // @description { "kind": "field", "name": "MaxHops", "parent": "OwnerMessageRules", "path": "Pure", "language": "cs", "text": "How many times a message may be relayed." }
         public const int MaxHops = 2;
 
-        // @description { "kind": "field", "name": "WaitSeconds", "parent": "OwnerMessageRules", "path": "Pure", "language": "cs", "text": "How long a message may wait for its object." }
+        // How long a message may wait for its object.
         public const float WaitSeconds = 3f;
         public const int MaxWaiting = 256;
 
         // Sending a message back down the link it came in on: only a message not yet relayed, whose
         // object is owned by the peer that sent it.
-        // @description { "kind": "function", "name": "ReturnToSender", "parent": "OwnerMessageRules", "path": "Pure", "language": "cs", "text": "Sending a message back down the link it came in on." }
         public static bool ReturnToSender(bool exists, long owner, long localPeer, long immediateSender, int hops)
         {
             return exists && hops == 0 && owner != 0 && owner != localPeer
                 && owner == immediateSender && hops < MaxHops;
         }
 
-        // @description { "kind": "function", "name": "Decide", "parent": "OwnerMessageRules", "path": "Pure", "language": "cs", "text": "What to do with an object message once its object is here." }
+        // What to do with an object message once its object is here.
         public static OwnerMessageAction Decide(bool exists, bool isOwner, long owner,
             long localPeer, long immediateSender, int hops)
         {
@@ -39,7 +36,6 @@ namespace Obladex.Pure
 
     // Object messages that have to wait for their object to exist, or for the connection it came
     // from to be known.
-    // @description { "kind": "type", "name": "OwnerMessageQueue", "path": "Pure", "language": "cs", "text": "Object messages that have to wait for their object to exist, or for the connection it came from to be known." }
     internal sealed class OwnerMessageQueue<T>
     {
         private sealed class Entry
@@ -55,7 +51,8 @@ namespace Obladex.Pure
 
         public int Count { get { return _entries.Count; } }
 
-        // @description { "kind": "function", "name": "Add", "parent": "OwnerMessageQueue", "path": "Pure", "language": "cs", "text": "Waits for a message; false when there is no room, in which case the message is dropped at once." }
+        // Waits for a message; false when there is no room, in which case the message is dropped at
+        // once.
         public bool Add(ObjectKey key, T message, int hops, long immediateSender, float now)
         {
             if (_entries.Count >= OwnerMessageRules.MaxWaiting) return false;
@@ -65,7 +62,6 @@ namespace Obladex.Pure
 
         // Each waiting message is judged against the object as it is now; messages whose answer is
         // neither deliver, forward nor drop stay for as long as WaitSeconds lets them.
-        // @description { "kind": "function", "name": "Tick", "parent": "OwnerMessageQueue", "path": "Pure", "language": "cs", "text": "Each waiting message is judged against the object as it is now; messages whose answer is neither deliver, forward nor drop stay for as long as WaitSeconds lets them." }
         public void Tick(float now,
             Func<ObjectKey, bool> exists, Func<ObjectKey, bool> isOwner, Func<ObjectKey, long> ownerOf,
             long localPeer,
@@ -104,7 +100,6 @@ namespace Obladex.Pure
     }
 
     // Identifies a network object independently of any network handle, by its ZDOID (user id + id).
-    // @description { "kind": "type", "name": "ObjectKey", "path": "Pure", "language": "cs", "text": "Identifies a network object independently of any network handle." }
     internal struct ObjectKey : IEquatable<ObjectKey>
     {
         public readonly long User;
