@@ -180,7 +180,7 @@ namespace Obladex.Pure
                 // version, session kind, then a peer count capped at MaxPeers. Peers past 1024 are
                 // left out entirely.
                 WriteVersion(w, o.Obladex);
-                HelloCodec.WriteString(w, ReportText.FitUtf8(o.GameVersion, 512));
+                HelloCodec.WriteString(w, ReportText.FitUtf8(o.GameVersion, HelloCodec.MaxStringBytes));
                 w.Write(o.BuiltNetworkVersion);
                 w.Write((byte)o.ServerKind);
                 int count = Math.Min(o.Peers.Count, MaxPeers);
@@ -189,7 +189,7 @@ namespace Obladex.Pure
                 {
                     var p = o.Peers[i];
                     w.Write(p.Number);
-                    HelloCodec.WriteString(w, ReportText.FitUtf8(p.PlayerName, 512));
+                    HelloCodec.WriteString(w, ReportText.FitUtf8(p.PlayerName, HelloCodec.MaxStringBytes));
                     byte flags = 0;
                     if (p.IsServerProcess) flags |= 1;
                     if (p.IsLocalPlayerOfServer) flags |= 2;
@@ -302,7 +302,7 @@ namespace Obladex.Pure
             {
                 if (mod == null || string.IsNullOrEmpty(mod.Guid)) continue;
                 if (fitted.Count == MaxPeers) break;
-                fitted.Add(new ModInfo(ReportText.FitUtf8(mod.Guid, 512), ReportText.FitUtf8(mod.Name, 512),
+                fitted.Add(new ModInfo(ReportText.FitUtf8(mod.Guid, HelloCodec.MaxStringBytes), ReportText.FitUtf8(mod.Name, HelloCodec.MaxStringBytes),
                     mod.Version, mod.Requirement, mod.Match, mod.MinimumOtherVersion));
             }
             return fitted;
@@ -326,7 +326,7 @@ namespace Obladex.Pure
                 for (int i = 0; i < count; i++)
                 {
                     var m = v.Mods[i];
-                    HelloCodec.WriteString(w, ReportText.FitUtf8(m.Id, 512));
+                    HelloCodec.WriteString(w, ReportText.FitUtf8(m.Id, HelloCodec.MaxStringBytes));
                     w.Write(m.Locked);
                     w.Write(m.HasLockEntry);
                     // The whole mod goes out as -1 when its entries would not fit under the
@@ -366,8 +366,8 @@ namespace Obladex.Pure
                 for (int j = 0; j < n; j++)
                 {
                     var e = entries[j];
-                    string section = ReportText.FitUtf8(e.Section, 512);
-                    string key = ReportText.FitUtf8(e.Key, 512);
+                    string section = ReportText.FitUtf8(e.Section, HelloCodec.MaxStringBytes);
+                    string key = ReportText.FitUtf8(e.Key, HelloCodec.MaxStringBytes);
                     string value = ReportText.FitUtf8(e.Value, MaxViewValueBytes);
                     string def = ReportText.FitUtf8(e.DefaultValue, MaxViewValueBytes);
                     // Originals are compared with null read as empty, so a null is not taken for a
@@ -388,22 +388,22 @@ namespace Obladex.Pure
                     // keeps it under the reader's option ceiling.
                     if (wire == ConfigValueKind.Choice && opts.Count > MaxOptions) wire = ConfigValueKind.Text;
                     w.Write((byte)wire);
-                    HelloCodec.WriteString(w, ReportText.FitUtf8(e.TypeName, 512));
+                    HelloCodec.WriteString(w, ReportText.FitUtf8(e.TypeName, HelloCodec.MaxStringBytes));
                     // Value and default were already cut to MaxViewValueBytes, the same ceiling
                     // ReadLong enforces on the far end.
                     WriteLong(w, value);
                     WriteLong(w, def);
-                    HelloCodec.WriteString(w, ReportText.FitUtf8(e.Description, 512));
-                    HelloCodec.WriteString(w, ReportText.FitUtf8(e.Acceptable, 512));
+                    HelloCodec.WriteString(w, ReportText.FitUtf8(e.Description, HelloCodec.MaxStringBytes));
+                    HelloCodec.WriteString(w, ReportText.FitUtf8(e.Acceptable, HelloCodec.MaxStringBytes));
                     w.Write(e.Min != null);
-                    if (e.Min != null) HelloCodec.WriteString(w, ReportText.FitUtf8(e.Min, 512));
+                    if (e.Min != null) HelloCodec.WriteString(w, ReportText.FitUtf8(e.Min, HelloCodec.MaxStringBytes));
                     w.Write(e.Max != null);
-                    if (e.Max != null) HelloCodec.WriteString(w, ReportText.FitUtf8(e.Max, 512));
+                    if (e.Max != null) HelloCodec.WriteString(w, ReportText.FitUtf8(e.Max, HelloCodec.MaxStringBytes));
                     // Options are sent only for Choice, so any other kind sends 0 even when
                     // Options has items.
                     int o = wire == ConfigValueKind.Choice ? opts.Count : 0;
                     w.Write(o);
-                    for (int k = 0; k < o; k++) HelloCodec.WriteString(w, ReportText.FitUtf8(opts[k], 512));
+                    for (int k = 0; k < o; k++) HelloCodec.WriteString(w, ReportText.FitUtf8(opts[k], HelloCodec.MaxStringBytes));
                 }
                 w.Flush();
                 return ms.ToArray();

@@ -111,7 +111,7 @@ namespace Obladex.Pure
                     // Entries the reader would refuse are left out.
                     var ids = new List<KeyValuePair<string, string>>();
                     foreach (var kv in ext.PackageIds)
-                        if (!string.IsNullOrEmpty(kv.Key) && Encoding.UTF8.GetByteCount(kv.Key) <= 512 && PackageIds.IsValid(kv.Value))
+                        if (!string.IsNullOrEmpty(kv.Key) && Encoding.UTF8.GetByteCount(kv.Key) <= HelloCodec.MaxStringBytes && PackageIds.IsValid(kv.Value))
                             ids.Add(kv);
                     // The limit is checked after filtering, so entries left out above do not count
                     // toward it.
@@ -167,7 +167,7 @@ namespace Obladex.Pure
                         // A missing owner or name, a kind above LastContentKind, or an owner or
                         // name over 512 UTF-8 bytes skips just that entry and marks the list
                         // incomplete instead of failing the report.
-                        if (e.Owner == null || e.Name == null || (byte)e.Kind > LastContentKind || Encoding.UTF8.GetByteCount(e.Owner) > 512 || Encoding.UTF8.GetByteCount(e.Name) > 512) { truncated = true; continue; }
+                        if (e.Owner == null || e.Name == null || (byte)e.Kind > LastContentKind || Encoding.UTF8.GetByteCount(e.Owner) > HelloCodec.MaxStringBytes || Encoding.UTF8.GetByteCount(e.Name) > HelloCodec.MaxStringBytes) { truncated = true; continue; }
                         var entry = Build(w =>
                         {
                             HelloCodec.WriteString(w, e.Owner);

@@ -148,8 +148,8 @@ namespace Obladex.Pure
         {
             return HelloExtCodec.Build(w =>
             {
-                HelloCodec.WriteString(w, Utf8.Cut(p.Guid, 512));
-                HelloCodec.WriteString(w, Utf8.Cut(p.ModName ?? "", 512));
+                HelloCodec.WriteString(w, Utf8.Cut(p.Guid, HelloCodec.MaxStringBytes));
+                HelloCodec.WriteString(w, Utf8.Cut(p.ModName ?? "", HelloCodec.MaxStringBytes));
                 w.Write((byte)((int)p.Action <= LastAction && (int)p.Action >= 0 ? (int)p.Action : 0));
                 // Bit 0 marks a Needed version and bit 1 an Installed one; the reader refuses
                 // flags above 3.
@@ -158,7 +158,7 @@ namespace Obladex.Pure
                 if (p.Needed != null) WriteVersion(w, p.Needed.Value);
                 if (p.Installed != null) WriteVersion(w, p.Installed.Value);
                 HelloCodec.WriteString(w, PackageIds.IsValid(p.PackageId) ? p.PackageId : "");
-                HelloCodec.WriteString(w, Utf8.Cut(p.Message ?? "", 512));
+                HelloCodec.WriteString(w, Utf8.Cut(p.Message ?? "", HelloCodec.MaxStringBytes));
             });
         }
 
