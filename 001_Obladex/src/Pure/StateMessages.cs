@@ -350,7 +350,7 @@ namespace Obladex.Pure
             if (m.Revision < 0) throw new InvalidDataException("negative revision");
             // An empty snapshot is allowed. Each entry needs at least 7 bytes, so the full 16384
             // entries need 114688 bytes left.
-            int count = Count(r, 0, 16384, 2 + 1 + 4);
+            int count = Count(r, 0, StateLimits.MaxEntries, 2 + 1 + 4);
             string previous = null;
             for (int i = 0; i < count; i++)
             {
@@ -451,7 +451,7 @@ namespace Obladex.Pure
         {
             var b = Strict.GetBytes(key ?? "");
             // Keys are limited to 256 UTF-8 bytes, and the reader enforces the same number.
-            if (b.Length > 256) throw new ArgumentException("key longer than 256 bytes");
+            if (b.Length > StateLimits.MaxKeyBytes) throw new ArgumentException("key longer than 256 bytes");
             w.Write(checked((ushort)b.Length));
             w.Write(b);
         }
@@ -459,7 +459,7 @@ namespace Obladex.Pure
         static string ReadKey(BinaryReader r)
         {
             int len = r.ReadUInt16();
-            if (len > 256) throw new InvalidDataException("key longer than 256 bytes");
+            if (len > StateLimits.MaxKeyBytes) throw new InvalidDataException("key longer than 256 bytes");
             string key = Strict.GetString(Bytes(r, len));
             // Key rules beyond length come from StateLimits.KeyProblem and are applied to the
             // decoded text.
@@ -473,7 +473,7 @@ namespace Obladex.Pure
             // Strict.GetBytes throws on null, so callers pass empty text or go through
             // WriteOptVal.
             var b = Strict.GetBytes(value);
-            if (b.Length > 65536) throw new ArgumentException("value longer than 65536 bytes");
+            if (b.Length > StateLimits.MaxValueBytes) throw new ArgumentException("value longer than 65536 bytes");
             // The length is a signed 4-byte prefix, unlike the 2-byte prefixes used for ids, keys
             // and reasons.
             w.Write(b.Length);
@@ -484,7 +484,7 @@ namespace Obladex.Pure
         {
             int len = r.ReadInt32();
             // A negative 32-bit length is refused, as well as one over 65536.
-            if (len < 0 || len > 65536) throw new InvalidDataException("value length " + len + " out of range");
+            if (len < 0 || len > StateLimits.MaxValueBytes) throw new InvalidDataException("value length " + len + " out of range");
             return Strict.GetString(Bytes(r, len));
         }
 

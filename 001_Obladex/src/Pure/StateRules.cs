@@ -64,6 +64,6 @@ namespace Obladex.Pure
         /// Moved by StateStoreCore's Put, UseBudget and Clear.
         /// </summary>
         public long Used;
-        public long Max = 16777216L;
+        public long Max = StateLimits.MaxTotalBytes;
     }
 }

@@ -333,7 +333,7 @@ namespace Obladex.Pure
             // More than 16384 entries, or an encoded delta over the byte limit, sends the whole
             // snapshot instead and counts it in OverflowSnapshots.
             if (delta.Entries.Count > 16384
-                || StateCodec.DeltaSize(delta) > 4259840L)
+                || StateCodec.DeltaSize(delta) > StateCodec.MaxStateMessageBytes)
             {
                 ++OverflowSnapshots;
                 bytes = StateCodec.Write(st.Core.Snapshot(st.Schema));

@@ -59,12 +59,12 @@ namespace Obladex.Pure
         public StateStoreCore(string id, int maxEntries, int maxBytes)
         {
             if (StateLimits.StoreIdProblem(id) != null) throw new ArgumentException(StateLimits.StoreIdProblem(id));
-            if (maxEntries < 0 || maxEntries > 16384) throw new ArgumentException("maxEntries " + maxEntries + " is outside 0..16384");
-            if (maxBytes < 0 || maxBytes > 4194304) throw new ArgumentException("maxBytes " + maxBytes + " is outside 0..4194304");
+            if (maxEntries < 0 || maxEntries > StateLimits.MaxEntries) throw new ArgumentException("maxEntries " + maxEntries + " is outside 0..16384");
+            if (maxBytes < 0 || maxBytes > StateLimits.MaxStoreBytes) throw new ArgumentException("maxBytes " + maxBytes + " is outside 0..4194304");
             Id = id;
             // Zero means the top limit, so maxEntries 0 gives 16384.
-            MaxEntries = maxEntries == 0 ? 16384 : maxEntries;
-            MaxBytes = maxBytes == 0 ? 4194304 : maxBytes;
+            MaxEntries = maxEntries == 0 ? StateLimits.MaxEntries : maxEntries;
+            MaxBytes = maxBytes == 0 ? StateLimits.MaxStoreBytes : maxBytes;
         }
 
         public int Count => _values.Count;
@@ -110,7 +110,7 @@ namespace Obladex.Pure
             // A null value costs nothing, so a removal frees the whole entry; a held entry costs
             // its text bytes plus 8.
             if (value == null) return 0;
-            return StateLimits.TextBytes(key) + StateLimits.TextBytes(value) + 8;
+            return StateLimits.TextBytes(key) + StateLimits.TextBytes(value) + StateLimits.EntryOverheadBytes;
         }
 
         public StateResult Check(string key, string value, bool checkExpected, string expected, out string reason)
