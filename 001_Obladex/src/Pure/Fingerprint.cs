@@ -390,17 +390,17 @@ namespace Obladex.Pure
 
         internal static CompatibilityProblem OldObladexProblem(SemVer clientLibrary)
         {
-            return new CompatibilityProblem("dalsalix.obladex",
+            return new CompatibilityProblem(Compatibility.ObladexGuid,
                 "Install Obladex " + HelloExt.SinceVersion + " or newer: this server checks mod content",
                 ProblemAction.ChangeVersion, "Obladex", HelloExt.SinceVersion, clientLibrary)
             {
-                PackageId = "DALSALIX-Obladex"
+                PackageId = Compatibility.ObladexPackage
             };
         }
 
         internal static CompatibilityProblem ProtocolErrorProblem()
         {
-            return new CompatibilityProblem("dalsalix.obladex",
+            return new CompatibilityProblem(Compatibility.ObladexGuid,
                 "Obladex: the server did not get your content report before the join (join protocol error). " +
                 "Try again; if it repeats, send both logs to the server admin.");
         }

@@ -17,7 +17,7 @@ namespace Obladex.Pure
             ProblemAction.ServerUpdate, ProblemAction.ContentDiffers, ProblemAction.Other
         };
 
-        public static string ScreenText(IList<CompatibilityProblem> problems, int maxLines = 8)
+        public static string ScreenText(IList<CompatibilityProblem> problems, int maxLines = ScreenLines)
         {
             if (problems == null || problems.Count == 0) return "";
             if (maxLines < 1) maxLines = 1;

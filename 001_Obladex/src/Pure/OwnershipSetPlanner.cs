@@ -287,7 +287,7 @@ namespace Obladex.Pure
                     e.RetryAt = now + _rules.SilentOwner;
                     break;
                 case OwnershipResult.NotOwner:
-                    e.RetryAt = now + 1f;
+                    e.RetryAt = now + OwnershipSetRules.NotOwnerRetry;
                     break;
                 case OwnershipResult.Gone:
                     // A Gone object leaves the set; Ended wipes the whole planner, silent owners
