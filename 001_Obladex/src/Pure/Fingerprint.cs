@@ -113,8 +113,8 @@ namespace Obladex.Pure
         {
             // Both sides go through Group, so the lists are sorted by kind then name and free of
             // repeats, and the counts recorded below are those deduplicated counts.
-            Dictionary<string, List<ContentEntry>> theirCatalogue = Group(server);
-            Dictionary<string, List<ContentEntry>> mine = Group(client);
+            Dictionary<string, List<ContentEntry>> serverCatalogue = Group(server);
+            Dictionary<string, List<ContentEntry>> clientCatalogue = Group(client);
             var names = new List<string>();
             // Repeated and null owners are dropped, and a null collection gives an empty result.
             if (owners != null)
@@ -131,34 +131,34 @@ namespace Obladex.Pure
             var result = new List<ContentDifference>();
             foreach (string owner in names)
             {
-                List<ContentEntry> theirs;
+                List<ContentEntry> serverEntries;
                 // An owner missing from one side's catalogue counts as having no entries there, so
                 // everything the other side has shows as only on that side.
-                if (!theirCatalogue.TryGetValue(owner, out theirs))
+                if (!serverCatalogue.TryGetValue(owner, out serverEntries))
                 {
-                    theirs = new List<ContentEntry>();
+                    serverEntries = new List<ContentEntry>();
                 }
-                List<ContentEntry> ours;
-                if (!mine.TryGetValue(owner, out ours))
+                List<ContentEntry> clientEntries;
+                if (!clientCatalogue.TryGetValue(owner, out clientEntries))
                 {
-                    ours = new List<ContentEntry>();
+                    clientEntries = new List<ContentEntry>();
                 }
                 // Set lookups use ContentEntry's ordinal equality. Example: the server has entries
                 // A and B and the client has B and C, all of one kind. OnlyOnServer gets A,
                 // OnlyOnClient gets C, and both counts are 2.
-                var haveMine = new HashSet<ContentEntry>(ours);
-                var haveTheirs = new HashSet<ContentEntry>(theirs);
-                var difference = new ContentDifference { Owner = owner, ServerCount = theirs.Count, ClientCount = ours.Count };
-                foreach (ContentEntry e in theirs)
+                var onClient = new HashSet<ContentEntry>(clientEntries);
+                var onServer = new HashSet<ContentEntry>(serverEntries);
+                var difference = new ContentDifference { Owner = owner, ServerCount = serverEntries.Count, ClientCount = clientEntries.Count };
+                foreach (ContentEntry e in serverEntries)
                 {
-                    if (!haveMine.Contains(e))
+                    if (!onClient.Contains(e))
                     {
                         difference.OnlyOnServer.Add(e);
                     }
                 }
-                foreach (ContentEntry e in ours)
+                foreach (ContentEntry e in clientEntries)
                 {
-                    if (!haveTheirs.Contains(e))
+                    if (!onServer.Contains(e))
                     {
                         difference.OnlyOnClient.Add(e);
                     }

@@ -106,18 +106,18 @@ namespace Obladex.Pure
         // One message per line, cut after RejectTextLines lines with a count of the rest.
         internal static string RejectText(IList<CompatibilityProblem> problems)
         {
-            List<string> v = new List<string>();
+            List<string> lines = new List<string>();
             if (problems != null)
             {
-                foreach (CompatibilityProblem p in problems) v.Add(p.Message);
+                foreach (CompatibilityProblem p in problems) lines.Add(p.Message);
             }
-            if (v.Count > RejectTextLines)
+            if (lines.Count > RejectTextLines)
             {
-                int rest = v.Count - RejectTextLines;
-                v = v.GetRange(0, RejectTextLines);
-                v.Add("... and " + rest + " more.");
+                int rest = lines.Count - RejectTextLines;
+                lines = lines.GetRange(0, RejectTextLines);
+                lines.Add("... and " + rest + " more.");
             }
-            return string.Join("\n", v.ToArray());
+            return string.Join("\n", lines.ToArray());
         }
 
         static IEnumerable<CompatibilityProblem> Ordered(IList<CompatibilityProblem> problems)
@@ -143,22 +143,22 @@ namespace Obladex.Pure
             }
         }
 
-        static string V(SemVer? v) { return v.HasValue ? v.Value.ToString() : "?"; }
+        static string VersionText(SemVer? v) { return v.HasValue ? v.Value.ToString() : "?"; }
 
         static string ShortLine(CompatibilityProblem p)
         {
             switch (p.Action)
             {
                 case ProblemAction.Install:
-                    return "Install " + p.ModName + " " + V(p.Needed);
+                    return "Install " + p.ModName + " " + VersionText(p.Needed);
                 case ProblemAction.ChangeVersion:
-                    return "Change " + p.ModName + " " + V(p.Installed) + " to " + V(p.Needed);
+                    return "Change " + p.ModName + " " + VersionText(p.Installed) + " to " + VersionText(p.Needed);
                 case ProblemAction.Update:
-                    return "Update " + p.ModName + " " + V(p.Installed) + " to " + V(p.Needed) + " or newer";
+                    return "Update " + p.ModName + " " + VersionText(p.Installed) + " to " + VersionText(p.Needed) + " or newer";
                 case ProblemAction.Remove:
-                    return "Remove or disable " + p.ModName + " " + V(p.Installed);
+                    return "Remove or disable " + p.ModName + " " + VersionText(p.Installed);
                 case ProblemAction.ServerUpdate:
-                    return "Server admin: update " + p.ModName + " " + V(p.Installed) + " to " + V(p.Needed) + " or newer";
+                    return "Server admin: update " + p.ModName + " " + VersionText(p.Installed) + " to " + VersionText(p.Needed) + " or newer";
                 case ProblemAction.ContentDiffers:
                     return p.ModName + ": content differs from the server's";
                 default:
@@ -171,15 +171,15 @@ namespace Obladex.Pure
             switch (p.Action)
             {
                 case ProblemAction.Install:
-                    return p.ModName + " " + V(p.Needed);
+                    return p.ModName + " " + VersionText(p.Needed);
                 case ProblemAction.ChangeVersion:
-                    return p.ModName + " " + V(p.Needed) + " (you have " + V(p.Installed) + ")";
+                    return p.ModName + " " + VersionText(p.Needed) + " (you have " + VersionText(p.Installed) + ")";
                 case ProblemAction.Update:
-                    return p.ModName + " " + V(p.Needed) + " or newer (you have " + V(p.Installed) + ")";
+                    return p.ModName + " " + VersionText(p.Needed) + " or newer (you have " + VersionText(p.Installed) + ")";
                 case ProblemAction.Remove:
-                    return p.ModName + " " + V(p.Installed) + " (the server does not have it)";
+                    return p.ModName + " " + VersionText(p.Installed) + " (the server does not have it)";
                 case ProblemAction.ServerUpdate:
-                    return p.ModName + ": the server has " + V(p.Installed) + ", your version needs " + V(p.Needed) + " or newer";
+                    return p.ModName + ": the server has " + VersionText(p.Installed) + ", your version needs " + VersionText(p.Needed) + " or newer";
                 case ProblemAction.ContentDiffers:
                     return p.Message ?? p.ModName;
                 default:
