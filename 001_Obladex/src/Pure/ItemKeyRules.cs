@@ -37,8 +37,8 @@ namespace Obladex.Pure
         // Whether this write keeps a mod within its budget. A null value is a delete, which cannot overflow.
         internal static string CheckWrite(string modId, string key, string value, IDictionary<string, string> current)
         {
-            var id = CheckModId(modId);
-            if (id != null) return id;
+            var modIdProblem = CheckModId(modId);
+            if (modIdProblem != null) return modIdProblem;
             if (string.IsNullOrEmpty(key)) return "the key is empty";
             var keyBytes = Encoding.UTF8.GetByteCount(key);
             // Short trims only this message; the value message below quotes the full key, which by
@@ -52,8 +52,8 @@ namespace Obladex.Pure
             // size. Example: x and y with 1000-byte values total 2002; writing z with 100 bytes
             // gives 2002 + 1 + 100 = 2103, over 2048, while rewriting x with 40 bytes gives 1001 +
             // 1 + 40 = 1042.
-            var over = ModBytes(modId, current, key) + keyBytes + valueBytes;
-            if (over > MaxBytesPerMod) return "the mod's values on this item would be " + over + " bytes, more than " + MaxBytesPerMod;
+            var total = ModBytes(modId, current, key) + keyBytes + valueBytes;
+            if (total > MaxBytesPerMod) return "the mod's values on this item would be " + total + " bytes, more than " + MaxBytesPerMod;
             return null;
         }
 

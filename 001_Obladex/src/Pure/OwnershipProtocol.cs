@@ -183,8 +183,8 @@ namespace Obladex.Pure
 
             // Works on a copy because Complete removes entries, and callbacks run for earlier
             // entries may complete or reset others, which the ContainsKey check skips.
-            var done = new List<Pending>(_pending.Values);
-            foreach (Pending p in done)
+            var pending = new List<Pending>(_pending.Values);
+            foreach (Pending p in pending)
             {
                 if (!_pending.ContainsKey(p.Id))
                     continue;

@@ -204,12 +204,12 @@ namespace Obladex.Pure
             // Two passes: needed parts go first.
             for (int pass = 0; pass < 2; pass++)
             {
-                bool wantedOnly = pass == 0;
+                bool neededOnly = pass == 0;
                 foreach (Entry e in _order)
                 {
                     // Pass 0 takes only needed entries and pass 1 only the rest, so each entry is
                     // looked at once per call.
-                    if (e.Needed != wantedOnly || e.Mine || e.Asking)
+                    if (e.Needed != neededOnly || e.Mine || e.Asking)
                         continue;
                     if (now < e.RetryAt)
                         continue;

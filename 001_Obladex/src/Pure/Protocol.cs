@@ -72,10 +72,10 @@ namespace Obladex.Pure
 
             foreach (Entry e in _entries.ToArray())
             {
-                bool exists_ = exists(e.Key);
-                bool owned = exists_ && isOwner(e.Key);
-                long owner = exists_ ? ownerOf(e.Key) : 0;
-                OwnerMessageAction action = OwnerMessageRules.Decide(exists_, owned, owner, localPeer,
+                bool objectExists = exists(e.Key);
+                bool owned = objectExists && isOwner(e.Key);
+                long owner = objectExists ? ownerOf(e.Key) : 0;
+                OwnerMessageAction action = OwnerMessageRules.Decide(objectExists, owned, owner, localPeer,
                     e.ImmediateSender, e.Hops);
 
                 if (action == OwnerMessageAction.Wait && now < e.Added + OwnerMessageRules.WaitSeconds) continue;
@@ -86,7 +86,7 @@ namespace Obladex.Pure
                 else if (action == OwnerMessageAction.Forward)
                     forward(e.Key, e.Message, owner, e.Hops + 1);
                 else if (action == OwnerMessageAction.Wait &&
-                    OwnerMessageRules.ReturnToSender(exists_, owner, localPeer, e.ImmediateSender, e.Hops))
+                    OwnerMessageRules.ReturnToSender(objectExists, owner, localPeer, e.ImmediateSender, e.Hops))
                 {
                     // Owned by whom we received it from: give it back rather than forget it.
                     forward(e.Key, e.Message, owner, e.Hops + 1);

@@ -91,7 +91,7 @@ namespace Obladex.Pure
                     else
                     {
                         // The report does not fit: send it without content names, dropping problems until it fits.
-                        var rollcallOnly = new HelloExt
+                        var withoutNames = new HelloExt
                         {
                             Kind = block.Ext.Kind, Content = block.Ext.Content, PackageIds = block.Ext.PackageIds,
                             Policy = block.Ext.Policy, ContentNames = block.Ext.ContentNames != null ? new List<ContentEntry>() : null,
@@ -101,7 +101,7 @@ namespace Obladex.Pure
                         // Written with no limit; an empty names list flagged truncated (when the
                         // original had names) tells the peer names were dropped rather than
                         // absent.
-                        if (HelloExtCodec.TryWrite(rollcallOnly, int.MaxValue, out trimmed, out error))
+                        if (HelloExtCodec.TryWrite(withoutNames, int.MaxValue, out trimmed, out error))
                         {
                             var fit = keep;
                             while (fit > 0 && FixedBytes + prefix[fit] + trimmed.Length > maxBytes) fit--;

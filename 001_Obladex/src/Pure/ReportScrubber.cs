@@ -146,12 +146,12 @@ namespace Obladex.Pure
             text = IPv6.Replace(text, delegate (Match m)
             {
                 // A run of colons alone is not an address.
-                int groups = 0;
+                int digits = 0;
                 string v = m.Value;
                 // Counts non-colon characters: "2001:db8::1" has 8 and is masked, ":::" has none
                 // and stays.
-                for (int i = 0; i < v.Length; i++) if (v[i] != ':') groups++;
-                return groups == 0 ? m.Value : "<ip>";
+                for (int i = 0; i < v.Length; i++) if (v[i] != ':') digits++;
+                return digits == 0 ? m.Value : "<ip>";
             });
 
             return text;
