@@ -135,9 +135,8 @@ namespace Obladex.Pure
 
                 if (ext.Policy != null)
                 {
-                    var policy = (byte)ext.Policy.Value;
                     // The reader requires this payload to be exactly one byte.
-                    records.Add(new KeyValuePair<ushort, byte[]>(TagPolicy, new byte[] { policy }));
+                    records.Add(new KeyValuePair<ushort, byte[]>(TagPolicy, new byte[] { (byte)ext.Policy.Value }));
                 }
 
                 // The exact size without names: the report header plus each record's tag, length

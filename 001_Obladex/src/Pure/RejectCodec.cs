@@ -153,8 +153,7 @@ namespace Obladex.Pure
                 w.Write((byte)((int)p.Action <= LastAction && (int)p.Action >= 0 ? (int)p.Action : 0));
                 // Bit 0 marks a Needed version and bit 1 an Installed one; the reader refuses
                 // flags above 3.
-                var flags = (byte)((p.Needed != null ? 1 : 0) | (p.Installed != null ? 2 : 0));
-                w.Write(flags);
+                w.Write((byte)((p.Needed != null ? 1 : 0) | (p.Installed != null ? 2 : 0)));
                 if (p.Needed != null) WriteVersion(w, p.Needed.Value);
                 if (p.Installed != null) WriteVersion(w, p.Installed.Value);
                 HelloCodec.WriteString(w, PackageIds.IsValid(p.PackageId) ? p.PackageId : "");

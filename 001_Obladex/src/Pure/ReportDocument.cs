@@ -88,8 +88,7 @@ namespace Obladex.Pure
             if (kept == 0 && lines.Length > 0)
             {
                 // A single enormous line: keep a head of it rather than nothing.
-                string head = ReportText.FitUtf8(lines[0], budget - 1);
-                sb.Append(head).Append('\n');
+                sb.Append(ReportText.FitUtf8(lines[0], budget - 1)).Append('\n');
                 kept = 1;
             }
             // The count includes the empty element left by a trailing newline.
