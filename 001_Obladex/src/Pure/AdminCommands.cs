@@ -78,7 +78,6 @@ namespace Obladex.Pure
             return access == CommandAccess.Anyone || isAdmin;
         }
     }
-    #region constants
 
     // Stable skill ids derived from their identifiers, above the game's own range (0-999).
     public static class SkillIds
@@ -121,7 +120,6 @@ namespace Obladex.Pure
             return null;
         }
     }
-    #endregion
 
     // The game's stable string hash, kept whole, wrapping as signed int arithmetic overflows.
     public static class GameHash
