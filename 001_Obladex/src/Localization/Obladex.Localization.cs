@@ -43,7 +43,7 @@ namespace Obladex.Localization
         {
             // If the patch or either required field is missing, setup stops here: words are still
             // stored but are never applied.
-            if (!Patches.Apply("Localization", new System.Collections.Generic.List<PatchSpec> { PatchSpec.Of(typeof(global::Localization), "SetupLanguage", new Type[] { typeof(string) }, PatchKind.Postfix, typeof(Translations), "SetupLanguagePostfix", 400) }, new System.Collections.Generic.List<MemberInfoCheck> { MemberInfoCheck.Field(typeof(global::Localization), "m_instance", out _instanceField), MemberInfoCheck.Field(typeof(global::Localization), "m_translations", out _translationsField) })) return;
+            if (!Patches.Apply("Localization", new System.Collections.Generic.List<PatchSpec> { PatchSpec.Of(typeof(global::Localization), "SetupLanguage", new Type[] { typeof(string) }, PatchKind.Postfix, typeof(Translations), "SetupLanguagePostfix", HarmonyLib.Priority.Normal) }, new System.Collections.Generic.List<MemberInfoCheck> { MemberInfoCheck.Field(typeof(global::Localization), "m_instance", out _instanceField), MemberInfoCheck.Field(typeof(global::Localization), "m_translations", out _translationsField) })) return;
             _cacheField = typeof(global::Localization).GetField("m_cache", BindingFlags.Instance | BindingFlags.NonPublic);
             // EvictAll is looked up with no parameters on the cache field's own type. Without it,
             // words are still written but cached lookups are not cleared.

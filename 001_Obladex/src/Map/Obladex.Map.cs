@@ -30,8 +30,8 @@ namespace Obladex.Map
             // and Add always returns null.
             _active = Patches.Apply("Map", new List<PatchSpec>
             {
-                PatchSpec.Of(typeof(Minimap), "LoadMapData", null, PatchKind.Postfix, typeof(MapPins), "LoadMapDataPostfix", 400),
-                PatchSpec.Of(typeof(Minimap), "OnDestroy", null, PatchKind.Postfix, typeof(MapPins), "MinimapDestroyPostfix", 400)
+                PatchSpec.Of(typeof(Minimap), "LoadMapData", null, PatchKind.Postfix, typeof(MapPins), "LoadMapDataPostfix", HarmonyLib.Priority.Normal),
+                PatchSpec.Of(typeof(Minimap), "OnDestroy", null, PatchKind.Postfix, typeof(MapPins), "MinimapDestroyPostfix", HarmonyLib.Priority.Normal)
             }, new List<MemberInfoCheck> { MemberInfoCheck.Field(typeof(Minimap), "m_hasGenerated", out _hasGenerated) });
         }
 

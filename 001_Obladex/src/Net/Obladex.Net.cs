@@ -93,9 +93,9 @@ namespace Obladex.Net
             // destroyed.
             Patches.Apply("Net", new List<PatchSpec>
             {
-                PatchSpec.Of(typeof(ZNet), "OnNewConnection", new Type[] { typeof(ZNetPeer) }, PatchKind.Postfix, typeof(RuneNet), "OnNewConnectionPostfix", 400),
-                PatchSpec.Of(typeof(ZNet), "Disconnect", new Type[] { typeof(ZNetPeer) }, PatchKind.Prefix, typeof(RuneNet), "DisconnectPrefix", 400),
-                PatchSpec.Of(typeof(ZNet), "OnDestroy", null, PatchKind.Postfix, typeof(RuneNet), "ZNetDestroyPostfix", 400)
+                PatchSpec.Of(typeof(ZNet), "OnNewConnection", new Type[] { typeof(ZNetPeer) }, PatchKind.Postfix, typeof(RuneNet), "OnNewConnectionPostfix", HarmonyLib.Priority.Normal),
+                PatchSpec.Of(typeof(ZNet), "Disconnect", new Type[] { typeof(ZNetPeer) }, PatchKind.Prefix, typeof(RuneNet), "DisconnectPrefix", HarmonyLib.Priority.Normal),
+                PatchSpec.Of(typeof(ZNet), "OnDestroy", null, PatchKind.Postfix, typeof(RuneNet), "ZNetDestroyPostfix", HarmonyLib.Priority.Normal)
             }, null);
         }
 

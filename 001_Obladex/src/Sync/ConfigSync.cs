@@ -152,15 +152,15 @@ namespace Obladex.Sync
             var patches = new List<PatchSpec>
             {
                 PatchSpec.Of(typeof(ZNet), "RPC_PeerInfo", new[] { typeof(ZRpc), typeof(ZPackage) },
-                    PatchKind.Postfix, typeof(ConfigSync), nameof(PeerInfoPostfix), 400),
+                    PatchKind.Postfix, typeof(ConfigSync), nameof(PeerInfoPostfix), HarmonyLib.Priority.Normal),
                 PatchSpec.Of(typeof(ZNet), "OnDestroy", null,
-                    PatchKind.Postfix, typeof(ConfigSync), nameof(OnSessionEnd), 400),
+                    PatchKind.Postfix, typeof(ConfigSync), nameof(OnSessionEnd), HarmonyLib.Priority.Normal),
                 PatchSpec.Of(typeof(ConfigFile), nameof(ConfigFile.Save), Type.EmptyTypes,
-                    PatchKind.Prefix, typeof(ConfigSync), nameof(SavePrefix), 400),
+                    PatchKind.Prefix, typeof(ConfigSync), nameof(SavePrefix), HarmonyLib.Priority.Normal),
                 PatchSpec.Of(typeof(ConfigFile), nameof(ConfigFile.Save), Type.EmptyTypes,
-                    PatchKind.Finalizer, typeof(ConfigSync), nameof(SaveFinalizer), 400),
+                    PatchKind.Finalizer, typeof(ConfigSync), nameof(SaveFinalizer), HarmonyLib.Priority.Normal),
                 PatchSpec.Of(typeof(ConfigEntryBase), nameof(ConfigEntryBase.GetSerializedValue), Type.EmptyTypes,
-                    PatchKind.Postfix, typeof(ConfigSync), nameof(SerializedValuePostfix), 400),
+                    PatchKind.Postfix, typeof(ConfigSync), nameof(SerializedValuePostfix), HarmonyLib.Priority.Normal),
             };
             // If patching fails, OnServerModsKnown is not subscribed, so that path never marks
             // configs ready.

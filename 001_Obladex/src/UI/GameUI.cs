@@ -59,13 +59,13 @@ namespace Obladex.UI
         {
             Patches.Apply("UI", new List<PatchSpec>
             {
-                PatchSpec.Of(typeof(InventoryGui), "Awake", null, PatchKind.Postfix, typeof(GameUI), nameof(AwakePostfix), 400),
-                PatchSpec.Of(typeof(InventoryGui), "Show", new[] { typeof(Container), typeof(int) }, PatchKind.Postfix, typeof(GameUI), nameof(ShowPostfix), 400),
-                PatchSpec.Of(typeof(InventoryGui), "Hide", Type.EmptyTypes, PatchKind.Prefix, typeof(GameUI), nameof(HidePrefix), 400),
-                PatchSpec.Of(typeof(InventoryGui), "Hide", Type.EmptyTypes, PatchKind.Postfix, typeof(GameUI), nameof(HidePostfix), 400),
-                PatchSpec.Of(typeof(PlayerController), "TakeInput", new[] { typeof(bool) }, PatchKind.Postfix, typeof(GameUI), nameof(TakeInputPostfix), 400),
-                PatchSpec.Of(typeof(Player), "TakeInput", Type.EmptyTypes, PatchKind.Postfix, typeof(GameUI), nameof(TakeInputPostfix), 400),
-                PatchSpec.Of(typeof(GameCamera), "UpdateMouseCapture", Type.EmptyTypes, PatchKind.Postfix, typeof(GameUI), nameof(MouseCapturePostfix), 400),
+                PatchSpec.Of(typeof(InventoryGui), "Awake", null, PatchKind.Postfix, typeof(GameUI), nameof(AwakePostfix), HarmonyLib.Priority.Normal),
+                PatchSpec.Of(typeof(InventoryGui), "Show", new[] { typeof(Container), typeof(int) }, PatchKind.Postfix, typeof(GameUI), nameof(ShowPostfix), HarmonyLib.Priority.Normal),
+                PatchSpec.Of(typeof(InventoryGui), "Hide", Type.EmptyTypes, PatchKind.Prefix, typeof(GameUI), nameof(HidePrefix), HarmonyLib.Priority.Normal),
+                PatchSpec.Of(typeof(InventoryGui), "Hide", Type.EmptyTypes, PatchKind.Postfix, typeof(GameUI), nameof(HidePostfix), HarmonyLib.Priority.Normal),
+                PatchSpec.Of(typeof(PlayerController), "TakeInput", new[] { typeof(bool) }, PatchKind.Postfix, typeof(GameUI), nameof(TakeInputPostfix), HarmonyLib.Priority.Normal),
+                PatchSpec.Of(typeof(Player), "TakeInput", Type.EmptyTypes, PatchKind.Postfix, typeof(GameUI), nameof(TakeInputPostfix), HarmonyLib.Priority.Normal),
+                PatchSpec.Of(typeof(GameCamera), "UpdateMouseCapture", Type.EmptyTypes, PatchKind.Postfix, typeof(GameUI), nameof(MouseCapturePostfix), HarmonyLib.Priority.Normal),
             }, null);
 
             // Windows live on a canvas that survives scene changes, so close them when the
@@ -1027,7 +1027,7 @@ namespace Obladex.UI
         {
             MethodInfo getKeyDown;
             MethodInfo getButtonDown;
-            Patches.Apply("UIEscape", new List<PatchSpec> { PatchSpec.Of(typeof(Menu), "Show", Type.EmptyTypes, PatchKind.Prefix, typeof(GameUI), nameof(MenuShowPrefix), 400) }, new List<MemberInfoCheck>
+            Patches.Apply("UIEscape", new List<PatchSpec> { PatchSpec.Of(typeof(Menu), "Show", Type.EmptyTypes, PatchKind.Prefix, typeof(GameUI), nameof(MenuShowPrefix), HarmonyLib.Priority.Normal) }, new List<MemberInfoCheck>
             {
                 MemberInfoCheck.Method(typeof(ZInput), "GetKeyDown", new[] { typeof(KeyCode), typeof(bool) }, out getKeyDown),
                 MemberInfoCheck.Method(typeof(ZInput), "GetButtonDown", new[] { typeof(string) }, out getButtonDown),
