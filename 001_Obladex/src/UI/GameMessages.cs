@@ -8,7 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
-using RMessage = Obladex.Pure.MessageSlot;
+using MessageSlot = Obladex.Pure.MessageSlot;
 using UnityEngine;
 
 namespace Obladex.UI
@@ -44,16 +44,16 @@ namespace Obladex.UI
         /// <summary>Big centred text.</summary>
         public static void Center(string text, Sprite icon = null)
         {
-            Queue(RMessage.Center, text, icon, 0);
+            Queue(MessageSlot.Center, text, icon, 0);
         }
 
         /// <summary>The small one in the top corner; amount adds a count the way the game's own uses do.</summary>
         public static void TopLeft(string text, Sprite icon = null, int amount = 0)
         {
-            Queue(RMessage.TopLeft, text, icon, amount);
+            Queue(MessageSlot.TopLeft, text, icon, amount);
         }
 
-        private static void Queue(RMessage slot, string text, Sprite icon, int amount)
+        private static void Queue(MessageSlot slot, string text, Sprite icon, int amount)
         {
             // Empty text, or no HUD to show it on, drops the line before it is queued.
             if (string.IsNullOrEmpty(text) || MessageHud.instance == null)
@@ -89,11 +89,11 @@ namespace Obladex.UI
             }
 
             // Unscaled time keeps pacing going while the game is paused or slowed.
-            foreach (KeyValuePair<RMessage, Pending> fired in Pacer.Due(Time.unscaledTime, ScreenClear()))
+            foreach (KeyValuePair<MessageSlot, Pending> fired in Pacer.Due(Time.unscaledTime, ScreenClear()))
             {
                 Pending p = fired.Value;
                 // Any slot other than Center is shown as a top-corner line.
-                MessageHud.MessageType type = fired.Key == RMessage.Center
+                MessageHud.MessageType type = fired.Key == MessageSlot.Center
                     ? MessageHud.MessageType.Center
                     : MessageHud.MessageType.TopLeft;
                 // Each line has its own try, so one failing line does not stop the rest of the
