@@ -51,7 +51,7 @@ namespace Obladex.Admin
             {
                 Direction = ChannelDirection.ClientToServer,
                 AdminOnly = true,
-                MaxMessageBytes = 4194304
+                MaxMessageBytes = AdminCodec.ChannelMaxBytes
             });
             _channel = channel;
             FieldInfo field;
@@ -234,7 +234,7 @@ namespace Obladex.Admin
                 return null;
             }
             // Only a wire value of 1 is accepted; any other value gets BadProtocol.
-            if (wire != 1)
+            if (wire != AdminCodec.Protocol)
             {
                 return new ZPackage(AdminCodec.WriteReply(what, AdminReplyStatus.BadProtocol, null));
             }
