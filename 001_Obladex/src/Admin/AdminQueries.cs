@@ -275,7 +275,7 @@ namespace Obladex.Admin
         /// </summary>
         internal static ServerOverview BuildOverview()
         {
-            SemVer local = SemVer.Parse("1.2.3");
+            SemVer local = SemVer.Parse(ObladexPlugin.Version);
             ServerOverview overview = new ServerOverview
             {
                 Obladex = local,

@@ -37,7 +37,7 @@ internal static class Diagnostics
             ObladexReport.Create(!full, c.Reply, (text, message) => c.Reply(message));
             return;
         }
-        c.Reply("Obladex 1.2.3 - session: " + Session.Kind +
+        c.Reply("Obladex " + ObladexPlugin.Version + " - session: " + Session.Kind +
                 (Session.IsActive ? "" : " (not in a game)") +
                 ", admin: " + (Session.LocalIsAdmin ? "yes" : "no"));
         if (what == "" || what == "modules")

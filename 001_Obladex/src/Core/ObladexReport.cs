@@ -253,7 +253,7 @@ namespace Obladex.Core
         private static void Header(ReportDocument d)
         {
             d.Line("Report format", Format);
-            d.Line("Obladex", "1.2.3");
+            d.Line("Obladex", ObladexPlugin.Version);
             d.Line("Game", AdminQueries.GameVersionText());
             d.Line("Built for network version (compile time)", 42u);
             // Formatted with the invariant culture so the timestamp reads the same on every

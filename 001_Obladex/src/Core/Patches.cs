@@ -145,7 +145,7 @@ namespace Obladex.Core
         internal static string Report()
         {
             var sb = new System.Text.StringBuilder();
-            sb.AppendLine("Obladex 1.2.3 startup self-test:");
+            sb.AppendLine("Obladex " + ObladexPlugin.Version + " startup self-test:");
             foreach (ModuleState s in Modules.Values)
             {
                 // The columns have fixed widths: the name is padded to 14 characters, the status
