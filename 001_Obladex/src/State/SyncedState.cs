@@ -87,13 +87,13 @@ namespace Obladex.State
             {
                 throw new ArgumentException("ClientWrites " + (int)ClientWrites + " is not a StateWriteAccess value");
             }
-            if (MaxEntries < 0 || MaxEntries > 16384)
+            if (MaxEntries < 0 || MaxEntries > StateLimits.MaxEntries)
             {
-                throw new ArgumentException("MaxEntries " + MaxEntries + " is outside 0.." + 16384 + " (0 = the limit)");
+                throw new ArgumentException("MaxEntries " + MaxEntries + " is outside 0.." + StateLimits.MaxEntries + " (0 = the limit)");
             }
-            if (MaxBytes < 0 || MaxBytes > 4194304)
+            if (MaxBytes < 0 || MaxBytes > StateLimits.MaxStoreBytes)
             {
-                throw new ArgumentException("MaxBytes " + MaxBytes + " is outside 0.." + 4194304 + " (0 = the limit)");
+                throw new ArgumentException("MaxBytes " + MaxBytes + " is outside 0.." + StateLimits.MaxStoreBytes + " (0 = the limit)");
             }
             if (SchemaVersion < 1)
             {
@@ -195,9 +195,9 @@ namespace Obladex.State
                 }
                 return existing;
             }
-            if (Stores.Count >= 1024)
+            if (Stores.Count >= StateLimits.MaxStores)
             {
-                throw new InvalidOperationException("There are already " + 1024 + " synced-state stores.");
+                throw new InvalidOperationException("There are already " + StateLimits.MaxStores + " synced-state stores.");
             }
             // A null options argument gets the defaults: AdminOnly writes, schema 1, not
             // persisted, replicated, built-in limits.
@@ -227,12 +227,12 @@ namespace Obladex.State
             _stateChannel = RuneNet.Register(StateChannelName, OnStateMessage, new ChannelOptions
             {
                 Direction = ChannelDirection.ServerToClient,
-                MaxMessageBytes = 4259840,
+                MaxMessageBytes = StateCodec.MaxStateMessageBytes,
             });
             _requestChannel = RuneNet.RegisterRequests(RequestChannelName, OnRequest, new ChannelOptions
             {
                 Direction = ChannelDirection.ClientToServer,
-                MaxMessageBytes = 196608,
+                MaxMessageBytes = StateCodec.MaxRequestMessageBytes,
             });
             RuneNet.PeerDisconnected += OnPeerDisconnected;
             ModCompat.ServerModsKnown += OnServerModsKnown;
