@@ -525,7 +525,7 @@ namespace Obladex.Shared
                                          new WaitingMessage { Name = name, From = origin, Data = data },
                                          hops, sender, Now()))
                             Log.WarnOnce("Shared.MessageQueueFull",
-                                "Owner messages: " + 256
+                                "Owner messages: " + OwnerMessageRules.MaxWaiting
                                 + " are already waiting for a hand-over; '" + name
                                 + "' for " + id + " dropped.");
                         break;

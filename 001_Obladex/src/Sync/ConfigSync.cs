@@ -418,7 +418,7 @@ namespace Obladex.Sync
 
             // The count returned by Answer decides, together with the result, whether a refusal is
             // logged; the value in force is shown only when the server sent one.
-            if (remaining < 2 && result != 0 && result != ConfigEditResult.Unchanged)
+            if (remaining < 2 && result != ConfigEditResult.Applied && result != ConfigEditResult.Unchanged)
             {
                 Log.Warn("The server refused your change of " + configId + " " + section + "/" + key + ": " + result
                     + (string.IsNullOrEmpty(valueInForce) ? "" : " (value in force: " + valueInForce + ")") + ".");
