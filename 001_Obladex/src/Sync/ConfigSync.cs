@@ -62,7 +62,7 @@ namespace Obladex.Sync
         /// <summary>
         /// The in-game edits sent to the server whose answer has not arrived yet.
         /// </summary>
-        internal static readonly EditTracker Edits = new EditTracker { CallbackError = (Action<Exception>)(e => Log.Error("A config edit answer handler failed: " + e))};
+        internal static readonly EditTracker Edits = new EditTracker { CallbackError = e => Log.Error("A config edit answer handler failed: " + e)};
         /// <summary>
         /// A set, so several changes to one config between two Ticks produce one snapshot of it.
         /// </summary>
