@@ -47,13 +47,12 @@ namespace Obladex.Admin
         {
             // Caps each message at 4194304 bytes (4 MiB), so a large overview or report still fits
             // in a single reply.
-            Channel channel = RuneNet.RegisterRequests(ChannelName, OnRequest, new ChannelOptions
+            _channel = RuneNet.RegisterRequests(ChannelName, OnRequest, new ChannelOptions
             {
                 Direction = ChannelDirection.ClientToServer,
                 AdminOnly = true,
                 MaxMessageBytes = AdminCodec.ChannelMaxBytes
             });
-            _channel = channel;
             FieldInfo field;
             // Five by-ref parameters in the order float, float, int, float, float. TryGetNetStats
             // reads its results back by the same positions.

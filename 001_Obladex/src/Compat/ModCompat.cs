@@ -39,8 +39,7 @@ public static class ModCompat
     internal static void Init()
     {
         if (!Patches.Apply("Compat", new List<PatchSpec> { PatchSpec.Of(typeof(ZNet), "RPC_PeerInfo", new[] { typeof(ZRpc), typeof(ZPackage) }, PatchKind.Postfix, typeof(ModCompat), nameof(PeerInfoPostfix)) }, new List<MemberInfoCheck> { MemberInfoCheck.Module("Net") })) return;
-        var options = new ChannelOptions { Handshake = true };
-        _hello = RuneNet.Register(HelloChannel, OnHello, options);
+        _hello = RuneNet.Register(HelloChannel, OnHello, new ChannelOptions { Handshake = true });
         _reject = RuneNet.Register(RejectChannel, OnReject, new ChannelOptions { Handshake = true, Direction = ChannelDirection.ServerToClient });
         RuneNet.PeerConnected += OnPeerConnected;
         RuneNet.PeerDisconnected += peer => Clients.Remove(peer);

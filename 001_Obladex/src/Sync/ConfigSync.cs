@@ -316,9 +316,8 @@ namespace Obladex.Sync
                 try
                 {
                     var one = mc.Snapshot();
-                    var validation = new List<ConfigSnapshot> { one };
                     // Encoding it alone first keeps one config that cannot be written from spoiling the whole message.
-                    ConfigCodec.WriteSnapshots(validation);
+                    ConfigCodec.WriteSnapshots(new List<ConfigSnapshot> { one });
                     list.Add(one);
                 }
                 catch (Exception e)
@@ -464,8 +463,7 @@ namespace Obladex.Sync
             {
                 d.Line("  " + mc.Id + ": ready " + mc.IsReady + ", server values " + mc.UsingServerValues
                     + ", locked " + mc.IsLocked + ", entries " + mc.Count);
-                var local = mc.DescribeView(true);
-                foreach (var e in local.Entries)
+                foreach (var e in mc.DescribeView(true).Entries)
                 {
                     // Entries synced as values are labelled "value"; others are labelled
                     // ServerOnly or ServerEnforced.
