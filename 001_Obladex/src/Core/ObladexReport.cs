@@ -327,12 +327,12 @@ namespace Obladex.Core
 
         private static void NetPart(ReportDocument d)
         {
-            float qa, qr; int ping; float o, i;
-            if (AdminQueries.TryGetNetStats(out qa, out qr, out ping, out o, out i))
+            float localQuality, remoteQuality; int ping; float outBytesPerSecond, inBytesPerSecond;
+            if (AdminQueries.TryGetNetStats(out localQuality, out remoteQuality, out ping, out outBytesPerSecond, out inBytesPerSecond))
             {
                 // Byte rates are divided by 1024 for KB/s, so 3072 bytes per second prints as 3.0.
-                d.Line("Game net: quality local " + qa.ToString("0.00") + ", remote " + qr.ToString("0.00") +
-                    ", ping " + ping + " ms, out " + (o / 1024f).ToString("0.0") + " KB/s, in " + (i / 1024f).ToString("0.0") + " KB/s");
+                d.Line("Game net: quality local " + localQuality.ToString("0.00") + ", remote " + remoteQuality.ToString("0.00") +
+                    ", ping " + ping + " ms, out " + (outBytesPerSecond / 1024f).ToString("0.0") + " KB/s, in " + (inBytesPerSecond / 1024f).ToString("0.0") + " KB/s");
             }
             else { d.Line("Game net: not available"); }
 
