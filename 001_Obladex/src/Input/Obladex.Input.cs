@@ -47,8 +47,8 @@ namespace Obladex.Input
                         GameObject go = es.currentSelectedGameObject;
                         if (go != null)
                         {
-                            TMPro.TMP_InputField @field = go.GetComponent<TMPro.TMP_InputField>();
-                            if (@field != null && @field.isFocused) return true;
+                            TMPro.TMP_InputField input = go.GetComponent<TMPro.TMP_InputField>();
+                            if (input != null && input.isFocused) return true;
                         }
                     }
                     return false;

@@ -310,7 +310,7 @@ namespace Obladex.Sync
 
             // True when this is the first snapshot since joining or since RestoreLocal; passed to
             // Synchronized.
-            bool startedTeaming = !_hasServerValues;
+            bool firstSnapshot = !_hasServerValues;
             bool saveOnConfigSet = File.SaveOnConfigSet;
             ConfigSync.Applying = true;
             // Turning off SaveOnConfigSet keeps the file from being saved after each write below;
@@ -351,7 +351,7 @@ namespace Obladex.Sync
             // Synced values are applied outside the Applying window, so their Changed handlers see
             // all entries already written.
             foreach (KeyValuePair<SyncedValueBase, object> kv in parsedValues) kv.Key.ApplyServer(kv.Value);
-            SafeEvents.Invoke(Synchronized, startedTeaming, "ModConfig.Synchronized(" + Id + ")");
+            SafeEvents.Invoke(Synchronized, firstSnapshot, "ModConfig.Synchronized(" + Id + ")");
             MarkReady();
         }
 
