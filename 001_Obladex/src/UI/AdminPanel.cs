@@ -655,11 +655,11 @@ namespace Obladex.UI
                                   + (p.IsServerProcess ? (p.IsLocalPlayerOfServer ? " (this game, the server)" : " (server)") : "")
                                   + (p.IsAdmin ? " [admin]" : "");
                     // A peer with Obladex but no reported version shows "?".
-                    string rn = p.HasObladex ? "Obladex " + (p.ObladexVersion.HasValue ? p.ObladexVersion.Value.ToString() : "?") : "no Obladex";
+                    string obladex = p.HasObladex ? "Obladex " + (p.ObladexVersion.HasValue ? p.ObladexVersion.Value.ToString() : "?") : "no Obladex";
                     // A negative ping means no measurement and is left out.
                     string ping = p.PingMs >= 0 ? ", ping " + p.PingMs + " ms" : "";
                     string mods = p.HasObladex && p.ModsShown ? ", " + p.Mods.Count + " mods" : "";
-                    c.Line(name + " - " + rn + ping + mods, 16f);
+                    c.Line(name + " - " + obladex + ping + mods, 16f);
                     // The server process is the reference, so only other peers are listed with
                     // their differences from its mod list.
                     if (!p.IsServerProcess)
@@ -806,7 +806,7 @@ namespace Obladex.UI
             }
             c.SetStatus(label + " = " + Short(normalized) + ": sent, waiting for the server...");
 
-            ConfigSync.RequestEdit(configId, e.Section, e.Key, normalized, (result, now) =>
+            ConfigSync.RequestEdit(configId, e.Section, e.Key, normalized, (result, inForce) =>
             {
                 // The callback acts only on results between NotConnected and NoAnswer in the
                 // enum's order; any other value returns without a status or a rebuild.
@@ -830,10 +830,10 @@ namespace Obladex.UI
             c.AddButton("Write report", () =>
             {
                 c.SetStatus("Building the report...");
-                const bool Deep = true;
+                const bool IncludeServer = true;
                 // Progress messages reach the status line only while the panel is open.
-                Action<string> report = msg => { if (IsOpen) SetStatus(msg); };
-                ObladexReport.Create(Deep, report, (text, message) =>
+                Action<string> progress = msg => { if (IsOpen) SetStatus(msg); };
+                ObladexReport.Create(IncludeServer, progress, (text, message) =>
                 {
                     // The report text is stored statically, and the rebuild below shows it in this
                     // tab.
