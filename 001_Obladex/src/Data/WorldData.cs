@@ -23,7 +23,7 @@ namespace Obladex.Data;
 /// world saves. Server-only by design - clients cannot read world files and
 /// the save flush is a server event; a client gets reads back empty and writes
 /// dropped with a warning. Not for values clients need: synced state goes
-/// through R.State instead, which is what every value needed on a client must use.
+/// through Obladex.State instead, which is what every value needed on a client must use.
 /// </summary>
 public static class WorldData
 {
