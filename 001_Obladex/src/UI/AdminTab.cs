@@ -203,7 +203,7 @@ namespace Obladex.UI
         /// <summary>
         /// Shorthand for a plain line at the smaller row-text size of 15.
         /// </summary>
-        internal TextMeshProUGUI Line(string text, float size = 15f)
+        internal TextMeshProUGUI Line(string text, float size = AdminPanel.TextSize)
         {
             return AddText(text, size);
         }
@@ -281,7 +281,7 @@ namespace Obladex.UI
             {
                 // A button with no row gets its own 26-high one; a stale context gets null here,
                 // which the next check returns.
-                row = AddRow(26f);
+                row = AddRow(AdminPanel.RowHeight);
             }
 
             if (row == null)
@@ -291,14 +291,14 @@ namespace Obladex.UI
 
             // Width follows the text; the height is held to the row's.
             float width = Mathf.Clamp(24f + 8.5f * (text ?? "").Length, 56f, 260f);
-            float height = 26f;
+            float height = AdminPanel.RowHeight;
             Button button = GameUI.CreateButton(row, text, onClick, new Vector2(width, height));
             if (button == null)
             {
                 return null;
             }
 
-            SetButtonText(button, 15f);
+            SetButtonText(button, AdminPanel.TextSize);
             // the row's layout sizes the button from this
             LayoutElement layout = button.gameObject.AddComponent<LayoutElement>();
             layout.preferredWidth = width;
@@ -330,7 +330,7 @@ namespace Obladex.UI
         /// </summary>
         public Toggle AddToggle(string label, bool value, Action<bool> onChanged)
         {
-            RectTransform row = AddRow(26f);
+            RectTransform row = AddRow(AdminPanel.RowHeight);
             if (row == null)
             {
                 return null;
@@ -360,7 +360,7 @@ namespace Obladex.UI
         /// <summary>A label plus a text field, for a module's values. onSubmit gets the text when it is accepted.</summary>
         public TMP_InputField AddInput(string label, string text, Action<string> onSubmit)
         {
-            RectTransform row = AddRow(26f);
+            RectTransform row = AddRow(AdminPanel.RowHeight);
             if (row == null)
             {
                 return null;
@@ -373,7 +373,7 @@ namespace Obladex.UI
 
         internal TMP_InputField AddField(Transform row, string text, Action<string> onSubmit, float width)
         {
-            float height = 26f;
+            float height = AdminPanel.RowHeight;
             TMP_InputField input = GameUI.CreateInputField(row, text, onSubmit, new Vector2(width, height));
             if (input == null)
             {
@@ -386,7 +386,7 @@ namespace Obladex.UI
                 t.enableAutoSizing = false;
             }
 
-            input.pointSize = 15f;
+            input.pointSize = AdminPanel.TextSize;
             LayoutElement layout = input.gameObject.GetComponent<LayoutElement>()
                 ?? input.gameObject.AddComponent<LayoutElement>();
             layout.preferredWidth = width;
@@ -421,7 +421,7 @@ namespace Obladex.UI
                 return null;
             }
 
-            TextMeshProUGUI label = GameUI.CreateText(row, text, 15f, GameFont.Averia, TextAlignmentOptions.Left);
+            TextMeshProUGUI label = GameUI.CreateText(row, text, AdminPanel.TextSize, GameFont.Averia, TextAlignmentOptions.Left);
             label.textWrappingMode = TextWrappingModes.Normal;
             LayoutElement layout = label.gameObject.AddComponent<LayoutElement>();
             // The label takes whatever width is left in the row, but never less than 120.
