@@ -19,8 +19,8 @@ namespace ZensaTo.Shared {
             // A null tag becomes INFO. "warning" shows as "WARNING", and a longer tag such as
             // "information" is cut to "INFORMA".
             string shown = (tag ?? "INFO").ToUpperInvariant();
-            if (shown.Length > 7) shown = shown.Substring(0, 7);
-            return time.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " [" + shown.PadRight(7) + "] " + OneLine(text);
+            if (shown.Length > RsTags.Width) shown = shown.Substring(0, RsTags.Width);
+            return time.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " [" + shown.PadRight(RsTags.Width) + "] " + OneLine(text);
         }
 
         /// <summary>
