@@ -666,9 +666,9 @@ namespace ZensaTo.Shared
                 {
                     continue;
                 }
-                string p1 = a.Mod ?? "";
+                string addedMod = a.Mod ?? "";
                 // versionOf is called only for owned entries, and a null result becomes "".
-                string v1 = a.Mod == null ? "" : versionOf(a.Mod) ?? "";
+                string addedVersion = a.Mod == null ? "" : versionOf(a.Mod) ?? "";
                 SeenEntry existing;
                 // The same hash and name updates the entry in place; the same hash with a
                 // different name is replaced by a new entry.
@@ -676,8 +676,8 @@ namespace ZensaTo.Shared
                 {
                     // An unowned sighting keeps the mod and version learned earlier, so a known
                     // owner is not lost when a later pass cannot find one.
-                    string mod = p1.Length > 0 ? p1 : existing.Mod;
-                    string ver = p1.Length > 0 ? v1 : existing.Version;
+                    string mod = addedMod.Length > 0 ? addedMod : existing.Mod;
+                    string ver = addedMod.Length > 0 ? addedVersion : existing.Version;
                     // The date counts too, so passing a new date marks every re-seen entry as
                     // changed.
                     if (existing.Mod != mod || existing.Version != ver || existing.Date != date)
@@ -690,7 +690,7 @@ namespace ZensaTo.Shared
                 }
                 else
                 {
-                    seen[a.Hash] = new SeenEntry { Hash = a.Hash, Name = a.Name, Mod = p1, Version = v1, Date = date };
+                    seen[a.Hash] = new SeenEntry { Hash = a.Hash, Name = a.Name, Mod = addedMod, Version = addedVersion, Date = date };
                     changed = true;
                 }
             }
