@@ -54,11 +54,11 @@ namespace ZensaTo.Shared
             {
                 CfgRawEntry r;
                 r = kv.Value;
-                BoundSetting b2;
+                BoundSetting setting;
 
-                if (byKey.TryGetValue(kv.Key, out b2))
+                if (byKey.TryGetValue(kv.Key, out setting))
                 {
-                    warning = CheckValue(r.Value, b2);
+                    warning = CheckValue(r.Value, setting);
                     if (warning != null)
                     {
                         findings.Add(new CfgFinding { Section = r.Section, Key = r.Key, Message = warning });
