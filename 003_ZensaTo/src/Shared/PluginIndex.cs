@@ -126,15 +126,15 @@ namespace ZensaTo.Shared
             a = default(Attribution);
 
             // The message says who the failing handler belongs to, and that names the assembly of the code that ran.
-            string handling;
+            string owner;
             if (!string.IsNullOrEmpty(message))
             {
                 Match h;
                 h = HandlerFailed.Match(message);
                 // The named assembly must be known, unambiguous and not a library.
-                if (h.Success && _byAssembly.TryGetValue(h.Groups["asm"].Value, out handling) && handling != Ambiguous && !ActivityRules.IsLibrary(h.Groups["asm"].Value))
+                if (h.Success && _byAssembly.TryGetValue(h.Groups["asm"].Value, out owner) && owner != Ambiguous && !ActivityRules.IsLibrary(h.Groups["asm"].Value))
                 {
-                    a.Guid = handling;
+                    a.Guid = owner;
                     a.Where = FirstFrame(message, null, false);
                     a.How = "certain: Obladex named its handler of " + h.Groups["event"].Value;
                     return a;
@@ -147,9 +147,9 @@ namespace ZensaTo.Shared
             // source only after every later step has failed.
             shared = ActivityRules.IsLibrary(sourceName);
 
-            if (sourceName != null && !shared && _bySource.TryGetValue(sourceName, out handling) && handling != Ambiguous)
+            if (sourceName != null && !shared && _bySource.TryGetValue(sourceName, out owner) && owner != Ambiguous)
             {
-                a.Guid = handling;
+                a.Guid = owner;
                 a.Where = FirstFrame(message, null, true);
                 a.How = "certain: written by the mod itself";
                 return a;
@@ -207,9 +207,9 @@ namespace ZensaTo.Shared
 
             // Reached only when nothing earlier matched; unlike the other steps, this one falls
             // through to the shared return.
-            if (sourceName != null && shared && _bySource.TryGetValue(sourceName, out handling) && handling != Ambiguous)
+            if (sourceName != null && shared && _bySource.TryGetValue(sourceName, out owner) && owner != Ambiguous)
             {
-                a.Guid = handling;
+                a.Guid = owner;
                 a.Where = FirstFrame(message, null, true);
                 a.How = "certain: written by the library itself";
             }
@@ -307,11 +307,11 @@ namespace ZensaTo.Shared
             }
 
             type = type.Substring(0, lastDot);
-            int paren;
-            paren = type.IndexOfAny(new char[] { '+', '/' });
-            if (paren > 0)
+            int nested;
+            nested = type.IndexOfAny(new char[] { '+', '/' });
+            if (nested > 0)
             {
-                type = type.Substring(0, paren);
+                type = type.Substring(0, nested);
             }
 
             string ns;
