@@ -113,7 +113,7 @@ namespace ZensaTo.Shared
             string section = string.Empty;
             for (int i = 0; i < lines.Length; i++)
             {
-                int no = i + 1;
+                int number = i + 1;
                 string line = lines[i].Trim();
                 if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal))
                 {
@@ -131,7 +131,7 @@ namespace ZensaTo.Shared
                     {
                         cfg.Problems.Add(new CfgProblem
                         {
-                            Kind = CfgProblemKind.Unreadable, Line = no, Section = section,
+                            Kind = CfgProblemKind.Unreadable, Line = number, Section = section,
                             Detail = "section name [" + section + "] " + reason,
                         });
                         return cfg;
@@ -145,7 +145,7 @@ namespace ZensaTo.Shared
                 {
                     cfg.Problems.Add(new CfgProblem
                     {
-                        Kind = CfgProblemKind.NotASetting, Line = no, Section = section,
+                        Kind = CfgProblemKind.NotASetting, Line = number, Section = section,
                         Detail = line,
                     });
                     continue;
@@ -160,7 +160,7 @@ namespace ZensaTo.Shared
                 {
                     cfg.Problems.Add(new CfgProblem
                     {
-                        Kind = CfgProblemKind.Unreadable, Line = no, Section = section, Key = key,
+                        Kind = CfgProblemKind.Unreadable, Line = number, Section = section, Key = key,
                         Detail = "setting name '" + key + "' " + problem,
                     });
                     return cfg;
@@ -171,19 +171,19 @@ namespace ZensaTo.Shared
                 {
                     cfg.Problems.Add(new CfgProblem
                     {
-                        Kind = CfgProblemKind.NoName, Line = no, Section = section, Detail = line,
+                        Kind = CfgProblemKind.NoName, Line = number, Section = section, Detail = line,
                     });
                     continue;
                 }
 
-                CfgRawEntry e = new CfgRawEntry { Section = section, Key = key, Value = value, Line = no };
+                CfgRawEntry e = new CfgRawEntry { Section = section, Key = key, Value = value, Line = number };
                 string identity = section + "\n" + key;
                 CfgRawEntry earlier;
                 if (cfg.Last.TryGetValue(identity, out earlier))
                 {
                     cfg.Problems.Add(new CfgProblem
                     {
-                        Kind = CfgProblemKind.Duplicate, Line = no, Section = section, Key = key,
+                        Kind = CfgProblemKind.Duplicate, Line = number, Section = section, Key = key,
                         Detail = "also on line " + earlier.Line.ToString(),
                     });
                 }
