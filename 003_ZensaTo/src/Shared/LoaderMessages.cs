@@ -68,19 +68,19 @@ namespace ZensaTo.Shared
             else if (verb == "Could not load")
             {
                 ev.Outcome = LoaderOutcome.Failed;
-                int md;
-                md = rest.IndexOf("missing dependencies:", StringComparison.Ordinal);
-                int inc;
-                inc = rest.IndexOf("incompatible with:", StringComparison.Ordinal);
+                int missingAt;
+                missingAt = rest.IndexOf("missing dependencies:", StringComparison.Ordinal);
+                int incompatibleAt;
+                incompatibleAt = rest.IndexOf("incompatible with:", StringComparison.Ordinal);
                 // Missing dependencies are checked before incompatibility, so a message that names
                 // both reports only the missing ones.
-                if (md >= 0)
+                if (missingAt >= 0)
                 {
-                    ev.Reason = "missing mod: " + rest.Substring(md + "missing dependencies:".Length).Trim();
+                    ev.Reason = "missing mod: " + rest.Substring(missingAt + "missing dependencies:".Length).Trim();
                 }
-                else if (inc >= 0)
+                else if (incompatibleAt >= 0)
                 {
-                    ev.Reason = "cannot run together with: " + rest.Substring(inc + "incompatible with:".Length).Trim();
+                    ev.Reason = "cannot run together with: " + rest.Substring(incompatibleAt + "incompatible with:".Length).Trim();
                 }
                 else
                 {
