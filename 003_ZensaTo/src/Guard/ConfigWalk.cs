@@ -83,7 +83,7 @@ namespace ZensaTo.Guard
             Type type = shortcut.GetType();
 
             PropertyInfo main = type.GetProperty("MainKey");
-            PropertyInfo mods = type.GetProperty("Modifiers");
+            PropertyInfo modifiersProperty = type.GetProperty("Modifiers");
             // Without MainKey there is no combo; a missing or non-enumerable Modifiers only leaves
             // the modifier list empty.
             if (main == null)
@@ -92,7 +92,7 @@ namespace ZensaTo.Guard
             string key = Convert.ToString(main.GetValue(shortcut, null));
             List<string> modifiers = new List<string>();
             // For MainKey F5 with modifier LeftControl, this ends as Combo("F5", ["LeftControl"]).
-            IEnumerable values = mods != null ? mods.GetValue(shortcut, null) as IEnumerable : null;
+            IEnumerable values = modifiersProperty != null ? modifiersProperty.GetValue(shortcut, null) as IEnumerable : null;
             if (values != null)
                 foreach (object m in values)
                     modifiers.Add(Convert.ToString(m));
