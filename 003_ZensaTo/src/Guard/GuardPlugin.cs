@@ -400,7 +400,7 @@ namespace ZensaTo.Guard
             FieldInfo changed = typeof(ConfigFile).GetField("SettingChanged", BindingFlags.Instance | BindingFlags.NonPublic);
             foreach (PluginInfo info in Chainloader.PluginInfos.Values)
             {
-                var plugin = info.Instance as BaseUnityPlugin;
+                var plugin = info.Instance;
                 if (plugin != null && plugin.Config != null && changed != null)
                     AddHandlers(handlers, Path.GetFileName(plugin.Config.ConfigFilePath) + " SettingChanged", changed.GetValue(plugin.Config) as Delegate);
             }
@@ -468,7 +468,7 @@ namespace ZensaTo.Guard
                     TypeName = info.Instance != null ? info.Instance.GetType().FullName : null,
                     Length = File.Exists(info.Location) ? new FileInfo(info.Location).Length : 0
                 });
-                var plugin = info.Instance as BaseUnityPlugin;
+                var plugin = info.Instance;
                 if (plugin == null || plugin.Config == null) continue;
                 ConfigWalk.Result walked = ConfigWalk.Read(plugin.Config, name);
                 keys.AddRange(walked.Keys);
